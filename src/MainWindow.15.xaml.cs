@@ -295,33 +295,6 @@ namespace AudioVideoEditor
                 _isDialogOpen = false;
             }
         }
-        private async Task ShowMessageDialog(string title, string message)
-        {
-            // Without a XamlRoot, for example while the window is closing, the message is silently
-            // dropped.
-            if (Content?.XamlRoot == null)
-                return;
-
-            try
-            {
-                var dialog = new ContentDialog
-                {
-                    Title = title,
-                    Content = message,
-                    CloseButtonText = "OK",
-                    XamlRoot = Content.XamlRoot
-                };
-                await dialog.ShowAsync();
-            }
-            catch (COMException)
-            {
-                // Ignore COM exceptions - happens when window is closing
-            }
-            catch (Exception)
-            {
-                // Ignore other exceptions too
-            }
-        }
 
         private async Task ShowProjectSettingsDialog()
         {

@@ -23,7 +23,6 @@ using Windows.Media.Core;
 
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
-using AudioVideoEditor.Services.Export;
 using AudioVideoEditor.Views;
 
 using FFmpeg.AutoGen;

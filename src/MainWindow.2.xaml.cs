@@ -1,5 +1,4 @@
 using AudioVideoEditor.Models;
-using AudioVideoEditor.Native;
 using AudioVideoEditor.Services;
 using AudioVideoEditor.Views;
 using Microsoft.Graphics.Canvas;
@@ -428,20 +427,6 @@ namespace AudioVideoEditor
             catch (Exception)
             {
             }
-        }
-
-        private async Task<bool> ShowConfirmationDialog(string title, string message, string primaryButtonText = "Yes", string closeButtonText = "No")
-        {
-            var dialog = new ContentDialog
-            {
-                Title = title,
-                Content = message,
-                PrimaryButtonText = primaryButtonText,
-                SecondaryButtonText = "",
-                CloseButtonText = closeButtonText
-            };
-            ContentDialogResult result = await dialog.ShowAsync();
-            return result == ContentDialogResult.Primary;
         }
 
         private TimeSpan _currentPosition = TimeSpan.Zero;

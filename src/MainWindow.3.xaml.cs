@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AudioVideoEditor.Dependency;
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
 using LibVLCSharp.Shared;
@@ -600,34 +599,6 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Event handler for Open Project menu item
-    /// </summary>
-    private async void OpenProject_Click(object sender, RoutedEventArgs e)
-    {
-        var openPicker = new Windows.Storage.Pickers.FileOpenPicker();
-        var hwnd = WindowNative.GetWindowHandle(this);
-        InitializeWithWindow.Initialize(openPicker, hwnd);
-
-        openPicker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-        openPicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-
-        openPicker.FileTypeFilter.Add(".videoproj");
-
-        try
-        {
-            var file = await openPicker.PickSingleFileAsync();
-            if (file != null)
-            {
-                await LoadProjectFromFile(file);
-            }
-        }
-        catch (Exception ex)
-        {
-            await ShowMessageDialog("Error", $"Failed to open project: {ex.Message}");
-        }
-    }
-
-    /// <summary>
     /// Entry point from outside the window. An unreadable path is reported in a dialog, not thrown.
     /// </summary>
     public async Task LoadProjectFromPath(string path)
@@ -1071,7 +1042,7 @@ public sealed partial class MainWindow : Window
         }
 
         // While seeking past a Discarded segment, wait until playback reaches its end
-        if (segment != null && segment.SegmentRedactionMode == SegmentRedactionMode.Discarded && _previewSeeking && position < segment.StopTime)
+        if (segment != null && segment.SegmentRedactionMode == SegmentRedactionMode.Trim && _previewSeeking && position < segment.StopTime)
         {
             return;
         }
@@ -1083,7 +1054,7 @@ public sealed partial class MainWindow : Window
         var isMuted = false;
         if (segment != null)
         {
-            if (segment.SegmentRedactionMode == SegmentRedactionMode.Discarded)
+            if (segment.SegmentRedactionMode == SegmentRedactionMode.Trim)
             {
                 _previewSeeking = true;
                 // Discarded segments are skipped by jumping to their stop time. The return leaves

@@ -11,17 +11,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using System.Buffers;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Bmp;
-using SixLabors.ImageSharp.Formats.Gif;
-using SixLabors.ImageSharp.Formats.Jpeg;
-using SixLabors.ImageSharp.Formats.Png;
-using SixLabors.ImageSharp.Formats.Tiff;
-using SixLabors.ImageSharp.Formats.Webp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -40,19 +30,13 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
 using WinRT;
-using AudioVideoEditor.Licensing;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using AudioVideoEditor.Media;
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
-using AudioVideoEditor.Utils;
-using AudioVideoEditor.Hardware;
-using SommelierAI;
 
 // System and non-MS libraries
 using LibVLCSharp.Shared;
-using Lufs.NET;
 
 namespace AudioVideoEditor {
     public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window

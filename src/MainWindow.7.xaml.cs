@@ -32,7 +32,6 @@ using System.Linq;
 using Windows.Media.Playback;
 using Windows.Media.Effects;
 using Windows.Media.Core;
-using AudioVideoEditor.Controls;
 using System.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.System;
@@ -542,6 +541,10 @@ public sealed partial class MainWindow : Window
         
         private async Task ShowMessageDialogInternal(string title, string message)
         {
+            // Without a XamlRoot, for example while the window is closing, the message is dropped.
+            if (Content?.XamlRoot == null)
+                return;
+
             try
             {
                 var dialog = new ContentDialog

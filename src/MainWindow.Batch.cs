@@ -13,7 +13,6 @@ using Windows.Media.Core;
 using Windows.Media.Playback;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
-using AudioVideoEditor.IO;
 using Windows.Storage.Pickers;
 using Windows.Storage;
 using Microsoft.UI.Xaml.Input;

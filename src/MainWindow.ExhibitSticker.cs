@@ -79,7 +79,7 @@ namespace AudioVideoEditor
                 // A segment sticker is used only when it exists, is enabled and has a style other
                 // than Disable; otherwise the global sticker is tried.
                 if (segSticker != null && segSticker.Enabled
-                    && segSticker.Style != ExhibitStickerStyle.Disable)
+                    && segSticker.Style != ExhibitStyle.None)
                 {
                     _DrawStickerOnPreviewCanvas(sender, args, segSticker);
                 }
@@ -89,7 +89,7 @@ namespace AudioVideoEditor
                     // The global sticker is drawn only when its style is not Disable; its Enabled
                     // flag is not checked here.
                     if (globalSticker != null
-                        && globalSticker.Style != ExhibitStickerStyle.Disable)
+                        && globalSticker.Style != ExhibitStyle.None)
                     {
                         _DrawStickerOnPreviewCanvas(sender, args, globalSticker);
                     }
@@ -99,7 +99,7 @@ namespace AudioVideoEditor
             {
                 var globalSticker = _exportSettings?.ExhibitStickerSettings;
                 if (globalSticker != null
-                    && globalSticker.Style != ExhibitStickerStyle.Disable)
+                    && globalSticker.Style != ExhibitStyle.None)
                 {
                     _DrawStickerOnPreviewCanvas(sender, args, globalSticker);
                 }

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.System;
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
-using AudioVideoEditor.IO;
 namespace AudioVideoEditor
 {
     public sealed partial class MainWindow

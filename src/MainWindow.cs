@@ -20,7 +20,6 @@ using Windows.Media.Playback;
 
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
-using AudioVideoEditor.IO;
 
 using WinRT.Interop;
 

@@ -17,11 +17,8 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.UI.Popups;
 using Windows.Media.Core;
 using Windows.Media.Playback;
-using Windows.Win32;
 using AudioVideoEditor.Models;
 using AudioVideoEditor.Services;
-using AudioVideoEditor.Controls;
-using Windows.Win32.Foundation;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Text;
 using Microsoft.Graphics.Canvas.UI.Xaml;
@@ -30,7 +27,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Windows.Graphics;
-using Clipper2Lib;
 using System.Runtime.InteropServices;
 
 namespace AudioVideoEditor
@@ -208,50 +204,6 @@ namespace AudioVideoEditor
                     {
                         RefreshUpdateUiState();
                     }
-                }
-            }
-        }
-
-        /// <summary>
-        /// Offers three choices. Update Now downloads and installs. Skip this version records the
-        /// version so automatic checks ignore it. Later (or dismissing the dialog) leaves nothing
-        /// recorded.
-        /// </summary>
-        private async Task ShowUpdateDialogAsync(UpdateResult result)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = $"A new version is available! (Version {result.LatestVersion})",
-                PrimaryButtonText = "Update Now",
-                SecondaryButtonText = "Skip this version",
-                CloseButtonText = "Later",
-                DefaultButton = ContentDialogButton.Primary,
-                XamlRoot = this.Content.XamlRoot,
-                Content = BuildUpdateChangelogContent(result)
-            };
-
-            var dialogResult = await dialog.ShowAsync();
-            if (dialogResult == ContentDialogResult.Primary)
-            {
-                // The coordinator is not reset here, so its state stays as
-                // DownloadAndInstallUpdateAsync leaves it.
-                await DownloadAndInstallUpdateAsync(result);
-            }
-            else if (dialogResult == ContentDialogResult.Secondary)
-            {
-                UpdatePreference.SkipVersion(result.LatestVersion);
-                // The coordinator is reset only after the skipped version has been recorded.
-                UpdateCoordinator.Instance.Reset();
-                await ShowMessageDialog("Update Skipped", $"Version {result.LatestVersion} will be skipped on future automatic checks.");
-            }
-            else if (!UpdateCoordinator.Instance.IsBusy || UpdateCoordinator.Instance.CurrentResult == result)
-            {
-                // A Failed state is kept so the failure stays visible. Otherwise "Later" returns
-                // the coordinator to idle, but only when it is idle or still holds this same
-                // result.
-                if (UpdateCoordinator.Instance.State != UpdateWorkflowState.Failed)
-                {
-                    UpdateCoordinator.Instance.Reset();
                 }
             }
         }

@@ -34,6 +34,9 @@ namespace AudioVideoEditor.Services
         public static double GetDefaultExhibitStickerSize()
             => GetOrLoad().DefaultExhibitStickerSize;
 
+        public static string GetUpdateManifestUrl()
+            => GetOrLoad().UpdateManifestUrl;
+
         public static void SetDefaultExhibitStickerStyle(string? value)
         {
             GetOrLoad().DefaultExhibitStickerStyle = string.IsNullOrWhiteSpace(value)
@@ -128,6 +131,7 @@ namespace AudioVideoEditor.Services
             public string DefaultExhibitStickerStyle { get; set; } = DefaultStyleValue;
             public double DefaultExhibitStickerOffset { get; set; } = DefaultOffsetValue;
             public double DefaultExhibitStickerSize { get; set; } = DefaultSizeValue;
+            public string UpdateManifestUrl { get; set; } = UpdateService.VersionUrl;
         }
     }
 }

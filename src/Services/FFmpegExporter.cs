@@ -111,7 +111,7 @@ namespace AudioVideoEditor.Services
                 {
                     // A Cut adds no segment but still moves the position forward, so the cut time
                     // is missing from the output and is not refilled by a gap segment.
-                    if (segment.RedactionMode == SegmentRedactionMode.Cut)
+                    if (segment.RedactionMode == SegmentRedactionMode.Trim)
                     {
                         currentPos = segment.End;
                     }
@@ -209,7 +209,7 @@ namespace AudioVideoEditor.Services
             {
                 Start = segmentRule.Start,
                 End = segmentRule.End,
-                RedactionMode = segmentRule.RedactionMode == SegmentRedactionMode.Cut ? SegmentRedactionMode.Keep : segmentRule.RedactionMode,
+                RedactionMode = segmentRule.RedactionMode == SegmentRedactionMode.Trim ? SegmentRedactionMode.Keep : segmentRule.RedactionMode,
                 AudioMode = segmentRule.AudioMode,
                 PlaybackRate = segmentRule.PlaybackRate,
                 ExhibitSticker = segmentRule.ExhibitSticker.Enabled ? segmentRule.ExhibitSticker : new SegmentExhibitSticker(settings.ExhibitStickerSettings),

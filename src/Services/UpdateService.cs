@@ -13,15 +13,16 @@ namespace AudioVideoEditor.Services;
 internal static class UpdateService
 {
     private static readonly HttpClient _http = new HttpClient();
-    // Points to the public update manifest you publish to your own server.
-    private const string VersionUrl = "https://avotf.updates.example/updates/version.json";
+    // The default address of the update manifest; the address in use is the settings file's
+    // UpdateManifestUrl, read at each check.
+    internal const string VersionUrl = "https://avotf.updates.example/updates/version.json";
 
     public static async Task<UpdateResult?> CheckForUpdatesAsync()
     {
         try
         {
             // 1. Download the version.json manifest
-            string json = await _http.GetStringAsync(VersionUrl).ConfigureAwait(false);
+            string json = await _http.GetStringAsync(AppSettingsStore.GetUpdateManifestUrl()).ConfigureAwait(false);
 
             using JsonDocument doc = JsonDocument.Parse(json);
             var root = doc.RootElement;

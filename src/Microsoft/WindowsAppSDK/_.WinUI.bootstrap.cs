@@ -117,7 +117,7 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS
         /// Runs when the module loads, before any App code, so the Windows App SDK runtime is bound
         /// before WinUI types are touched.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializerAttribute]
+        [global::System.Runtime.CompilerServices.ModuleInitializerAttribute]
         internal static void AccessWindowsAppSDK()
         {
             int majorMinorVersion = 0x00010006;
@@ -131,7 +131,7 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS
             {
                 // On failure the process ends with the HRESULT as its exit code; nothing after
                 // this can run without the runtime.
-                System.Environment.Exit(hr);
+                global::System.Environment.Exit(hr);
             }
         }
 
