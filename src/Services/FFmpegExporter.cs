@@ -356,6 +356,22 @@ namespace AudioVideoEditor.Services
 
         }
 
+        /// <summary>
+        /// The preferred sample format when the encoder takes it, else the encoder's first.
+        /// </summary>
+        private static unsafe AVSampleFormat PickSampleFormat(AVSampleFormat preferred, AVCodec* codec)
+        {
+            AVSampleFormat* formats = codec->sample_fmts;
+            if (formats == null)
+                return preferred;
+            for (AVSampleFormat* f = formats; *f != AVSampleFormat.AV_SAMPLE_FMT_NONE; f++)
+            {
+                if (*f == preferred)
+                    return preferred;
+            }
+            return formats[0] != AVSampleFormat.AV_SAMPLE_FMT_NONE ? formats[0] : preferred;
+        }
+
         private static unsafe long DrainEncoder(AVCodecContext* encCtx, AVPacket* encPkt, AVFormatContext* outCtx, int outIndex, AVStream* outStream)
         {
             long written = 0;

@@ -68,6 +68,85 @@ namespace AudioVideoEditor.Services
         }
 
         /// <summary>
+        /// Reads the size, length, frame rate, codecs and rotation of a media file. Throws when the
+        /// file cannot be opened or read.
+        /// </summary>
+        public static unsafe VideoAnalysisResult AnalyzeVideo(string filePath)
+        {
+            AVFormatContext* formatContext = null;
+            int ret = ffmpeg.avformat_open_input(&formatContext, filePath, null, null);
+            if (ret < 0)
+                throw new InvalidOperationException($"Cannot open {filePath}: {GetErrorMessage(ret)}");
+
+            try
+            {
+                ret = ffmpeg.avformat_find_stream_info(formatContext, null);
+                if (ret < 0)
+                    throw new InvalidOperationException($"Cannot read stream info: {GetErrorMessage(ret)}");
+
+                var result = new VideoAnalysisResult();
+                if (formatContext->duration != ffmpeg.AV_NOPTS_VALUE && formatContext->duration > 0)
+                    result.Duration = TimeSpan.FromSeconds(formatContext->duration / (double)ffmpeg.AV_TIME_BASE);
+
+                AVStream* video = null;
+                for (int i = 0; i < formatContext->nb_streams; i++)
+                {
+                    AVStream* stream = formatContext->streams[i];
+                    var type = stream->codecpar->codec_type;
+                    if (type == AVMediaType.AVMEDIA_TYPE_VIDEO && video == null
+                        && (stream->disposition & ffmpeg.AV_DISPOSITION_ATTACHED_PIC) == 0)
+                    {
+                        video = stream;
+                    }
+                    else if (type == AVMediaType.AVMEDIA_TYPE_AUDIO && !result.HasAudio)
+                    {
+                        result.HasAudio = true;
+                        result.AudioCodec = ffmpeg.avcodec_get_name(stream->codecpar->codec_id);
+                    }
+                }
+
+                if (video != null)
+                {
+                    result.Width = video->codecpar->width;
+                    result.Height = video->codecpar->height;
+                    result.VideoCodec = ffmpeg.avcodec_get_name(video->codecpar->codec_id);
+
+                    AVRational avg = video->avg_frame_rate;
+                    AVRational real = video->r_frame_rate;
+                    double avgFps = avg.den != 0 ? ffmpeg.av_q2d(avg) : 0;
+                    double realFps = real.den != 0 ? ffmpeg.av_q2d(real) : 0;
+                    result.FrameRate = avgFps > 0 ? avgFps : realFps;
+                    result.IsVariableFrameRate = avgFps > 0 && realFps > 0 && ffmpeg.av_cmp_q(avg, real) != 0;
+
+                    if (video->nb_frames > 0)
+                        result.TotalFrames = (int)video->nb_frames;
+                    else if (result.FrameRate > 0)
+                        result.TotalFrames = (int)Math.Round(result.Duration.TotalSeconds * result.FrameRate);
+
+                    // The display matrix holds the counter-clockwise angle; the preview turns the
+                    // picture clockwise, so the sign is flipped and the angle brought into 0..359.
+                    AVPacketSideData* sideData = ffmpeg.av_packet_side_data_get(video->codecpar->coded_side_data,
+                        video->codecpar->nb_coded_side_data, AVPacketSideDataType.AV_PKT_DATA_DISPLAYMATRIX);
+                    if (sideData != null && sideData->size >= 9 * sizeof(int))
+                    {
+                        double angle = ffmpeg.av_display_rotation_get(*(int_array9*)sideData->data);
+                        if (!double.IsNaN(angle))
+                        {
+                            int clockwise = (int)Math.Round(-angle / 90.0) * 90;
+                            result.Rotation = ((clockwise % 360) + 360) % 360;
+                        }
+                    }
+                }
+
+                return result;
+            }
+            finally
+            {
+                ffmpeg.avformat_close_input(&formatContext);
+            }
+        }
+
+        /// <summary>
         /// Converts error code to string
         /// </summary>
         private static unsafe string GetErrorMessage(int error)

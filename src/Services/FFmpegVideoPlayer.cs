@@ -896,6 +896,74 @@ public partial class FFmpegVideoPlayer : IDisposable
     }
 
     /// <summary>
+    /// Opens the decoder of the chosen audio stream and a resampler to the packed 16-bit stereo
+    /// that DecodeAudioPacket and AudioPlayer expect. False, with everything freed, on failure.
+    /// </summary>
+    private unsafe bool InitializeAudio()
+    {
+        try
+        {
+            AVStream* stream = _formatContext->streams[_audioStreamIndex];
+            AVCodec* decoder = ffmpeg.avcodec_find_decoder(stream->codecpar->codec_id);
+            if (decoder == null)
+                return FailAudio();
+
+            _audioCodecContext = ffmpeg.avcodec_alloc_context3(decoder);
+            if (_audioCodecContext == null
+                || ffmpeg.avcodec_parameters_to_context(_audioCodecContext, stream->codecpar) < 0)
+                return FailAudio();
+            _audioCodecContext->pkt_timebase = stream->time_base;
+            if (ffmpeg.avcodec_open2(_audioCodecContext, decoder, null) < 0)
+                return FailAudio();
+
+            _audioChannels = 2;
+            _audioSampleRate = _audioCodecContext->sample_rate > 0 ? _audioCodecContext->sample_rate : 48000;
+            AVChannelLayout stereo;
+            ffmpeg.av_channel_layout_default(&stereo, _audioChannels);
+            SwrContext* swr = null;
+            if (ffmpeg.swr_alloc_set_opts2(&swr, &stereo, AVSampleFormat.AV_SAMPLE_FMT_S16, _audioSampleRate,
+                    &_audioCodecContext->ch_layout, _audioCodecContext->sample_fmt, _audioCodecContext->sample_rate, 0, null) < 0)
+                return FailAudio();
+            _swrContext = swr;
+            if (ffmpeg.swr_init(_swrContext) < 0)
+                return FailAudio();
+
+            // DecodeAudioPacket converts up to 100 000 samples a frame into this buffer.
+            _audioBuffer = new byte[100000 * _audioChannels * 2];
+
+            _audioPlayer = new AudioPlayer();
+            if (!_audioPlayer.Initialize(_audioSampleRate, _audioChannels))
+                return FailAudio();
+
+            return true;
+        }
+        catch (Exception)
+        {
+            return FailAudio();
+        }
+    }
+
+    private unsafe bool FailAudio()
+    {
+        _audioPlayer?.Dispose();
+        _audioPlayer = null;
+        _audioBuffer = null;
+        if (_swrContext != null)
+        {
+            var swr = _swrContext;
+            ffmpeg.swr_free(&swr);
+            _swrContext = null;
+        }
+        if (_audioCodecContext != null)
+        {
+            var ctx = _audioCodecContext;
+            ffmpeg.avcodec_free_context(&ctx);
+            _audioCodecContext = null;
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Decodes a single audio packet and submits audio data to the player
     /// </summary>
     private unsafe void DecodeAudioPacket(AVPacket* packet)
@@ -1391,9 +1459,6 @@ public partial class FFmpegVideoPlayer : IDisposable
         if (_isDisposed)
             return;
 
-        // Set before Close runs, so repeated Dispose calls return at once.
-        _isDisposed = true;
-
         try
         {
             Close();
@@ -1402,6 +1467,10 @@ public partial class FFmpegVideoPlayer : IDisposable
         {
             // Ignore close errors during dispose
         }
+
+        // Set after Close has run (Close returns at once once it is set), so repeated Dispose
+        // calls return at once.
+        _isDisposed = true;
 
         try
         {
