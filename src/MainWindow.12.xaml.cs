@@ -257,12 +257,12 @@ namespace AudioVideoEditor
                 {
                 }
 
-                _trimStartTime = project.TrimStartTime;
-                _trimStopTime = project.TrimStopTime;
-
                 _batchSegments.Clear();
+                _currentlyEditingSegmentId = -1;
                 foreach (var segment in project.BatchSegments)
                 {
+                    // Fills what a segment from an older project file can lack.
+                    segment.EnsureFiveColumnFormat();
                     _batchSegments.Add(segment);
                     // Keeps _nextSegmentId above every loaded Id so new segments never reuse one.
                     // Example: loaded Ids 3 and 7 leave it at 8, unless it was already higher.
@@ -292,17 +292,51 @@ namespace AudioVideoEditor
                 SyncExportFormatUI();
                 FrameFromTextBox.Text = project.FrameExtractionFrom.ToString();
                 FrameToTextBox.Text = project.FrameExtractionTo.ToString();
-                // Set before LoadVideoFile so the position is already in place when the video
-                // loads.
-                _currentPosition = project.CurrentPosition;
 
                 if (!string.IsNullOrEmpty(project.VideoFilePath))
                 {
+                    var videoPath = project.VideoFilePath;
+                    if (!File.Exists(videoPath))
+                    {
+                        // Video file not found - prompt user to locate it
+                        var locate = await ShowConfirmationDialog(
+                            "Video Not Found",
+                            $"The video file associated with this project was not found:\n\n{videoPath}\n\n" +
+                            "Would you like to locate the video file?",
+                            "Locate Video",
+                            "Cancel");
+
+                        if (locate)
+                        {
+                            // User wants to locate the video
+                            var filePicker = new Windows.Storage.Pickers.FileOpenPicker();
+                            var hwnd = WindowNative.GetWindowHandle(this);
+                            InitializeWithWindow.Initialize(filePicker, hwnd);
+
+                            filePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.VideosLibrary;
+                            filePicker.FileTypeFilter.Add(".mp4");
+                            filePicker.FileTypeFilter.Add(".avi");
+                            filePicker.FileTypeFilter.Add(".mov");
+                            filePicker.FileTypeFilter.Add(".mkv");
+                            filePicker.FileTypeFilter.Add(".wmv");
+                            filePicker.FileTypeFilter.Add(".flv");
+                            filePicker.FileTypeFilter.Add(".webm");
+
+                            var pickedVideo = await filePicker.PickSingleFileAsync();
+                            if (pickedVideo != null)
+                            {
+                                // Update project with new video path
+                                videoPath = pickedVideo.Path;
+                                _currentProject.VideoFilePath = videoPath;
+                            }
+                        }
+                    }
+
                     try
                     {
                         // A missing or moved video does not fail the load: segments and settings
                         // stay restored, and the user is asked to open the video manually.
-                        StorageFile videoFile = await StorageFile.GetFileFromPathAsync(project.VideoFilePath);
+                        StorageFile videoFile = await StorageFile.GetFileFromPathAsync(videoPath);
                         await LoadVideoFile(videoFile);
                     }
                     catch (Exception)
@@ -318,6 +352,13 @@ namespace AudioVideoEditor
                     this.VolumeBoostSlider.Value = (double)(int)Math.Round(project.ExportSettings.VolumeBoostPercent * 100, 0);
                     this.VolumeBoostValue.Text = $"{this.VolumeBoostSlider.Value:F0} %";
                 }
+
+                // Restored after the video load, which starts a new video at its full range and
+                // at frame 1.
+                _trimStartTime = project.TrimStartTime;
+                _trimStopTime = project.TrimStopTime;
+                _currentPosition = project.CurrentPosition;
+                SeekToPosition(_currentPosition);
 
                 UpdateTrimUI();
                 UpdateBatchSegmentsUI();
@@ -336,6 +377,12 @@ namespace AudioVideoEditor
                 catch (Exception) { }
                 UpdateProjectNameDisplay();
                 UpdateExportPanelContext(null);
+
+                await ShowMessageDialog("Project Loaded",
+                    $"Project '{_currentProject.ProjectName}' loaded successfully!\n\n" +
+                    $"Video: {_currentVideo?.FilePath ?? "None"}\n" +
+                    $"Segments: {_currentProject.BatchSegments.Count}\n" +
+                    $"Modified: {_currentProject.LastModifiedDate:g}");
             }
             catch (Exception ex)
             {

@@ -35,6 +35,41 @@ public sealed partial class MainWindow : Window
     // ============================================
     private async void OpenVideo_Click(object sender, RoutedEventArgs e)
     {
+        if (!await ConfirmNewMediaAsync(sender, e))
+            return;
+
+        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        var hwnd = WindowNative.GetWindowHandle(this);
+        // A FileOpenPicker in a desktop WinUI 3 window needs the owner window handle before it is
+        // shown. Without it, PickSingleFileAsync fails.
+        InitializeWithWindow.Initialize(picker, hwnd);
+
+        picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
+        picker.FileTypeFilter.Add(".mp4");
+        picker.FileTypeFilter.Add(".avi");
+        picker.FileTypeFilter.Add(".mov");
+        picker.FileTypeFilter.Add(".mkv");
+        picker.FileTypeFilter.Add(".wmv");
+
+        Windows.Storage.StorageFile file = await picker.PickSingleFileAsync();
+        // A null file means the user closed the picker without choosing, and nothing changes.
+        if (file != null)
+        {
+            await ShowLoadingModal("Loading Media", $"Opening {file.Name}...", async () =>
+                await LoadVideoFileAsync(file));
+
+            // Opening media starts a new, unsaved project. This runs after the loading dialog
+            // returns, so the flag is set here even when loading reported an error.
+            _hasUnsavedChanges = true;
+        }
+    }
+
+    /// <summary>
+    /// With unsaved changes, asks before new media replaces the project. Save First saves and
+    /// returns false, so the user chooses Open again.
+    /// </summary>
+    private async Task<bool> ConfirmNewMediaAsync(object sender, RoutedEventArgs e)
+    {
         if (_hasUnsavedChanges)
         {
             var dialog = new ContentDialog
@@ -54,40 +89,16 @@ public sealed partial class MainWindow : Window
                 // Choosing "Save First" only saves and then returns. The user has to choose Open
                 // again, so no new media loads in the same click.
                 SaveProject_Click(sender, e);
-                return;
+                return false;
             }
             else if (result != ContentDialogResult.Primary)
             {
                 // Cancel, or dismissing the dialog, gives ContentDialogResult.None, which ends up
                 // here and leaves the current project untouched.
-                return;
+                return false;
             }
         }
-
-        var picker = new Windows.Storage.Pickers.FileOpenPicker();
-        var hwnd = WindowNative.GetWindowHandle(this);
-        // A FileOpenPicker in a desktop WinUI 3 window needs the owner window handle before it is
-        // shown. Without it, PickSingleFileAsync fails.
-        InitializeWithWindow.Initialize(picker, hwnd);
-
-        picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-        picker.FileTypeFilter.Add(".mp4");
-        picker.FileTypeFilter.Add(".avi");
-        picker.FileTypeFilter.Add(".mov");
-        picker.FileTypeFilter.Add(".mkv");
-        picker.FileTypeFilter.Add(".wmv");
-
-        Windows.Storage.StorageFile file = await picker.PickSingleFileAsync();
-        // A null file means the user closed the picker without choosing, and nothing changes.
-        if (file != null)
-        {
-            await RunWithLoadingDialogAsync("Loading Media", $"Opening {file.Name}...", async () =>
-                await LoadVideoFileAsync(file));
-
-            // Opening media starts a new, unsaved project. This runs after the loading dialog
-            // returns, so the flag is set here even when loading reported an error.
-            _hasUnsavedChanges = true;
-        }
+        return true;
     }
 
         private async void OpenProject_Click(object sender, RoutedEventArgs e)
@@ -125,8 +136,8 @@ public sealed partial class MainWindow : Window
             Windows.Storage.StorageFile file = await picker.PickSingleFileAsync();
             if (file != null)
             {
-                await RunWithLoadingDialogAsync("Loading Project", $"Opening {file.Name}...", async () =>
-                    await LoadProjectFileAsync(file));
+                await ShowLoadingModal("Loading Project", $"Opening {file.Name}...", async () =>
+                    await LoadProject(file));
             }
         }
 
@@ -142,8 +153,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var file = await StorageFile.GetFileFromPathAsync(path);
-            await RunWithLoadingDialogAsync("Loading Project", $"Opening {Path.GetFileName(path)}...", async () =>
-                await LoadProjectFileAsync(file));
+            await ShowLoadingModal("Loading Project", $"Opening {Path.GetFileName(path)}...", async () =>
+                await LoadProject(file));
         }
         catch (Exception ex)
         {

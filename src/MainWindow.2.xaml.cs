@@ -161,7 +161,7 @@ namespace AudioVideoEditor
         {
             if (_currentVideo == null)
             {
-                await ShowError("No video is currently loaded.");
+                await ShowMessageDialog("Error", "No video is currently loaded.");
                 return;
             }
 
@@ -186,7 +186,7 @@ namespace AudioVideoEditor
                     {
                         // This runs on the thread pool, and the result is applied through the
                         // dispatcher because the text blocks belong to the UI thread.
-                        string? detectedAudioCodec = await VideoProcessor.DetectAudioCodecAsync(_currentVideo.FilePath, token);
+                        string? detectedAudioCodec = NullIfEmpty(FFmpegHelper.AnalyzeVideo(_currentVideo.FilePath).AudioCodec);
                         DispatcherQueue?.TryEnqueue(() =>
                         {
                             try
@@ -224,7 +224,7 @@ namespace AudioVideoEditor
                     {
                         try
                         {
-                            string? detectedVideoCodec = await VideoProcessor.DetectVideoCodecAsync(_currentVideo.FilePath, token);
+                            string? detectedVideoCodec = NullIfEmpty(FFmpegHelper.AnalyzeVideo(_currentVideo.FilePath).VideoCodec);
                             DispatcherQueue?.TryEnqueue(() =>
                             {
                                 try
@@ -253,6 +253,32 @@ namespace AudioVideoEditor
             // update _currentVideo and the codec text blocks as they finish.
             var preview = new PreviewInformationWindow(_currentVideo);
             await preview.ShowAsync(VideoPreviewImage.XamlRoot);
+        }
+
+        private void ShowAudioCodecLoadingAnimation(bool show)
+        {
+            if (AudioCodec != null)
+                AudioCodec.Text = show ? "Detecting…" : _currentVideo?.AudioCodec ?? string.Empty;
+        }
+
+        private static string? NullIfEmpty(string? text) => string.IsNullOrEmpty(text) ? null : text;
+
+        /// <summary>
+        /// The usual video codec of a container, as a first guess until the file is probed; null
+        /// when the extension says nothing.
+        /// </summary>
+        private static string? InferCodecFromFileExtension(string path)
+        {
+            switch (Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".mp4": case ".m4v": case ".mov": case ".mkv": case ".3gp": return "h264";
+                case ".webm": return "vp9";
+                case ".avi": return "mpeg4";
+                case ".wmv": return "wmv2";
+                case ".mpg": case ".mpeg": case ".ts": return "mpeg2video";
+                case ".flv": return "flv1";
+                default: return null;
+            }
         }
 
         private void VideoPreviewImage_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -429,6 +455,10 @@ namespace AudioVideoEditor
             }
         }
 
+        // True while an export runs.
+        private bool _isEncoding;
+        // Cancels the codec detection of an earlier PreviewInfo_Click.
+        private CancellationTokenSource? _audioCapabilityCts;
         private TimeSpan _currentPosition = TimeSpan.Zero;
         private TimeSpan _trimStartTime = TimeSpan.Zero;
         private TimeSpan _trimStopTime = TimeSpan.Zero;
@@ -572,26 +602,6 @@ namespace AudioVideoEditor
             }
         }
 
-        private async Task RunWithLoadingDialogAsync(string title, string message, Func<Task> work)
-        {
-            var dialog = new LoadingDialog(title, message);
-            await dialog.ShowAsync(Content.XamlRoot);
-            try
-            {
-                // The work runs on the thread pool, so it must not touch UI elements directly.
-                await Task.Run(async () =>
-                {
-                    await work();
-                });
-            }
-            finally
-            {
-                // The dialog is hidden even when the work throws. The exception still reaches the
-                // caller.
-                await dialog.HideAsync();
-            }
-        }
-
         private void InitializeData()
         {
             try
@@ -609,6 +619,8 @@ namespace AudioVideoEditor
 
         private async void OpenMedia_Click(object sender, RoutedEventArgs e)
         {
+            if (!await ConfirmNewMediaAsync(sender, e))
+                return;
             if (_isEncoding)
             {
                 var result = await ShowConfirmationDialog(
@@ -616,12 +628,6 @@ namespace AudioVideoEditor
                     "A video is currently being processed. Do you want to open a different video? This will cancel the current export.",
                     "Yes, Open New Video", "No, Keep Current");
                 if (!result) return;
-            }
-            // FFmpeg is initialised lazily on the first open, before the picker is shown.
-            if (!_isDataInitialized)
-            {
-                await FFmpegHelper.InitializeAsync();
-                _isDataInitialized = true;
             }
             var openPicker = new Windows.Storage.Pickers.FileOpenPicker();
             openPicker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
@@ -641,7 +647,7 @@ namespace AudioVideoEditor
             }
             catch (Exception ex)
             {
-                await this.ShowError("Failed to load media file: " + ex.Message);
+                await ShowMessageDialog("Error", "Failed to load media file: " + ex.Message);
             }
         }
 
@@ -656,6 +662,9 @@ namespace AudioVideoEditor
             _exportSettings = new ExportSettings();
             _currentPosition = TimeSpan.Zero;
             _nextSegmentId = 1;
+            _currentlyEditingSegmentId = -1;
+            // A new project has no file yet, so the next save asks for one.
+            _currentProjectFilePath = null;
             _waveformData = null;
             _isSeekingTimeline = false;
             // A pending throttled seek from the previous media is dropped along with its timer.
@@ -686,22 +695,22 @@ namespace AudioVideoEditor
                 // Zero-length files are rejected before probing.
                 if (File.Exists(file.Path) && new FileInfo(file.Path).Length == 0)
                 {
-                    await this.ShowError("The selected file is empty.");
+                    await ShowMessageDialog("Error", "The selected file is empty.");
                     return;
                 }
-                VideoMetadata video;
+                VideoAnalysisResult video;
                 try
                 {
-                    video = await VideoProcessor.GetVideoInfoAsync(file.Path);
+                    video = await Task.Run(() => FFmpegHelper.AnalyzeVideo(file.Path));
                 }
                 catch (Exception ex)
                 {
-                    await this.ShowError($"Failed to get video information: {ex.Message}");
+                    await ShowMessageDialog("Error", $"Failed to get video information: {ex.Message}");
                     return;
                 }
                 if (video == null)
                 {
-                    await this.ShowError("Failed to get video information. The file may be corrupted or have no video stream.");
+                    await ShowMessageDialog("Error", "Failed to get video information. The file may be corrupted or have no video stream.");
                     return;
                 }
                 if (video.Duration.TotalSeconds < 0.1)
@@ -710,62 +719,40 @@ namespace AudioVideoEditor
                     // a duration under 0.1 s.
                     if (file.FileType?.ToLowerInvariant() != ".ogv")
                     {
-                        await this.ShowError("The video file appears to be too short or corrupted.");
+                        await ShowMessageDialog("Error", "The video file appears to be too short or corrupted.");
                         return;
                     }
                 }
                 _waveformData = null;
-                await InitializeVideoPreview(file);
-                await ExtractAndDisplayAudioMetadata(file.Path);
-                await ExtractAndDisplayMetadata(file.Path);
-                if (ExportSizeComboBox != null)
-                {
-                    // The handler is detached while the index is reset, so resetting the size does
-                    // not run the selection logic, and it is reattached afterwards.
-                    ExportSizeComboBox.SelectionChanged -= ExportSizeComboBox_SelectionChanged;
-                    ExportSizeComboBox.SelectedIndex = 0;
-                    ExportSizeComboBox.SelectionChanged += ExportSizeComboBox_SelectionChanged;
-                }
-                _exportSettings = ExportSettings.CreateForVideoWithAspectRatio(video.Width, video.Height);
-                _ = VideoProcessor.GetStoredAlbumArt();
+                // Analysis, player, _currentVideo, info texts, and then VideoLoadedCallbacks
+                // (timeline and waveform), once per load.
+                await LoadVideoFileAsync(file);
                 // Only untitled projects take the media name; a named project keeps its name.
-                if (_currentProject.Name == "Untitled Project" || _currentProject.Name.StartsWith("Untitled Project"))
+                if (_currentProject.ProjectName == "Untitled Project" || _currentProject.ProjectName.StartsWith("Untitled Project"))
                 {
                     var videoName = Path.GetFileNameWithoutExtension(file.Name);
-                    _currentProject.Name = videoName;
+                    _currentProject.ProjectName = videoName;
                     UpdateProjectNameDisplay();
                 }
-                if (!_isDataInitialized)
-                {
-                    try
-                    {
-                        await FFmpegHelper.InitializeAsync();
-                        _isDataInitialized = true;
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-                VideoLoadedCallbacks();
 
                 try
                 {
                     // The stop point is the last frame, numbered from zero. For example, 300
                     // frames at 30 fps gives 299 / 30 = 9.967 s.
-                    var totalFrames = GetTotalFramesFromUI();
+                    var totalFrames = _currentVideo?.TotalFrames ?? 0;
                     if (totalFrames > 0 && TrimStopFrameTextBox != null)
                     {
                         TrimStopFrameTextBox.Text = totalFrames.ToString();
-                        TrimStopTime = TimeSpan.FromSeconds((totalFrames - 1) / _currentVideo!.FrameRate);
+                        _trimStopTime = TimeSpan.FromSeconds((totalFrames - 1) / _currentVideo!.FrameRate);
                         _currentPosition = TimeSpan.Zero;
                         UpdateTimeDisplay(_currentPosition);
-                        await UpdateFramePreviewAsync(_currentPosition);
+                        SeekToPosition(_currentPosition);
                     }
                     else
                     {
                         _currentPosition = TimeSpan.Zero;
                         UpdateTimeDisplay(_currentPosition);
-                        await UpdateFramePreviewAsync(_currentPosition);
+                        SeekToPosition(_currentPosition);
                     }
                 }
                 catch (Exception)
@@ -773,7 +760,7 @@ namespace AudioVideoEditor
                     try
                     {
                         UpdateTimeDisplay(TimeSpan.Zero);
-                        await UpdateFramePreviewAsync(TimeSpan.Zero);
+                        SeekToPosition(TimeSpan.Zero);
                     }
                     catch (Exception)
                     {
@@ -797,7 +784,6 @@ namespace AudioVideoEditor
                         _mediaPlayer = null;
                     }
                     _currentVideo = null;
-                    _isDataInitialized = false;
                     VideoPreviewImage.Source = null;
                     VideoPreviewImage.Visibility = Visibility.Collapsed;
                     PlaceholderText.Visibility = Visibility.Visible;
@@ -806,9 +792,6 @@ namespace AudioVideoEditor
                     TimelineSlider.Value = 0;
                     _trimStartTime = TimeSpan.Zero;
                     _trimStopTime = TimeSpan.Zero;
-                    _wasTimelineSliderDragged = false;
-                    _trimStartTimeUserSet = false;
-                    _trimStopTimeUserSet = false;
                     TrimStartTimeTextBox.Text = "00:00:00:000";
                     TrimStopTimeTextBox.Text = "00:00:00:000";
                     BatchSegmentsListView.ItemsSource = null;
@@ -816,7 +799,7 @@ namespace AudioVideoEditor
                 catch
                 {
                 }
-                await ShowError($"Failed to load video: {ex.Message}\n\nPlease try a different video file.");
+                await ShowMessageDialog("Error", $"Failed to load video: {ex.Message}\n\nPlease try a different video file.");
             }
         }
 

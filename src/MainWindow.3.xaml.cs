@@ -502,7 +502,7 @@ public sealed partial class MainWindow : Window
                 ? _currentProject.ProjectName
                 : "Video Project";
 
-            savePicker.FileTypeChoices.Add("Video Tools Project", new[] { ".videoproj" });
+            savePicker.FileTypeChoices.Add("Video Tools Project", new[] { ".vedproj" });
 
             try
             {
@@ -537,7 +537,7 @@ public sealed partial class MainWindow : Window
             if (string.IsNullOrEmpty(_currentProject.ProjectName) || _currentProject.ProjectName == "Untitled Project")
             {
                 // A new or default name is replaced by the file name. For example,
-                // "D:\clips\demo.videoproj" becomes "demo".
+                // "D:\clips\demo.vedproj" becomes "demo".
                 _currentProject.ProjectName = Path.GetFileNameWithoutExtension(filePath);
             }
 
@@ -606,180 +606,11 @@ public sealed partial class MainWindow : Window
         try
         {
             var file =  await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
-            await LoadProjectFromFile(file);
+            await LoadProject(file);
         }
         catch (Exception ex)
         {
             await ShowMessageDialog("Error", $"Failed to open project: {ex.Message}");
-        }
-    }
-
-    // Helper to load project from StorageFile
-    private async Task LoadProjectFromFile(Windows.Storage.StorageFile file)
-    {
-        try
-        {
-            var loadedProject = await ProjectManager.LoadProjectAsync(file.Path);
-            if (loadedProject == null)
-            {
-                await ShowMessageDialog("Error", "Failed to load project file. It may be corrupted or in wrong format.");
-                return;
-            }
-
-            // Check if current video exists and load it
-            _currentVideo = loadedProject.VideoInfo;
-            var videoPath = loadedProject.VideoFilePath;
-            _currentProject = loadedProject;
-            _currentProjectFilePath = file.Path;
-            _hasUnsavedChanges = false;
-
-            // Return here leaves _currentVideo taken from the file without a loaded player source.
-            if (string.IsNullOrEmpty(videoPath))
-            {
-                await ShowMessageDialog("Warning", "Project file doesn't contain video information.");
-                return;
-            }
-
-            if (!File.Exists(videoPath))
-            {
-                // Video file not found - prompt user to locate it
-                var result = await ShowContentDialog(
-                    "Video Not Found",
-                    $"The video file associated with this project was not found:\n\n{videoPath}\n\n" +
-                    "Would you like to locate the video file?",
-                    "Locate Video",
-                    "Cancel");
-
-                if (result == ContentDialogResult.Primary)
-                {
-                    // User wants to locate the video
-                    var filePicker = new Windows.Storage.Pickers.FileOpenPicker();
-                    var hwnd = WindowNative.GetWindowHandle(this);
-                    InitializeWithWindow.Initialize(filePicker, hwnd);
-
-                    filePicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.VideosLibrary;
-                    filePicker.FileTypeFilter.Add(".mp4");
-                    filePicker.FileTypeFilter.Add(".avi");
-                    filePicker.FileTypeFilter.Add(".mov");
-                    filePicker.FileTypeFilter.Add(".mkv");
-                    filePicker.FileTypeFilter.Add(".wmv");
-                    filePicker.FileTypeFilter.Add(".flv");
-                    filePicker.FileTypeFilter.Add(".webm");
-
-                    var videoFile = await filePicker.PickSingleFileAsync();
-                    if (videoFile != null)
-                    {
-                        // Update path and load the video
-                        videoPath = videoFile.Path;
-                        // The project's VideoInfo object is reused and only its path is changed to
-                        // the chosen file.
-                        _currentVideo = loadedProject.VideoInfo;
-                        _currentVideo.FilePath = videoPath;
-
-                        // Update project with new video path
-                        loadedProject.VideoFilePath = videoPath;
-                        _currentProject.VideoFilePath = videoPath;
-                        _currentProject.VideoInfo = _currentVideo;
-                    }
-                    else
-                    {
-                        // User cancelled
-                        return;
-                    }
-                }
-                else
-                {
-                    // User cancelled
-                    return;
-                }
-            }
-
-            // Load the video if it exists (either original path or newly selected path)
-            if (File.Exists(videoPath))
-            {
-                // The video is loaded before the segments are restored. The video load comes
-                // first, and the segment list is replaced afterwards.
-                await LoadVideoFromPath(videoPath);
-            }
-            else
-            {
-                await ShowMessageDialog("Error", $"Video file not found: {videoPath}");
-                return;
-            }
-
-            // Restore UI state
-            _batchSegments.Clear();
-            _currentlyEditingSegmentId = -1;
-
-            // Load segments from project (ensure 5-column format)
-            if (_currentProject.BatchSegments != null)
-            {
-                foreach (var segment in _currentProject.BatchSegments)
-                {
-                    // Ensure segment has proper 5-column format
-                    segment.EnsureFiveColumnFormat();
-                    _batchSegments.Add(segment);
-                }
-
-                if (_currentProject.BatchSegments.Count > 0)
-                {
-                    // Deselect any selection first
-                    BatchSegmentsListView.SelectedItem = null;
-                    _currentlyEditingSegmentId = -1;
-
-                    // The short delay before the first redraw gives the UI time after the
-                    // selection is cleared.
-                    await Task.Delay(100);
-
-                    // Just render the timeline
-                    RenderTimelineTicks();
-                }
-            }
-
-            // Restore export settings
-            _exportSettings = _currentProject.ExportSettings ?? new ExportSettings();
-
-            // Restore trim times
-            _trimStartTime = _currentProject.TrimStartTime;
-            _trimStopTime = _currentProject.TrimStopTime;
-
-            // Restore frame extraction settings
-            FrameFromTextBox.Text = _currentProject.FrameExtractionFrom.ToString();
-            FrameToTextBox.Text = _currentProject.FrameExtractionTo.ToString();
-
-            // Ensure a control is updated with new segments
-            BatchSegmentsListView.ItemsSource = _batchSegments;
-            // Ensure trim times have valid initial values
-
-            if (_batchSegments.Count == 0)
-            {
-                // With no segments the trim range covers the whole video, not the values saved in
-                // the project.
-                _trimStartTime = TimeSpan.Zero;
-                _trimStopTime = _currentVideo?.Duration ?? TimeSpan.Zero;
-            }
-
-            // Update UI
-            UpdateBasicVideoInfoDisplay();
-            UpdateFileSizePreviewText();
-            UpdateDetailedVideoInfoDisplay();
-
-            UpdateSegmentControlsVisibility();
-            RenderTimelineTicks();
-
-            // Mark as loaded file
-            _currentProject.VideoFilePath = _currentVideo?.FilePath;
-            _currentProject.VideoInfo = _currentVideo;
-
-            await ShowMessageDialog("Project Loaded", 
-                $"Project '{_currentProject.ProjectName}' loaded successfully!\n\n" +
-                $"Video: {_currentVideo?.FilePath ?? "None"}\n" +
-                $"Segments: {_currentProject.BatchSegments.Count}\n" +
-                $"Modified: {_currentProject.LastModifiedDate:g}");
-        }
-        catch (Exception ex)
-        {
-            await ShowMessageDialog("Error", $"Failed to load project file: {ex.Message}");
         }
     }
 
@@ -874,7 +705,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        await ExportVideo();
+        await ExportFullVideo();
     }
 
     /// <summary>
@@ -1148,146 +979,4 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>
-    /// Complete export implementation with FFmpeg progress
-    /// </summary>
-    private async Task ExportVideo()
-    {
-        // Export may start off the UI thread. The dialog is then queued to the dispatcher and not
-        // awaited.
-        if (_currentVideo == null)
-        {
-            if (DispatcherQueue.HasThreadAccess)
-            {
-                await ShowMessageDialog("Error", "No video loaded.");
-            }
-            else
-            {
-                DispatcherQueue.TryEnqueue(async () =>
-                {
-                    await ShowMessageDialog("Error", "No video loaded.");
-                });
-            }
-            return;
-        }
-
-        // Resolve the effective primary segment from the primary preview
-        // event or from the segment matching the playhead. It is null
-        // between segments when the timeline has no matching range.
-        var exportPos = _vlcPlayer?.GetPosition() ?? TimeSpan.Zero;
-        // Only the segment under the playhead is exported, not the whole batch.
-        var segmentForExport = ResolveSegmentForEvent(index: 0, position: exportPos);
-
-        if (segmentForExport == null)
-        {
-            await ShowMessageDialog(
-                "Segments Required",
-                "No segment matches the current playback position, so there is " +
-                "nothing to export. Open the batch list (lower left) and select " +
-                "or create a segment whose range covers the playhead.");
-            return;
-        }
-
-        // Enter preview mode for export - this starts playback and handles segments
-        await StartPreviewMode();
-
-        // Create progress dialog (non-modal to allow user to cancel)
-        var stopwatch = Stopwatch.StartNew();
-        ProcessProgressDialog? progressDialog = null;
-
-        if (DispatcherQueue.HasThreadAccess)
-        {
-            progressDialog = new ProcessProgressDialog();
-            await progressDialog.ShowInProgress();
-        }
-        else
-        {
-            // Off the UI thread the dialog is created in a queued callback, so progressDialog may
-            // still be null below and progress updates are skipped.
-            DispatcherQueue.TryEnqueue(async () =>
-            {
-                progressDialog = new ProcessProgressDialog();
-                await progressDialog.ShowInProgress();
-            });
-        }
-
-        try
-        {
-            // Determine output file path
-            var inputPath = _currentVideo.FilePath;
-            var extension = _exportSettings.OutputFormat;
-            var baseName = Path.GetFileNameWithoutExtension(inputPath);
-            var directory = Path.GetDirectoryName(inputPath);
-            // The output goes next to the input as "<name>_edited.<format>", replacing any earlier
-            // export of the same name.
-            var outputPath = Path.Combine(directory, $"{baseName}_edited.{extension}");
-
-            // Update progress bar with export details
-            if (progressDialog != null)
-            {
-                progressDialog.UpdateProgress(0.0f, $"Export Preview: {baseName}");
-                progressDialog.UpdateMessage($"Output Format: {extension.ToUpper()}");
-            }
-
-            // Start export
-            var ffmpegArgs = _videoExporter.BuildFFMpegArguments(_exportSettings, inputPath, outputPath, segmentForExport);
-            // The timing covers the whole FFmpeg run, from just before the progress dialog to
-            // completion.
-            var success = await _videoExporter.ExportVideoAsync(new[] { ffmpegArgs });
-
-            // Stop timer
-            stopwatch.Stop();
-            var elapsedMs = stopwatch.ElapsedMilliseconds;
-            var elapsedSeconds = elapsedMs / 1000.0;
-
-            if (success)
-            {
-                // Save project after export
-                try
-                {
-                    // Calls the click handler directly with null arguments. Being async void, its
-                    // exceptions are not caught by this try, and it may open a save picker during
-                    // the export result.
-                    SaveProject_Click(null!, null!);
-                }
-                catch (Exception)
-                {
-                    // Ignore errors during save
-                }
-
-                // Update progress dialog with success message
-                if (progressDialog != null)
-                {
-                    // "F0" on a long prints the whole milliseconds. For example, 2345 ms shows as
-                    // "2.35 seconds (2345 ms)".
-                    progressDialog.ShowResult(success, $"Export completed successfully!\n\nOutput: {outputPath}\n\nTime: {elapsedSeconds:F2} seconds ({elapsedMs:F0} ms)");
-                }
-            }
-            else
-            {
-                // Update progress dialog with failure message
-                if (progressDialog != null)
-                {
-                    progressDialog.ShowResult(success, $"Export failed.\n\nCheck debug output for FFmpeg errors.\n\nTime: {elapsedSeconds:F2} seconds ({elapsedMs:F0} ms)");
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            stopwatch.Stop();
-            var elapsedMs = stopwatch.ElapsedMilliseconds;
-            var elapsedSeconds = elapsedMs / 1000.0;
-
-            // Update progress dialog with exception message
-            if (progressDialog != null)
-            {
-                progressDialog.ShowResult(false, $"Export error: {ex.Message}\n\nTime: {elapsedSeconds:F2} seconds ({elapsedMs:F0} ms)");
-            }
-        }
-        finally
-        {
-            // Exit preview mode to restore editor state
-            await StopPreviewMode();
-        }
-    }
 } // class MainWindow

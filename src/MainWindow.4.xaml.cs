@@ -21,7 +21,7 @@ namespace AudioVideoEditor
 
         private async void Settings_Click(object sender, RoutedEventArgs e)
         {
-            await ShowProjectSettingsDialog();
+            await OpenProjectSettings();
         }
     #endregion
 

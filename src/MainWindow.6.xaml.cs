@@ -789,7 +789,7 @@ namespace AudioVideoEditor
             // Try frame number
             if (int.TryParse(input, out int frameNumber) && _currentVideo != null)
             {
-                time = _currentVideo.FrameToTime(frameNumber);
+                time = FrameNumberToTime(frameNumber);
                 return true;
             }
             
