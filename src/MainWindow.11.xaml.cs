@@ -107,6 +107,7 @@ namespace AudioVideoEditor
 
             // The loop also stops on cancel, leaving later segments unexported; the summary
             // reports them as remaining.
+            _isEncoding = true;
             for (int i = 0; i < sortedSegments.Count && !cancelRequested; i++)
             {
                 var segment = sortedSegments[i];
@@ -174,6 +175,7 @@ namespace AudioVideoEditor
                     failedCount++;
             }
 
+            _isEncoding = false;
             // Close the progress dialog before showing results
             progressDialog.Hide();
 

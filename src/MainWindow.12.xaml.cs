@@ -122,8 +122,10 @@ namespace AudioVideoEditor
                 // System.Progress captures the context it was created on, and the UI update is
                 // still marshalled through DispatcherQueue. This way the bar and text stay on the
                 // UI thread, whichever thread the exporter reports from.
-                var progressReporter = new System.Progress<double>(percent =>
+                var progressReporter = new System.Progress<double>(fraction =>
                 {
+                    // The exporter reports a fraction from 0 to 1.
+                    double percent = fraction * 100;
                     DispatcherQueue.TryEnqueue(() =>
                     {
                         if (progressBar != null)
@@ -139,7 +141,9 @@ namespace AudioVideoEditor
 
                 // Settings are rebuilt at this point instead of reusing _exportSettings directly,
                 // while the success message below still shows _exportSettings.Format.
+                _isEncoding = true;
                 bool exportSuccess = await FFmpegExporter.ExportFullVideoAsync(_currentVideo.FilePath, file.Path, BuildExportSettings(), progressReporter, batchSnapshot);
+                _isEncoding = false;
                 dialog.Hide();
                 
                 if (exportSuccess)

@@ -109,8 +109,8 @@ namespace AudioVideoEditor.Services
                 var segStart = segment.Start < currentPos ? currentPos : segment.Start;
                 if (segment.End > segStart)
                 {
-                    // A Cut adds no segment but still moves the position forward, so the cut time
-                    // is missing from the output and is not refilled by a gap segment.
+                    // A Trim adds no segment but still moves the position forward, so the trimmed
+                    // time is missing from the output and is not refilled by a gap segment.
                     if (segment.RedactionMode == SegmentRedactionMode.Trim)
                     {
                         currentPos = segment.End;

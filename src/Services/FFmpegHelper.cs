@@ -123,19 +123,7 @@ namespace AudioVideoEditor.Services
                     else if (result.FrameRate > 0)
                         result.TotalFrames = (int)Math.Round(result.Duration.TotalSeconds * result.FrameRate);
 
-                    // The display matrix holds the counter-clockwise angle; the preview turns the
-                    // picture clockwise, so the sign is flipped and the angle brought into 0..359.
-                    AVPacketSideData* sideData = ffmpeg.av_packet_side_data_get(video->codecpar->coded_side_data,
-                        video->codecpar->nb_coded_side_data, AVPacketSideDataType.AV_PKT_DATA_DISPLAYMATRIX);
-                    if (sideData != null && sideData->size >= 9 * sizeof(int))
-                    {
-                        double angle = ffmpeg.av_display_rotation_get(*(int_array9*)sideData->data);
-                        if (!double.IsNaN(angle))
-                        {
-                            int clockwise = (int)Math.Round(-angle / 90.0) * 90;
-                            result.Rotation = ((clockwise % 360) + 360) % 360;
-                        }
-                    }
+                    result.Rotation = GetRotation(video);
                 }
 
                 return result;
@@ -144,6 +132,23 @@ namespace AudioVideoEditor.Services
             {
                 ffmpeg.avformat_close_input(&formatContext);
             }
+        }
+
+        /// <summary>
+        /// The clockwise angle, 0, 90, 180 or 270, by which the stream's picture is turned for
+        /// display. The display matrix holds the counter-clockwise angle, so its sign is flipped.
+        /// </summary>
+        internal static unsafe int GetRotation(AVStream* stream)
+        {
+            AVPacketSideData* sideData = ffmpeg.av_packet_side_data_get(stream->codecpar->coded_side_data,
+                stream->codecpar->nb_coded_side_data, AVPacketSideDataType.AV_PKT_DATA_DISPLAYMATRIX);
+            if (sideData == null || sideData->size < 9 * sizeof(int))
+                return 0;
+            double angle = ffmpeg.av_display_rotation_get(*(int_array9*)sideData->data);
+            if (double.IsNaN(angle))
+                return 0;
+            int clockwise = (int)Math.Round(-angle / 90.0) * 90;
+            return ((clockwise % 360) + 360) % 360;
         }
 
         /// <summary>
