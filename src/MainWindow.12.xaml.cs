@@ -293,6 +293,8 @@ namespace AudioVideoEditor
                 SyncVideoVolumeBoostUI();
                 SyncExhibitStickerUI();
                 SyncPlaybackSpeedComboBox(_exportSettings.PlaybackRate);
+                // The box is set with its handler detached, so the speed Play applies is set here.
+                _playbackSpeed = _exportSettings.PlaybackRate;
                 SyncExportFormatUI();
                 FrameFromTextBox.Text = project.FrameExtractionFrom.ToString();
                 FrameToTextBox.Text = project.FrameExtractionTo.ToString();

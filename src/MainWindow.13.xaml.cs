@@ -290,6 +290,9 @@ public sealed partial class MainWindow : Window
                     _mediaPlayer.MediaOpened += MediaPlayer_MediaOpened;
                     _mediaPlayer.MediaFailed += MediaPlayer_MediaFailed;
                     _mediaPlayer.PlaybackSession.PlaybackStateChanged += PlaybackSession_PlaybackStateChanged;
+                    // Moves the slider and the time texts while the fallback plays.
+                    _positionUpdateTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+                    _positionUpdateTimer.Tick += PositionUpdateTimer_Tick;
                 }
 
                 // Assigning a new Source replaces whatever the reused MediaPlayer was playing

@@ -751,8 +751,9 @@ public sealed partial class MainWindow : Window
         _isPreviewMode = true;
 
         _previewVolume = _exportSettings.VolumeBoostPercent;
-        // The global boost percent is passed straight to SetVolume as the starting level.
-        _vlcPlayer.SetVolume((float)_previewVolume);
+        // The global boost percent is passed straight to SetVolume as the starting level; a muted
+        // player stays silent.
+        _vlcPlayer.SetVolume(_isMuted ? 0f : (float)_previewVolume);
 
         try
         {
@@ -802,8 +803,8 @@ public sealed partial class MainWindow : Window
         _previewVolume = 1.0;
         if (_vlcPlayer != null)
         {
-            // Restore the editor volume and speed
-            _vlcPlayer.SetVolume((float)_previewVolume);
+            // Restore the editor volume and speed; a muted player stays silent
+            _vlcPlayer.SetVolume(_isMuted ? 0f : (float)_previewVolume);
             // The editor's chosen speed replaces any segment or export rate left from preview.
             _vlcPlayer.SetPlaybackRate((float)_playbackSpeed);
             _vlcPlayer.Pause();
@@ -907,6 +908,7 @@ public sealed partial class MainWindow : Window
         
         // Apply segment-specific volume using percentage values with global enhancement
         var currentVolume = segment != null ? segment.VolumeBoostPercent * _exportSettings.VolumeBoostPercent : _exportSettings.VolumeBoostPercent;
+        if (_isMuted) currentVolume = 0;
 
         // Apply volume
         if (Math.Abs(currentVolume - _vlcPlayer.GetVolume()) > 0.001)

@@ -544,8 +544,8 @@ namespace AudioVideoEditor {
                 _isPreviewPlaying = false;
                 _vlcPlayer.Pause();
 
-                // Ensure audio is enabled for preview
-                _vlcPlayer.SetVolume(1.0f);
+                // Ensure audio is enabled for preview, unless the user has muted it
+                _vlcPlayer.SetVolume(_isMuted ? 0f : 1.0f);
 
                 // Give VLC time to fully pause before seeking
                 await Task.Delay(50);

@@ -685,9 +685,9 @@ public sealed partial class MainWindow : Window
                 // VLC playback controls
                 ExhibitStickerCanvas.Invalidate();
                 
-            // The volume and the chosen speed are applied again before every play or pause, so a
-            // rate left over from an earlier mode is overwritten.
-            _vlcPlayer.SetVolume(1.0f);
+            // The volume (silent while muted) and the chosen speed are applied again before every
+            // play or pause, so a rate left over from an earlier mode is overwritten.
+            _vlcPlayer.SetVolume(_isMuted ? 0f : 1.0f);
             _vlcPlayer.SetPlaybackRate((float)_playbackSpeed);
                 
                 if (_vlcPlayer.IsPlaying)

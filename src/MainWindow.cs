@@ -736,6 +736,7 @@ namespace AudioVideoEditor
             {
                 if (_isMuted)
                 {
+                    _volumeBeforeMute = _vlcPlayer.GetVolume();
                     _vlcPlayer.SetVolume(0f);
                 }
                 else

@@ -46,8 +46,13 @@ namespace AudioVideoEditor.Services
                 // file.
                 using (var stream = await file.OpenAsync(FileAccessMode.ReadWrite))
                 {
-                    // Create encoder
-                    var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream);
+                    // Create encoder; the JPEG quality is an encoding option, taken only here and
+                    // only as a Single.
+                    var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream,
+                        new BitmapPropertySet
+                        {
+                            { "ImageQuality", new BitmapTypedValue((float)quality / 100f, PropertyType.Single) }
+                        });
                     
                     // Set pixel data
                     encoder.SetPixelData(
@@ -58,13 +63,6 @@ namespace AudioVideoEditor.Services
                         96, // DPI
                         96,
                         frameData);
-
-                    // Set JPEG quality
-                    await encoder.BitmapProperties.SetPropertiesAsync(
-                        new BitmapPropertySet
-                        {
-                            { "ImageQuality", new BitmapTypedValue((double)quality / 100.0, PropertyType.Double) }
-                        });
 
                     // Flush and encode
                     await encoder.FlushAsync();

@@ -156,6 +156,12 @@ namespace AudioVideoEditor.Services
         private void _mediaPlayer_Playing(object? sender, EventArgs e)
         {
             // Pause after playback starts when we don't do this, text input won't work!.
+            // A time asked for while the player was stopped is set now that it plays.
+            if (_pendingSeekMs >= 0 && _mediaPlayer is not null)
+            {
+                _mediaPlayer.Time = _pendingSeekMs;
+                _pendingSeekMs = -1;
+            }
             if (AutoPlayForSeek && _mediaPlayer is not null)
             {
                 AutoPlayForSeek = false;
@@ -329,18 +335,24 @@ namespace AudioVideoEditor.Services
             _mediaPlayer?.Stop();
         }
 
+        private long _pendingSeekMs = -1;
+
         public bool SeekToTimeMs(long milliseconds)
         {
             if (_mediaPlayer is null) return false;
             try
             {
-                _mediaPlayer.Time = milliseconds;
-                // A stopped player does not render after Time is set, so it is played briefly and
-                // then paused by the Playing handler to show the target frame.
+                // libVLC ignores a time set while nothing plays, so a stopped player is played
+                // briefly; the Playing handler sets the time and pauses to show the target frame.
                 if (_mediaPlayer.State == VLCState.Stopped)
                 {
+                    _pendingSeekMs = milliseconds;
                     AutoPlayForSeek = true;
                     _mediaPlayer.Play();
+                }
+                else
+                {
+                    _mediaPlayer.Time = milliseconds;
                 }
                 return true;
             }
@@ -423,8 +435,7 @@ namespace AudioVideoEditor.Services
 
         public void Close()
         {
-            // After Dispose, Close does nothing; Dispose sets the flag before calling Close so
-            // that one final cleanup still runs.
+            // After Dispose, Close does nothing; Dispose runs Close before it sets the flag.
             if (_isDisposed) return;
 
             try
@@ -492,8 +503,8 @@ namespace AudioVideoEditor.Services
         public void Dispose()
         {
             if (_isDisposed) return;
-            _isDisposed = true;
             Close();
+            _isDisposed = true;
         }
     }
 }
