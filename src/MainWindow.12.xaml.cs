@@ -63,9 +63,11 @@ namespace AudioVideoEditor
                     savePicker.FileTypeChoices.Add("AVI Video", new List<string>() { ".avi" });
                     break;
                 case ExportFormat.MOV:
+                case ExportFormat.MOV_ALAC:
                     savePicker.FileTypeChoices.Add("MOV Video", new List<string>() { ".mov" });
                     break;
                 case ExportFormat.MKV:
+                case ExportFormat.MKV_ALAC:
                     savePicker.FileTypeChoices.Add("MKV Video", new List<string>() { ".mkv" });
                     break;
                 case ExportFormat.MP3:

@@ -332,12 +332,17 @@ namespace AudioVideoEditor
         {
             // Compare with tolerance — PlaybackRate is stored as double and may have
             // floating-point drift (e.g. 0.3333333333333333 vs requested 0.33333333)
+            // Each rate shows exactly one mode, set with the handlers detached so showing a
+            // segment changes nothing.
             const double E = 0.01;
+            var radios = new[] { SegmentPlaybackNormal, SegmentPlaybackFast, SegmentPlaybackSlow, SegmentPlaybackVerySlow, SegmentPlaybackUltraSlow };
+            foreach (var radio in radios) radio.Checked -= SegmentPlaybackMode_Changed;
             if (SegmentPlaybackNormal != null) SegmentPlaybackNormal.IsChecked = Math.Abs(playbackRate - 1.0) < E;
             if (SegmentPlaybackFast != null) SegmentPlaybackFast.IsChecked = playbackRate > 1.9;
-            if (SegmentPlaybackSlow != null) SegmentPlaybackSlow.IsChecked = playbackRate < 0.9;
-            if (SegmentPlaybackVerySlow != null) SegmentPlaybackVerySlow.IsChecked = playbackRate < 0.4;
+            if (SegmentPlaybackSlow != null) SegmentPlaybackSlow.IsChecked = playbackRate < 0.9 && playbackRate >= 0.4;
+            if (SegmentPlaybackVerySlow != null) SegmentPlaybackVerySlow.IsChecked = playbackRate < 0.4 && playbackRate >= 0.2;
             if (SegmentPlaybackUltraSlow != null) SegmentPlaybackUltraSlow.IsChecked = playbackRate < 0.2;
+            foreach (var radio in radios) radio.Checked += SegmentPlaybackMode_Changed;
         }
 
         private void SyncVideoPlaybackModeUI()
@@ -346,11 +351,14 @@ namespace AudioVideoEditor
             // rate.
             const double E = 0.01;
             double rate = _exportSettings.PlaybackRate;
+            var radios = new[] { PlaybackNormal, PlaybackFast, PlaybackSlow, PlaybackVerySlow, PlaybackUltraSlow };
+            foreach (var radio in radios) radio.Checked -= VideoPlaybackMode_Changed;
             if (PlaybackNormal != null) PlaybackNormal.IsChecked = Math.Abs(rate - 1.0) < E;
             if (PlaybackFast != null) PlaybackFast.IsChecked = rate > 1.9;
-            if (PlaybackSlow != null) PlaybackSlow.IsChecked = rate < 0.9;
-            if (PlaybackVerySlow != null) PlaybackVerySlow.IsChecked = rate < 0.4;
+            if (PlaybackSlow != null) PlaybackSlow.IsChecked = rate < 0.9 && rate >= 0.4;
+            if (PlaybackVerySlow != null) PlaybackVerySlow.IsChecked = rate < 0.4 && rate >= 0.2;
             if (PlaybackUltraSlow != null) PlaybackUltraSlow.IsChecked = rate < 0.2;
+            foreach (var radio in radios) radio.Checked += VideoPlaybackMode_Changed;
         }
 
         private void SyncVideoVolumeBoostUI()
@@ -362,7 +370,10 @@ namespace AudioVideoEditor
                 // a rounding difference.
                 VolumeBoostSlider.ValueChanged -= VolumeBoostSlider_ValueChanged;
                 VolumeBoostSlider.Value = (int)Math.Round(_exportSettings.VolumeBoostPercent * 100.0, 0);
+                VolumeBoostValue.Text = $"{Math.Round(_exportSettings.VolumeBoostPercent * 100.0, 0):F0} %";
                 VolumeBoostSlider.ValueChanged += VolumeBoostSlider_ValueChanged;
+
+                PreventClippingCheckBox.IsChecked = _exportSettings.PreventClipping;
             }
         }
 

@@ -209,7 +209,11 @@ namespace AudioVideoEditor {
                     // try/catch.
                     if ((string)item.Tag == "SameAsVideo")
                     {
+                        // Detached like every other control here, so showing a segment does not
+                        // mark the project modified.
+                        SegmentExhibitStickerComboBox.SelectionChanged -= SegmentExhibitStickerComboBox_SelectionChanged;
                         SegmentExhibitStickerComboBox.SelectedItem = item;
+                        SegmentExhibitStickerComboBox.SelectionChanged += SegmentExhibitStickerComboBox_SelectionChanged;
                         break;
                     }
                 }
@@ -222,7 +226,9 @@ namespace AudioVideoEditor {
             {
                 if ((string)item.Tag == "Custom")
                 {
+                    SegmentExhibitStickerComboBox.SelectionChanged -= SegmentExhibitStickerComboBox_SelectionChanged;
                     SegmentExhibitStickerComboBox.SelectedItem = item;
+                    SegmentExhibitStickerComboBox.SelectionChanged += SegmentExhibitStickerComboBox_SelectionChanged;
                     break;
                 }
             }
@@ -348,16 +354,15 @@ namespace AudioVideoEditor {
         }
 
         /// <summary>
-        /// Extension for the output file. Every format not listed here, including the ALAC
-        /// variants, gets ".mp4".
+        /// Extension of the format's container; the ALAC variants share their container's.
         /// </summary>
         private string GetExportFileExtension()
         {
             return _exportSettings.Format switch
             {
                 ExportFormat.AVI => ".avi",
-                ExportFormat.MOV => ".mov",
-                ExportFormat.MKV => ".mkv",
+                ExportFormat.MOV or ExportFormat.MOV_ALAC => ".mov",
+                ExportFormat.MKV or ExportFormat.MKV_ALAC => ".mkv",
                 ExportFormat.MP3 => ".mp3",
                 _ => ".mp4",
             };

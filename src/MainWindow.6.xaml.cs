@@ -452,6 +452,7 @@ namespace AudioVideoEditor
             {
                 _batchSegments.Clear();
                 _nextSegmentId = 1;
+                _currentlyEditingSegmentId = -1;
                 UpdateBatchSegmentsUI();
                 MarkProjectAsModified();
             }
@@ -665,6 +666,8 @@ namespace AudioVideoEditor
                 segment.Id = count++;
             }
             _nextSegmentId = count;
+            // The ids now name other segments, so none is being edited any more.
+            _currentlyEditingSegmentId = -1;
         }
         
         /// <summary>

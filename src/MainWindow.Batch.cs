@@ -40,11 +40,11 @@ namespace AudioVideoEditor
                 return;
             }
 
-            // The id is taken from _nextSegmentId before the overlap check, so a segment rejected
-            // for overlap still uses up an id.
+            // The id is taken from _nextSegmentId only once the segment passes the overlap check,
+            // so a rejected selection uses up no id.
             var segment = new TrimSegment
             {
-                Id = _nextSegmentId++,
+                Id = _nextSegmentId,
                 StartTime = _trimStartTime,
                 StopTime = _trimStopTime,
                 StartFrame = TimeToFrameNumber(_trimStartTime),
@@ -70,6 +70,7 @@ namespace AudioVideoEditor
 
             // The segment is stored first, then the list is refreshed, then the project is flagged
             // as modified.
+            _nextSegmentId++;
             _batchSegments.Add(segment);
             UpdateBatchSegmentsUI();
             MarkProjectAsModified();

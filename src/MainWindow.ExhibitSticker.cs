@@ -227,8 +227,8 @@ namespace AudioVideoEditor
             
             var destRect = new Windows.Foundation.Rect(x, y, stickerWidth, stickerHeight);
             
-            // ExhibitSticker.DrawStickerOnCanvas draws the whole sticker in one call;
-            // the opacity multiplier is 1.0.
+            // ExhibitSticker.DrawStickerOnCanvas draws the whole sticker in one call, at its own
+            // Opacity; the ratio is 1.0 because destRect is already in canvas pixels.
             sticker.DrawStickerOnCanvas(sender, args.DrawingSession, destRect, 1f);
         }
 

@@ -443,7 +443,8 @@ namespace AudioVideoEditor.Models
                             {
                                 // The nested call passes ratio 1, so it takes the direct path and
                                 // cannot recurse again; its failure is ignored and a blank
-                                // offscreen image is still drawn.
+                                // offscreen image is still drawn. It applies Opacity, so the
+                                // result is drawn here at full opacity.
                                 DrawStickerOnCanvas(device, offscreenSession, new Rect(0d, 0d, unscaledWidth, unscaledHeight), 1f);
                             }
                             Rect sourceRect = new Rect(0f, 0f, (float)offscreen.SizeInPixels.Width, (float)offscreen.SizeInPixels.Height);
@@ -480,7 +481,7 @@ namespace AudioVideoEditor.Models
                 try
                 {
                     Rect sourceRect = new Rect(0f, 0f, (float)bitmap.SizeInPixels.Width, (float)bitmap.SizeInPixels.Height);
-                    ds.DrawImage(bitmap, destRect, sourceRect, 1f, CanvasImageInterpolation.HighQualityCubic);
+                    ds.DrawImage(bitmap, destRect, sourceRect, (float)Opacity, CanvasImageInterpolation.HighQualityCubic);
                 }
                 finally
                 {
@@ -510,7 +511,7 @@ namespace AudioVideoEditor.Models
                         WordWrapping = CanvasWordWrapping.NoWrap,
                         FontWeight = Microsoft.UI.Text.FontWeights.Bold
                     };
-                    Color textColor = Color.FromArgb(255, 33, 30, 28);
+                    Color textColor = Color.FromArgb((byte)Math.Round(255 * Opacity), 33, 30, 28);
                     float textX = (float)(destRect.X + destRect.Width / 2d);
                     // TextPosition is a percentage down the sticker height where the text centre
                     // sits; the default 72 on a 188 high sticker puts it at 135.4 from the top.

@@ -840,7 +840,10 @@ namespace AudioVideoEditor.Services
                 g.Clear(System.Drawing.Color.Transparent);
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                g.DrawImage(source, new System.Drawing.Rectangle(0, 0, stickerSize.Width, stickerSize.Height));
+                // The sticker's opacity is carried by the PNG, as in the Win2D rendering.
+                using var fade = new System.Drawing.Imaging.ImageAttributes();
+                fade.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = (float)sticker.Opacity });
+                g.DrawImage(source, new System.Drawing.Rectangle(0, 0, stickerSize.Width, stickerSize.Height), 0, 0, source.Width, source.Height, System.Drawing.GraphicsUnit.Pixel, fade);
 
                 if (!string.IsNullOrWhiteSpace(sticker.Text))
                 {
@@ -852,7 +855,7 @@ namespace AudioVideoEditor.Services
                         : (float)Math.Max(6f, stickerSize.Height * 0.1f);
 
                     using var font = new System.Drawing.Font("Arial", fontSize, System.Drawing.FontStyle.Bold);
-                    using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 33, 30, 28));
+                    using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)Math.Round(255 * sticker.Opacity), 33, 30, 28));
                     using var format = new System.Drawing.StringFormat
                     {
                         Alignment = System.Drawing.StringAlignment.Center,
