@@ -83,6 +83,10 @@ namespace AudioVideoEditor
         {
             try
             {
+                // The splash and licence windows close before the next window exists; the event
+                // loop is kept alive across those hand-overs until the main window is up.
+                DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
+
                 // Ensure application defaults are initialized
                 AudioVideoEditor.Services.AppSettingsStore.EnsureDefaults();
 
@@ -135,6 +139,7 @@ namespace AudioVideoEditor
                 // Then show main window
                 _window = new MainWindow();
                 _window.Activate();
+                DispatcherShutdownMode = DispatcherShutdownMode.OnLastWindowClose;
 
                 // HOOK: Update UI controls based on licensed features
                 if (_window is MainWindow mainWin && AudioVideoEditor.Services.FeatureManager.IsInitialized)

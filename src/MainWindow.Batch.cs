@@ -142,8 +142,12 @@ namespace AudioVideoEditor
             RenderTimelineTicks();
         }
 
-        private void UltraSlowInfo_Click(object sender, RoutedEventArgs e)
+        private async void UltraSlowInfo_Click(object sender, RoutedEventArgs e)
         {
+            double frameRate = _currentVideo?.FrameRate ?? 30.0;
+            await ShowMessageDialog("Ultra slow",
+                "Ultra slow shows two source frames per second of output: the rate is 2 ÷ the frame rate.\n\n" +
+                $"At {frameRate:0.##} fps that is {MinFrameRate():0.####}×.");
         }
     }
 }
