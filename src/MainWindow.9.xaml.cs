@@ -466,7 +466,7 @@ public sealed partial class MainWindow : Window
         settingsAppBarButton.Label = "Settings";
         settingsAppBarButton.Icon = new SymbolIcon(Symbol.Setting);
         CheckUpdatesButton.Label = "Check for Updates";
-        CheckUpdatesButton.Icon = new SymbolIcon(Symbol.Sync);
+        CheckUpdatesButton.Icon = new SymbolIcon(Symbol.Refresh);
         UpdateProgressRing.Width = 20;
         UpdateProgressRing.Height = 20;
         UpdateProgressContainer.Content = UpdateProgressRing;
@@ -673,7 +673,7 @@ public sealed partial class MainWindow : Window
         main.Children.Add(At(editor));
         main.Children.Add(At(new ScrollViewer { Content = rightPanel }, 0, 1));
 
-        // Loading overlay over everything but the title bar
+        // Loading overlay over the whole window
         LoadingOverlay.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(160, 0, 0, 0));
         LoadingOverlay.Visibility = Visibility.Collapsed;
         LoadingOverlayProgressRing.Width = LoadingOverlayProgressRing.Height = 48;
@@ -689,8 +689,8 @@ public sealed partial class MainWindow : Window
         root.Children.Add(At(AppTitleBar));
         root.Children.Add(At(commandBar, 1));
         root.Children.Add(At(main, 2));
-        Grid.SetRowSpan(LoadingOverlay, 2);
-        root.Children.Add(At(LoadingOverlay, 1));
+        Grid.SetRowSpan(LoadingOverlay, 3);
+        root.Children.Add(At(LoadingOverlay));
         Content = root;
     }
 
