@@ -242,6 +242,10 @@ public sealed partial class MainWindow : Window
             // Fallback: analyze the file if FFmpeg/VLC failed
             if (!vlcSucceeded)
             {
+                // A VLC player whose Open failed would take every control from the fallback.
+                _vlcPlayer?.Dispose();
+                _vlcPlayer = null;
+
                 // analysis is still null here only when the VLC path threw before or inside
                 // AnalyzeVideo, or when FFmpeg is not initialized. If analysis succeeded but Open
                 // failed, the existing result is reused and the file is not analysed twice.

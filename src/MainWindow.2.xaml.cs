@@ -698,22 +698,25 @@ namespace AudioVideoEditor
                     await ShowMessageDialog("Error", "The selected file is empty.");
                     return;
                 }
-                VideoAnalysisResult video;
+                VideoAnalysisResult? video = null;
                 try
                 {
-                    video = await Task.Run(() => FFmpegHelper.AnalyzeVideo(file.Path));
+                    // Without FFmpeg the file is not probed here; LoadVideoFileAsync then falls
+                    // back to the file's own properties and the audio-only player.
+                    if (FFmpegHelper.IsInitialized)
+                        video = await Task.Run(() => FFmpegHelper.AnalyzeVideo(file.Path));
                 }
                 catch (Exception ex)
                 {
                     await ShowMessageDialog("Error", $"Failed to get video information: {ex.Message}");
                     return;
                 }
-                if (video == null)
+                if (video == null && FFmpegHelper.IsInitialized)
                 {
                     await ShowMessageDialog("Error", "Failed to get video information. The file may be corrupted or have no video stream.");
                     return;
                 }
-                if (video.Duration.TotalSeconds < 0.1)
+                if (video != null && video.Duration.TotalSeconds < 0.1)
                 {
                     // .ogv files are exempt from the short-duration check because they can report
                     // a duration under 0.1 s.
