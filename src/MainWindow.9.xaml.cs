@@ -522,8 +522,8 @@ public sealed partial class MainWindow : Window
         transport.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         transport.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         transport.Children.Add(At(Row(CurrentTimeText, CurrentFrameText, VideoDurationText)));
-        transport.Children.Add(At(Row(IconButton("\uE892", "Back 1 s (audio only)", StepBackward_Click), IconButton("\uE72C", "Rewind (audio only)", Rewind_Click),
-            PreviousFrameButton, PlayPauseButton, NextFrameButton, IconButton("\uE893", "Forward 1 s (audio only)", NextButton_Click), PreviewButton), 0, 1));
+        transport.Children.Add(At(Row(IconButton("\uE76B", "Back 1 s (audio only)", StepBackward_Click), IconButton("\uE72C", "Rewind (audio only)", Rewind_Click),
+            PreviousFrameButton, PlayPauseButton, NextFrameButton, IconButton("\uE76C", "Forward 1 s (audio only)", NextButton_Click), PreviewButton), 0, 1));
         var transportRight = Row(toggleSoundButton, PlaybackSpeedComboBox, FpsText, FramerateTypeText, VideoCodec, AudioCodec,
             IconButton("\uE946", "Media information", PreviewInfo_Click), IconButton("\uE740", "Full screen", Fullscreen_Click));
         transportRight.HorizontalAlignment = HorizontalAlignment.Right;
