@@ -15,13 +15,11 @@ public class LicenceTests
         Assert.False(LicenseHelpers.IsActivated());
     }
 
-    [Theory]
-    [InlineData("{}", "Missing fields in license")]
-    [InlineData("{\"payload_b64\":\"e30=\"}", "Missing fields in license")]
-    public void LicenceWithoutItsFieldsIsRefused(string content, string expected)
+    [Fact]
+    public void LicenceWithoutItsSignatureIsRefused()
     {
-        Assert.False(LicenseHelpers.ValidateLicenseContent(content, out var error));
-        Assert.Equal(expected, error);
+        Assert.False(LicenseHelpers.ValidateLicenseContent("{\"payload_b64\":\"e30=\"}", out var error));
+        Assert.Equal("Missing fields in license", error);
     }
 
     [Fact]

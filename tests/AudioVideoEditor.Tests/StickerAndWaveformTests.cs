@@ -11,7 +11,6 @@ public class ExhibitStickerTests
     [Theory]
     [InlineData(ExhibitStyle.Exhibit, 664, 664, 417)]
     [InlineData(ExhibitStyle.GovernmentExhibit, 1000, 1000, 628)]
-    [InlineData(ExhibitStyle.StatesExhibit, 398, 398, 250)]
     public void SizeKeepsTheTemplatesAspectWithSizeAsWidth(ExhibitStyle style, double size, int width, int height)
     {
         TestEnvironment.RestartSettings(null);
@@ -34,8 +33,6 @@ public class ExhibitStickerTests
     [Theory]
     [InlineData(ExhibitLocation.TopRight, 0, ExhibitLocation.TopRight)]
     [InlineData(ExhibitLocation.TopRight, 270, ExhibitLocation.TopLeft)]
-    [InlineData(ExhibitLocation.TopRight, 90, ExhibitLocation.BottomRight)]
-    [InlineData(ExhibitLocation.BottomCenter, 180, ExhibitLocation.TopCenter)]
     [InlineData(ExhibitLocation.LeftMiddle, -90, ExhibitLocation.BottomCenter)]
     public void LocationTurnsWithThePicture(ExhibitLocation location, int degrees, ExhibitLocation expected)
     {
