@@ -873,7 +873,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // While seeking past a Discarded segment, wait until playback reaches its end
+        // While seeking past a Trim segment, wait until playback reaches its end
         if (segment != null && segment.SegmentRedactionMode == SegmentRedactionMode.Trim && _previewSeeking && position < segment.StopTime)
         {
             return;
@@ -889,7 +889,7 @@ public sealed partial class MainWindow : Window
             if (segment.SegmentRedactionMode == SegmentRedactionMode.Trim)
             {
                 _previewSeeking = true;
-                // Discarded segments are skipped by jumping to their stop time. The return leaves
+                // Trim segments are skipped by jumping to their stop time. The return leaves
                 // volume, overlay and speed as they were until the next update.
                 _vlcPlayer.Seek(segment.StopTime);
                 return;

@@ -151,8 +151,8 @@ public sealed partial class MainWindow : Window
     private ProgressRing UpdateProgressRing = null!;
 
     /// <summary>
-    /// Creates every named control and attaches its handlers; nothing here sets layout, parents or
-    /// content. It must run before any field above is read, because each starts as null! and would
+    /// Creates every named control, attaches its handlers and builds the window's layout from them.
+    /// It must run before any field above is read, because each starts as null! and would
     /// throw on first use. Calling it twice would replace the controls and leave the old ones still
     /// wired to the same handlers.
     /// </summary>
@@ -417,7 +417,9 @@ public sealed partial class MainWindow : Window
         AudioCodec = new TextBlock();
         VideoCodec = new TextBlock();
 
-        // ---- Layout: the window's view, in its plainest working form ----
+        // ============================================
+        // LAYOUT: title bar, preview, transport, timeline, segment list and side panel
+        // ============================================
         StackPanel Row(params UIElement[] children)
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };

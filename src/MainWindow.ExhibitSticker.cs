@@ -77,7 +77,7 @@ namespace AudioVideoEditor
                 var segment = _batchSegments.FirstOrDefault(s => s.Id == drawId);
                 var segSticker = segment?.ExhibitSticker;
                 // A segment sticker is used only when it exists, is enabled and has a style other
-                // than Disable; otherwise the global sticker is tried.
+                // than None; otherwise the global sticker is tried.
                 if (segSticker != null && segSticker.Enabled
                     && segSticker.Style != ExhibitStyle.None)
                 {
@@ -86,7 +86,7 @@ namespace AudioVideoEditor
                 else
                 {
                     var globalSticker = _exportSettings?.ExhibitStickerSettings;
-                    // The global sticker is drawn only when its style is not Disable; its Enabled
+                    // The global sticker is drawn only when its style is not None; its Enabled
                     // flag is not checked here.
                     if (globalSticker != null
                         && globalSticker.Style != ExhibitStyle.None)

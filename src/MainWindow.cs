@@ -724,8 +724,8 @@ namespace AudioVideoEditor
         }
         /// <summary>
         /// The VLC path mutes by setting volume 0 and restores _volumeBeforeMute, and it does this
-        /// only when the media has audio. The MediaPlayer path uses IsMuted and saves its volume
-        /// when muting.
+        /// only when the media has audio. The MediaPlayer path uses IsMuted. Both save the volume
+        /// in _volumeBeforeMute when muting.
         /// </summary>
         private void ToggleSound_Click(object sender, RoutedEventArgs e)
         {

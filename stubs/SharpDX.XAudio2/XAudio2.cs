@@ -1,5 +1,5 @@
 // Stand-in for SharpDX.XAudio2 (Windows' XAudio2 audio engine), which this machine's registry does not serve.
-// Only the members AudioPlayer calls: buffers are counted as queued and released on Stop; no sound is made.
+// Only the members AudioPlayer calls: buffers are counted as queued and released by FlushSourceBuffers; no sound is made.
 // The app's build file uses the real package.
 using System;
 using SharpDX.Multimedia;

@@ -35,25 +35,10 @@ public class ExportSegmentTests
         Assert.DoesNotContain(segments, s => s.RedactionMode == SegmentRedactionMode.Trim);
         Assert.Equal(SegmentRedactionMode.Keep, segments[1].RedactionMode);
 
+        segments[2] = segments[2] with { PreRenderedStickerPath = "sticker.png" };
         var corrected = CorrectExportSegements(segments.Select(s => s with { }).ToList(), S(52));
         Assert.Equal(new[] { (S(0), S(10)), (S(20), S(40)), (S(40), S(50)), (S(50), S(52)) }, corrected.Select(s => (s.Start, s.End)));
-    }
-
-    [Fact]
-    public void CorrectionKeepsTheStickerFileAndDropsEmptySegments()
-    {
-        TestEnvironment.RestartSettings(null);
-        var segments = new List<ExportSegment>
-        {
-            new() { Start = S(-1), End = S(5), PreRenderedStickerPath = "sticker.png", ExhibitSticker = new SegmentExhibitSticker() },
-            new() { Start = S(70), End = S(80), ExhibitSticker = new SegmentExhibitSticker() },
-        };
-
-        var corrected = CorrectExportSegements(segments, S(60));
-
-        var only = Assert.Single(corrected);
-        Assert.Equal((TimeSpan.Zero, S(5)), (only.Start, only.End));
-        Assert.Equal("sticker.png", only.PreRenderedStickerPath);
+        Assert.Equal("sticker.png", corrected[2].PreRenderedStickerPath);
     }
 
     [Fact]

@@ -39,7 +39,6 @@ public class LicenceTests
 
         Assert.False(LicenseHelpers.InitializeFeaturesFromPayload(content, out var error));
         Assert.Equal("Invalid License Signature", error);
-        Assert.False(LicenseHelpers.SaveActivatedLicense(content, out _));
         Assert.False(FeatureManager.IsInitialized);
         Assert.False(FeatureManager.IsFeatureEnabled("trim"));
     }

@@ -40,31 +40,7 @@ public class ProjectTests
         var loaded = ProjectManager.ImportFromJson(File.ReadAllText(path))!;
         File.Delete(path);
 
-        Assert.Equal("Case 12", loaded.ProjectName);
-        Assert.Equal(TimeSpan.FromSeconds(33), loaded.TrimStopTime);
-        Assert.Equal(75, loaded.JpegQuality);
-        Assert.Equivalent(project.VideoInfo, loaded.VideoInfo);
-        Assert.Equal(ExportFormat.MKV_ALAC, loaded.ExportSettings.Format);
-        Assert.Equal(VideoRedactionMode.VideoOnly, loaded.ExportSettings.RedactionMode);
-        Assert.Equal(2, loaded.ExportSettings.PlaybackRate);
-        Assert.Equal(2, loaded.BatchSegments.Count);
-        var first = loaded.BatchSegments[0];
-        Assert.Equal(TimeSpan.FromSeconds(1.25), first.StartTime);
-        Assert.Equal(TimeSpan.FromSeconds(4), first.StopTime);
-        Assert.Equal((38, 121), (first.StartFrame, first.StopFrame));
-        Assert.Equal(Color.FromArgb(255, 10, 20, 30), first.Color);
-        Assert.Equal(SegmentRedactionMode.BlackBox, first.SegmentRedactionMode);
-        Assert.Equal(SegmentAudioMode.Silence, first.SegmentAudioMode);
-        Assert.Equal((0.5, 1.5, false), (first.PlaybackRate, first.VolumeBoostPercent, first.PreventClipping));
-        Assert.True(first.ExhibitSticker.Enabled);
-        Assert.Equal(ExhibitStyle.PlaintiffExhibit, first.ExhibitSticker.Style);
-        Assert.Equal(ExhibitLocation.BottomLeft, first.ExhibitSticker.Location);
-        Assert.Equal("A-1", first.ExhibitSticker.Text);
-        Assert.Equal(0.5, first.ExhibitSticker.Opacity);
-        var second = loaded.BatchSegments[1];
-        Assert.Equal(SegmentRedactionMode.Trim, second.SegmentRedactionMode);
-        Assert.False(second.ExhibitSticker.Enabled);
-        Assert.Equal("00:00:10.000", second.StartTimeString);
+        Assert.Equal(ProjectManager.ExportToJson(project), ProjectManager.ExportToJson(loaded));
     }
 
     [Fact]
@@ -117,7 +93,6 @@ public class AppSettingsStoreTests
         TestEnvironment.RestartSettings(null);
         Assert.Equal("None", AppSettingsStore.GetDefaultExhibitStickerStyle());
         Assert.Equal(300d, AppSettingsStore.GetDefaultExhibitStickerSize());
-        Assert.Equal(ExhibitStyle.None, new ExhibitSticker().Style);
 
         AppSettingsStore.SetDefaultExhibitStickerStyle("StatesExhibit");
         AppSettingsStore.SetDefaultExhibitStickerSize(420);

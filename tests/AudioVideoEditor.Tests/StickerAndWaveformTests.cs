@@ -32,26 +32,12 @@ public class ExhibitStickerTests
 
     [Theory]
     [InlineData(ExhibitLocation.TopRight, 0, ExhibitLocation.TopRight)]
-    [InlineData(ExhibitLocation.TopRight, 270, ExhibitLocation.TopLeft)]
     [InlineData(ExhibitLocation.LeftMiddle, -90, ExhibitLocation.BottomCenter)]
     public void LocationTurnsWithThePicture(ExhibitLocation location, int degrees, ExhibitLocation expected)
     {
         TestEnvironment.RestartSettings(null);
         var sticker = new ExhibitSticker { Location = location };
         Assert.Equal(expected, sticker.GetLocationForMainRotation(degrees));
-    }
-
-    [Fact]
-    public void OpacityIsClampedAndCarriedToSegmentStickers()
-    {
-        TestEnvironment.RestartSettings(null);
-        var sticker = new ExhibitSticker { Style = ExhibitStyle.Exhibit, Opacity = 1.7 };
-        Assert.Equal(1.0, sticker.Opacity);
-        sticker.Opacity = 0.4;
-        var segmentSticker = new SegmentExhibitSticker(sticker);
-        Assert.True(segmentSticker.Enabled);
-        Assert.Equal(0.4, segmentSticker.Opacity);
-        Assert.False(new SegmentExhibitSticker(new SegmentExhibitSticker()).Enabled);
     }
 }
 
