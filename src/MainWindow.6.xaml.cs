@@ -174,8 +174,8 @@ namespace AudioVideoEditor
                 if (segmentToRemove != null)
                 {
                     _batchSegments.Remove(segmentToRemove);
-                    // Every removal renumbers the list, so ids stay 1..Count in list order and any
-                    // stored id refers to a position instead of to a fixed segment.
+                    // Every removal renumbers the list, so ids stay 1..Count in list order; the
+                    // rows and the edited id follow the renumbered segments.
                     RenumberSegments();
                     UpdateBatchSegmentsUI();
                     MarkProjectAsModified();
@@ -655,19 +655,14 @@ namespace AudioVideoEditor
         
         /// <summary>
         /// Ids follow collection order. After this, _nextSegmentId is Count + 1, for example 4
-        /// after three segments.
+        /// after three segments, and the edited id names the same segment as before, or -1 when
+        /// that segment was removed.
         /// </summary>
         private void RenumberSegments()
         {
             // Renumber segments sequentially after deletion
-            int count = 1;
-            foreach (var segment in _batchSegments)
-            {
-                segment.Id = count++;
-            }
-            _nextSegmentId = count;
-            // The ids now name other segments, so none is being edited any more.
-            _currentlyEditingSegmentId = -1;
+            _currentlyEditingSegmentId = TrimSegment.Renumber(_batchSegments, _currentlyEditingSegmentId);
+            _nextSegmentId = _batchSegments.Count + 1;
         }
         
         /// <summary>

@@ -362,13 +362,13 @@ public sealed partial class MainWindow : Window
         var pasteListButton = new Button();
         pasteListButton.Click += OnPasteSegmentsClicked;
 
-        var previewSegmentMenuItem = new MenuFlyoutItem();
+        var previewSegmentMenuItem = new MenuFlyoutItem { Text = "Preview Segment", Icon = new SymbolIcon(Symbol.Play) };
         previewSegmentMenuItem.Click += PreviewSegmentContextMenu_Click;
-        var deleteSegmentMenuItem = new MenuFlyoutItem();
+        var deleteSegmentMenuItem = new MenuFlyoutItem { Text = "Delete Segment", Icon = new SymbolIcon(Symbol.Delete) };
         deleteSegmentMenuItem.Click += DeleteSegmentContextMenu_Click;
-        var editStartTimeMenuItem = new MenuFlyoutItem();
+        var editStartTimeMenuItem = new MenuFlyoutItem { Text = "Edit Start Time", Icon = new SymbolIcon(Symbol.Edit) };
         editStartTimeMenuItem.Click += EditStartTimeContextMenu_Click;
-        var editStopTimeMenuItem = new MenuFlyoutItem();
+        var editStopTimeMenuItem = new MenuFlyoutItem { Text = "Edit Stop Time", Icon = new SymbolIcon(Symbol.Edit) };
         editStopTimeMenuItem.Click += EditStopTimeContextMenu_Click;
         var segmentContextMenu = new MenuFlyout();
         segmentContextMenu.Items.Add(previewSegmentMenuItem);
@@ -614,14 +614,16 @@ public sealed partial class MainWindow : Window
         foreach (var slider in new[] { ExhibitStickerTextSizeSlider, ExhibitStickerTextPositionSlider, SegmentExhibitStickerTextSizeSlider, SegmentExhibitStickerTextPositionSlider })
             slider.Width = 220;
 
-        // Segment list: one row a segment, its times edited in place
+        // Segment list: one row a segment, its times edited in place. The time boxes bind two way
+        // but never write back (Explicit), so the local Text that UpdateBatchSegmentsUI writes keeps
+        // the binding whose path tells the two boxes apart.
         BatchSegmentsListView.ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load(
             "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
             "<StackPanel Orientation=\"Horizontal\" Spacing=\"6\">" +
             "<CheckBox IsChecked=\"{Binding IsSelected, Mode=TwoWay}\" MinWidth=\"0\" />" +
             "<TextBlock Text=\"{Binding Id}\" VerticalAlignment=\"Center\" MinWidth=\"20\" />" +
-            "<TextBox Text=\"{Binding StartTimeString}\" Tag=\"{Binding}\" Width=\"110\" />" +
-            "<TextBox Text=\"{Binding StopTimeString}\" Tag=\"{Binding}\" Width=\"110\" />" +
+            "<TextBox Text=\"{Binding StartTimeString, Mode=TwoWay, UpdateSourceTrigger=Explicit}\" Tag=\"{Binding}\" Width=\"110\" />" +
+            "<TextBox Text=\"{Binding StopTimeString, Mode=TwoWay, UpdateSourceTrigger=Explicit}\" Tag=\"{Binding}\" Width=\"110\" />" +
             "<Button Content=\"&#xE74D;\" FontFamily=\"Segoe MDL2 Assets\" Tag=\"{Binding Id}\" />" +
             "</StackPanel></DataTemplate>");
         BatchSegmentsListView.ContainerContentChanging += (sender, args) =>

@@ -508,7 +508,8 @@ namespace AudioVideoEditor
         }
 
         /// <summary>
-        /// Enter applies the value through the same LostFocus handlers. Passing null args works
+        /// Enter applies the value through the same LostFocus handlers, a segment row's time box
+        /// through SegmentTimeTextBox_LostFocus. Passing null args works
         /// because those handlers never read e.
         /// </summary>
         private void TrimTextBox_KeyDown(object sender, KeyRoutedEventArgs e)
@@ -527,6 +528,8 @@ namespace AudioVideoEditor
                         TrimStartTimeTextBox_LostFocus(sender, null!);
                     else if (textBox == TrimStopTimeTextBox)
                         TrimStopTimeTextBox_LostFocus(sender, null!);
+                    else if (textBox.Tag is TrimSegment)
+                        SegmentTimeTextBox_LostFocus(sender, null!);
                 }
             }
         }

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
 using System.Text.Json.Serialization;
 using Color = Windows.UI.Color;
 
@@ -6,10 +9,24 @@ namespace AudioVideoEditor.Models
 {
     /// <summary>
     /// One row of the segment list: the range [StartTime, StopTime) and what the export does with it.
+    /// The row's number and delete button follow Id through PropertyChanged.
     /// </summary>
-    public class TrimSegment
+    public class TrimSegment : INotifyPropertyChanged
     {
-        public int Id { get; set; }
+        private int _id;
+
+        public int Id
+        {
+            get => _id;
+            set
+            {
+                if (_id == value) return;
+                _id = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Id)));
+            }
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
 
         [JsonConverter(typeof(TimeSpanJsonConverter))]
         public TimeSpan StartTime { get; set; }
@@ -83,6 +100,21 @@ namespace AudioVideoEditor.Models
                 PlaybackRate = 1d;
             if (VolumeBoostPercent <= 0)
                 VolumeBoostPercent = 1d;
+        }
+
+        /// <summary>
+        /// Numbers the segments 1..Count in list order and gives the new id of the segment that had
+        /// editingId, or -1 when no segment has it any more.
+        /// </summary>
+        public static int Renumber(IList<TrimSegment> segments, int editingId)
+        {
+            var editing = segments.FirstOrDefault(s => s.Id == editingId);
+            int count = 1;
+            foreach (var segment in segments)
+            {
+                segment.Id = count++;
+            }
+            return editing?.Id ?? -1;
         }
 
         private static string FormatTime(TimeSpan time)

@@ -71,6 +71,19 @@ public class ProjectTests
     }
 
     [Fact]
+    public void RenumberingKeepsTheEditedSegment()
+    {
+        var segments = new List<TrimSegment> { new() { Id = 1 }, new() { Id = 2 }, new() { Id = 3 } };
+        var third = segments[2];
+        segments.RemoveAt(0);
+        Assert.Equal(2, TrimSegment.Renumber(segments, 3));
+        Assert.Equal(2, third.Id);
+
+        segments.Remove(third);
+        Assert.Equal(-1, TrimSegment.Renumber(segments, 2));
+    }
+
+    [Fact]
     public void ValidateRefusesStopBeforeStart()
     {
         var segment = new TrimSegment { StartTime = TimeSpan.FromSeconds(5), StopTime = TimeSpan.FromSeconds(3) };
