@@ -216,6 +216,12 @@ public sealed partial class MainWindow : Window
                     {
                         vlcSucceeded = true;
 
+                        // An audio-only player left from an earlier file would play on and its
+                        // timer would keep moving the slider.
+                        _positionUpdateTimer?.Stop();
+                        _mediaPlayer?.Dispose();
+                        _mediaPlayer = null;
+
                         // Make VideoPreviewImage visible (it will show our VLC frames)
                         if (VideoPreviewImage != null)
                             VideoPreviewImage.Visibility = Visibility.Visible;
@@ -322,7 +328,8 @@ public sealed partial class MainWindow : Window
                 Duration = analysis.Duration,
                 Width = analysis.Width,
                 Height = analysis.Height,
-                FrameRate = analysis.FrameRate,
+                // Media with no frame rate (audio only) is stepped at an assumed 30 fps.
+                FrameRate = analysis.FrameRate > 0 ? analysis.FrameRate : 30,
                 TotalFrames = analysis.TotalFrames,
                 HasAudio = analysis.HasAudio,
                 VideoCodec = analysis.VideoCodec,

@@ -44,6 +44,13 @@ namespace AudioVideoEditor
                 int toFrame = int.Parse(FrameToTextBox.Text);
                 // Both ends are inclusive. For example, frames 10 to 14 give 5 files.
                 int frameCount = toFrame - fromFrame + 1;
+                if (frameCount > 1000)
+                {
+                    await ShowMessageDialog("Range Too Large",
+                        $"Preview limit exceeded. Maximum 1000 frames allowed.\n" +
+                        $"You selected {frameCount} frames. Please reduce the range.");
+                    return;
+                }
 
                 // Show confirmation
                 var duration = _vlcPlayer.Duration;

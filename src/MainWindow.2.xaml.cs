@@ -165,6 +165,8 @@ namespace AudioVideoEditor
                 return;
             }
 
+            // The open window is shown the probed codecs as they arrive.
+            PreviewInformationWindow? preview = null;
             try
             {
                 // Any earlier codec detection is cancelled first, so its late result cannot
@@ -177,7 +179,8 @@ namespace AudioVideoEditor
                 _audioCapabilityCts = new CancellationTokenSource();
                 var token = _audioCapabilityCts.Token;
                 // The codec is reset before detection starts, so the dialog shows a placeholder
-                // until the background result arrives.
+                // until the background result arrives; a failed probe puts the old value back.
+                var audioCodecBefore = _currentVideo.AudioCodec;
                 _currentVideo.AudioCodec = "Unknown";
                 ShowAudioCodecLoadingAnimation(true);
                 _ = Task.Run(async () =>
@@ -196,6 +199,7 @@ namespace AudioVideoEditor
                                 // extension-based fallback below.
                                 _currentVideo.AudioCodec = (detectedAudioCodec ?? "Unknown").ToUpper();
                                 AudioCodec.Text = _currentVideo.AudioCodec;
+                                preview?.Refresh();
                             }
                             catch (Exception)
                             {
@@ -207,6 +211,12 @@ namespace AudioVideoEditor
                     }
                     catch (Exception)
                     {
+                        DispatcherQueue?.TryEnqueue(() =>
+                        {
+                            _currentVideo.AudioCodec = audioCodecBefore;
+                            ShowAudioCodecLoadingAnimation(false);
+                            preview?.Refresh();
+                        });
                     }
                 }, token);
                 // For clips under one second only the extension-based guess is used. Longer media
@@ -231,6 +241,7 @@ namespace AudioVideoEditor
                                 {
                                     _currentVideo.VideoCodec = (detectedVideoCodec ?? "Unknown").ToUpper();
                                     VideoCodec.Text = _currentVideo.VideoCodec;
+                                    preview?.Refresh();
                                 }
                                 catch (Exception)
                                 {
@@ -250,8 +261,8 @@ namespace AudioVideoEditor
             {
             }
             // The dialog opens right away with whatever values are present. The background tasks
-            // update _currentVideo and the codec text blocks as they finish.
-            var preview = new PreviewInformationWindow(_currentVideo);
+            // update _currentVideo, the codec text blocks and the open dialog as they finish.
+            preview = new PreviewInformationWindow(_currentVideo);
             await preview.ShowAsync(VideoPreviewImage.XamlRoot);
         }
 
@@ -747,6 +758,7 @@ namespace AudioVideoEditor
                     {
                         TrimStopFrameTextBox.Text = totalFrames.ToString();
                         _trimStopTime = TimeSpan.FromSeconds((totalFrames - 1) / _currentVideo!.FrameRate);
+                        TrimStopTimeTextBox.Text = FormatTimeSpan(_trimStopTime);
                         _currentPosition = TimeSpan.Zero;
                         UpdateTimeDisplay(_currentPosition);
                         SeekToPosition(_currentPosition);
@@ -820,6 +832,8 @@ namespace AudioVideoEditor
                 {
                     if (_vlcPlayer != null)
                         _vlcPlayer.SetPlaybackRate((float)speed);
+                    else if (_mediaPlayer != null)
+                        _mediaPlayer.PlaybackSession.PlaybackRate = speed;
                 }
             }
             UpdateTrimUI();

@@ -823,6 +823,10 @@ public sealed partial class MainWindow : Window
                 {
                     _vlcPlayer.SetPlaybackRate((float)newSpeed);
                 }
+                else if (_vlcPlayer == null && _mediaPlayer != null)
+                {
+                    _mediaPlayer.PlaybackSession.PlaybackRate = newSpeed;
+                }
             }
         }
 
@@ -951,8 +955,11 @@ public sealed partial class MainWindow : Window
             {
                 var position = TimeSpan.FromMilliseconds(TimelineSlider.Value);
                 // A full seek on release makes the final frame match the slider even if the
-                // throttle's pending position was never flushed.
+                // throttle's pending position was never flushed. The audio-only player is
+                // seeked here too, once the scrub or click ends.
                 SeekToPosition(position);
+                if (_vlcPlayer == null)
+                    SeekToTimelinePosition();
             }
             
             // Clear pending seek position

@@ -296,9 +296,10 @@ public sealed partial class MainWindow : Window
 
         TimelineSlider = new Slider();
         TimelineSlider.ValueChanged += TimelineSlider_ValueChanged;
-        TimelineSlider.PointerPressed += TimelineSlider_PointerPressed;
-        TimelineSlider.PointerReleased += TimelineSlider_PointerReleased;
-        TimelineSlider.PointerMoved += TimelineSlider_PointerMoved;
+        // The slider marks its pointer events handled, so these handlers ask for handled events too.
+        TimelineSlider.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(TimelineSlider_PointerPressed), true);
+        TimelineSlider.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(TimelineSlider_PointerReleased), true);
+        TimelineSlider.AddHandler(UIElement.PointerMovedEvent, new PointerEventHandler(TimelineSlider_PointerMoved), true);
         TimelineCanvas = new Microsoft.UI.Xaml.Controls.Canvas();
         WaveformPlaceholder = new TextBlock();
         CurrentTimeFrameText = new TextBlock();

@@ -28,12 +28,12 @@ namespace AudioVideoEditor
     public sealed partial class MainWindow
     {
         /// <summary>
-        /// Here the slider value is read as seconds. The VLC-based player takes priority, and
+        /// The slider value is read as milliseconds. The VLC-based player takes priority, and
         /// MediaPlayer is used only when no VLC player exists.
         /// </summary>
         private void SeekToTimelinePosition()
         {
-            var newPosition = TimeSpan.FromSeconds(TimelineSlider.Value);
+            var newPosition = TimeSpan.FromMilliseconds(TimelineSlider.Value);
 
             if (_vlcPlayer != null)
             {

@@ -53,21 +53,19 @@ namespace AudioVideoEditor.Services
 
             void Convert(SwrContext* resampler, byte** input, int inSamples)
             {
-                while (true)
+                // The output has room for all the resampler can give for this input, so one call
+                // takes it; with no input the call drains what the resampler still holds.
+                int room = ffmpeg.swr_get_out_samples(resampler, inSamples);
+                if (room <= 0)
+                    return;
+                if (room > output.Length)
+                    output = new float[room];
+                fixed (float* outPtr = output)
                 {
-                    int converted;
-                    fixed (float* outPtr = output)
-                    {
-                        byte* outPlane = (byte*)outPtr;
-                        converted = ffmpeg.swr_convert(resampler, &outPlane, output.Length, input, inSamples);
-                        if (converted > 0)
-                            Collect(outPtr, converted);
-                    }
-                    // Repeats with no new input while the resampler still holds samples.
-                    if (converted < output.Length)
-                        break;
-                    input = null;
-                    inSamples = 0;
+                    byte* outPlane = (byte*)outPtr;
+                    int converted = ffmpeg.swr_convert(resampler, &outPlane, room, input, inSamples);
+                    if (converted > 0)
+                        Collect(outPtr, converted);
                 }
             }
 
@@ -150,15 +148,13 @@ namespace AudioVideoEditor.Services
             if (samples.Length == 0) return new float[targetWidth];
 
             float[] waveform = new float[targetWidth];
-            // Integer division drops the remainder, so trailing samples beyond samplesPerPixel *
-            // targetWidth are ignored; with fewer samples than pixels, each pixel takes one sample
-            // and the pixels past the end stay 0.
-            int samplesPerPixel = Math.Max(1, samples.Length / targetWidth);
-
+            // Pixel i takes the samples from i / targetWidth to (i + 1) / targetWidth of the
+            // whole, so the waveform spans the media; with fewer samples than pixels, a sample
+            // covers several pixels.
             for (int i = 0; i < targetWidth; i++)
             {
-                int start = i * samplesPerPixel;
-                int end = Math.Min(start + samplesPerPixel, samples.Length);
+                int start = (int)((long)i * samples.Length / targetWidth);
+                int end = Math.Max(start + 1, (int)((long)(i + 1) * samples.Length / targetWidth));
 
                 // Only positive peaks count, since max starts at 0 and samples are compared
                 // without taking the absolute value.

@@ -11,9 +11,21 @@ namespace AudioVideoEditor.Views
     /// </summary>
     public sealed partial class PreviewInformationWindow : ContentDialog
     {
+        private readonly VideoInfo _video;
+
         public PreviewInformationWindow(VideoInfo video)
         {
             InitializeComponent();
+            _video = video;
+            Refresh();
+        }
+
+        /// <summary>
+        /// Shows the media's details as they are now, for codecs probed after the window opened.
+        /// </summary>
+        public void Refresh()
+        {
+            var video = _video;
             InfoText.Text =
                 $"File: {video.FilePath}\n" +
                 $"Duration: {video.Duration:hh\\:mm\\:ss\\.fff}\n" +

@@ -53,10 +53,11 @@ public class WaveformTests
     }
 
     [Fact]
-    public void PeaksAreScaledToTheLoudest()
+    public void PeaksSpanTheWholeWidthScaledToTheLoudest()
     {
         var reduce = typeof(WaveformGenerator).GetMethod("GenerateWaveformFromSamples", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var waveform = (float[])reduce.Invoke(null, [new[] { 0.1f, 0.5f, 0.2f, 0.25f, 0f, 0f }, 3])!;
-        Assert.Equal(new[] { 1f, 0.5f, 0f }, waveform);
+        // Seven peaks over three pixels: the last pixel takes the last three, the loudest among them.
+        var waveform = (float[])reduce.Invoke(null, [new[] { 0.1f, 0.5f, 0.2f, 0.25f, 0f, 0f, 1f }, 3])!;
+        Assert.Equal(new[] { 0.5f, 0.25f, 1f }, waveform);
     }
 }
