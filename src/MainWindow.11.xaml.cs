@@ -147,7 +147,7 @@ namespace AudioVideoEditor
 
                     Format = _exportSettings.Format,
                     PlaybackRate = 1.0,
-                    ExhibitStickerSettings = _exportSettings.ExhibitStickerSettings ?? new ExhibitSticker() // never null
+                    ExhibitStickerSettings = IsExhibitStickerLicensed() ? _exportSettings.ExhibitStickerSettings ?? new ExhibitSticker() : new ExhibitSticker { Style = ExhibitStyle.None } // never null
                 };
 
                 var singleRange = new ExportSegmentRule
@@ -157,7 +157,7 @@ namespace AudioVideoEditor
                     RedactionMode = segment.SegmentRedactionMode,
                     AudioMode = segment.SegmentAudioMode,
                     PlaybackRate = Math.Max(segment.PlaybackRate, MinFrameRate()),
-                    ExhibitSticker = segment.ExhibitSticker != null
+                    ExhibitSticker = segment.ExhibitSticker != null && IsExhibitStickerLicensed()
                         ? new SegmentExhibitSticker(segment.ExhibitSticker)
                         : new SegmentExhibitSticker(),
                     VolumeBoostPercent = segment.VolumeBoostPercent,

@@ -43,7 +43,7 @@ namespace AudioVideoEditor
                     RedactionMode = s.SegmentRedactionMode,
                     AudioMode = s.SegmentAudioMode,
                     PlaybackRate = Math.Max(s.PlaybackRate, MinFrameRate()),
-                    ExhibitSticker = s.ExhibitSticker != null ? new SegmentExhibitSticker(s.ExhibitSticker) : new SegmentExhibitSticker(),
+                    ExhibitSticker = s.ExhibitSticker != null && IsExhibitStickerLicensed() ? new SegmentExhibitSticker(s.ExhibitSticker) : new SegmentExhibitSticker(),
                     VolumeBoostPercent = s.VolumeBoostPercent,
                     PreventClipping = s.PreventClipping
                 }).ToList()
@@ -262,6 +262,9 @@ namespace AudioVideoEditor
                 catch (Exception)
                 {
                 }
+                // The preview is cleared, so the project's video is opened again even when it is
+                // the one already loaded.
+                _currentVideo = null;
 
                 _batchSegments.Clear();
                 _currentlyEditingSegmentId = -1;

@@ -605,7 +605,8 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var file =  await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+            // StorageFile needs a full path; a relative one from the command line is resolved here.
+            var file =  await Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
             await LoadProject(file);
         }
         catch (Exception ex)

@@ -154,8 +154,9 @@ namespace AudioVideoEditor
 
         private void VideoPlaybackMode_Changed(object sender, RoutedEventArgs e)
         {
-            // When the playback speed feature is zero or negative, the stored rate is not changed.
-            if (FeatureManager.GetNumericFeature("playback_speed") <= 0) return;
+            // Without the playback speed feature (missing, zero or negative), the stored rate is not
+            // changed.
+            if (!IsPlaybackModeLicensed()) return;
 
             // Start at 1.0 so that a state with no option checked yields normal speed.
             double rate = 1.0;
@@ -171,7 +172,7 @@ namespace AudioVideoEditor
 
         private void SegmentPlaybackMode_Changed(object sender, RoutedEventArgs e)
         {
-            if (FeatureManager.GetNumericFeature("playback_speed") <= 0) return;
+            if (!IsPlaybackModeLicensed()) return;
 
             double rate = 1.0;
             if (SegmentPlaybackNormal?.IsChecked == true) rate = 1.0;
@@ -227,7 +228,7 @@ namespace AudioVideoEditor
             // Feature flags are read on every context switch, so panels for disabled features stay
             // collapsed in both the segment view and the full-video view.
             bool redactionAvailable = FeatureManager.IsFeatureEnabled("redaction_mode");
-            bool playbackAvailable = FeatureManager.GetNumericFeature("playback_speed") > 0;
+            bool playbackAvailable = IsPlaybackModeLicensed();
             bool stickerAvailable = FeatureManager.IsFeatureEnabled("exhibit_sticker");
 
             // A non-null segment switches the panel to per-segment controls, and null switches

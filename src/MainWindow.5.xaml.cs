@@ -348,8 +348,8 @@ namespace AudioVideoEditor {
                 PreventClipping = _exportSettings.PreventClipping,
                 Format = _exportSettings.Format,
                 PlaybackRate = Math.Max(_exportSettings.PlaybackRate, MinFrameRate()),
-                // Pass through exhibit sticker settings
-                ExhibitStickerSettings = _exportSettings.ExhibitStickerSettings ?? new ExhibitSticker()
+                // Pass through exhibit sticker settings; without the feature the export has none
+                ExhibitStickerSettings = IsExhibitStickerLicensed() ? _exportSettings.ExhibitStickerSettings ?? new ExhibitSticker() : new ExhibitSticker { Style = ExhibitStyle.None }
             };
         }
 

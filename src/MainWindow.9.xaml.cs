@@ -466,6 +466,7 @@ public sealed partial class MainWindow : Window
         openProjectAppBarButton.Icon = new SymbolIcon(Symbol.OpenLocal);
         saveProjectAppBarButton.Label = "Save Project";
         saveProjectAppBarButton.Icon = new SymbolIcon(Symbol.Save);
+        saveProjectAppBarButton.KeyboardAccelerators.Add(new KeyboardAccelerator { Key = VirtualKey.S, Modifiers = VirtualKeyModifiers.Control });
         settingsAppBarButton.Label = "Settings";
         settingsAppBarButton.Icon = new SymbolIcon(Symbol.Setting);
         CheckUpdatesButton.Label = "Check for Updates";
@@ -566,7 +567,8 @@ public sealed partial class MainWindow : Window
         editor.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         editor.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         editor.Children.Add(At(previewArea));
-        editor.Children.Add(At(transport, 1));
+        // The transport bar scrolls, as the selection bar does, when the window is too narrow for it.
+        editor.Children.Add(At(new ScrollViewer { Content = transport, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled }, 1));
         editor.Children.Add(At(timeline, 2));
         editor.Children.Add(At(new ScrollViewer { Content = selectionBar, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled }, 3));
 

@@ -64,6 +64,8 @@ namespace AudioVideoEditor
             // The canvas is cleared to fully transparent so the video frame shows through outside
             // the sticker.
             args.DrawingSession.Clear(Windows.UI.Color.FromArgb(0, 0, 0, 0));
+            // Without the exhibit_sticker feature no sticker is drawn, whatever the settings hold.
+            if (!IsExhibitStickerLicensed()) return;
 
             // A negative preview id is treated like 0, so any non-positive id shows the global
             // sticker; the id actually drawn is recorded for later comparison.
