@@ -98,9 +98,10 @@ namespace AudioVideoEditor
             };
 
             bool cancelRequested = false;
-            // Cancel only sets a flag that the loop checks before starting the next clip, so the
-            // clip already running finishes before the loop stops.
-            progressDialog.CloseButtonClick += (s, args) => cancelRequested = true;
+            // Cancel stops the clip in progress, whose partial file is removed, and the loop
+            // starts no further clip.
+            using var cancel = new CancellationTokenSource();
+            progressDialog.CloseButtonClick += (s, args) => { cancelRequested = true; cancel.Cancel(); };
             // The dialog is shown without awaiting so the export loop runs while it is open;
             // awaiting here would block until the user closed it.
             _ = progressDialog.ShowAsync();
@@ -167,11 +168,11 @@ namespace AudioVideoEditor
 
                 // A failed clip is counted and the loop moves on, so one bad segment does not stop
                 // the rest.
-                bool success = await FFmpegExporter.ExportSegmentAsync(_currentVideo.FilePath, outputPath, clipStart, clipDuration, clipExportSettings, singleRange, clipProgress);
+                bool success = await FFmpegExporter.ExportSegmentAsync(_currentVideo.FilePath, outputPath, clipStart, clipDuration, clipExportSettings, singleRange, clipProgress, cancel.Token);
 
                 if (success)
                     exportedCount++;
-                else
+                else if (!cancelRequested)
                     failedCount++;
             }
 

@@ -113,10 +113,9 @@ namespace AudioVideoEditor
                     XamlRoot = this.Content.XamlRoot
                 };
 
-                // Cancel only sets this flag; nothing passed to the exporter reads it, so closing
-                // the dialog does not stop the export.
-                bool cancelRequested = false;
-                dialog.CloseButtonClick += (sender, args) => cancelRequested = true;
+                // Cancel stops the exporter, which removes the partial file and returns false.
+                using var cancel = new CancellationTokenSource();
+                dialog.CloseButtonClick += (sender, args) => cancel.Cancel();
                 // Not awaited on purpose: awaiting would block until the dialog closed and the
                 // export would never start. The dialog is shut by Hide once the export returns.
                 dialog.ShowAsync();
@@ -144,7 +143,7 @@ namespace AudioVideoEditor
                 // Settings are rebuilt at this point instead of reusing _exportSettings directly,
                 // while the success message below still shows _exportSettings.Format.
                 _isEncoding = true;
-                bool exportSuccess = await FFmpegExporter.ExportFullVideoAsync(_currentVideo.FilePath, file.Path, BuildExportSettings(), progressReporter, batchSnapshot);
+                bool exportSuccess = await FFmpegExporter.ExportFullVideoAsync(_currentVideo.FilePath, file.Path, BuildExportSettings(), progressReporter, batchSnapshot, cancel.Token);
                 _isEncoding = false;
                 dialog.Hide();
                 
@@ -212,7 +211,7 @@ namespace AudioVideoEditor
                         await ShowMessageDialog("Export Complete", $"Video exported successfully!\n\nFile: {file.Path}\nFormat: {_exportSettings.Format}");
                     }
                 }
-                else
+                else if (!cancel.IsCancellationRequested)
                 {
                     await ShowMessageDialog("Export Failed", "FFmpeg.AutoGen failed to export the video.\n\nCheck the debug output for details.");
                 }

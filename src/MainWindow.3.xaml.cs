@@ -909,7 +909,7 @@ public sealed partial class MainWindow : Window
         
         // Apply segment-specific volume using percentage values with global enhancement
         var currentVolume = segment != null ? segment.VolumeBoostPercent * _exportSettings.VolumeBoostPercent : _exportSettings.VolumeBoostPercent;
-        if (_isMuted) currentVolume = 0;
+        if (_isMuted || isMuted) currentVolume = 0;
 
         // Apply volume
         if (Math.Abs(currentVolume - _vlcPlayer.GetVolume()) > 0.001)
@@ -938,9 +938,8 @@ public sealed partial class MainWindow : Window
         // Handle audio mute state changes
         if (isMuted && !_previewAudioSilenced)
         {
-            // Silence is applied after the volume step above, so it overrides it. Because the
-            // earlier step runs on every update, a silenced segment can still be changed again on
-            // the next tick.
+            // The volume step above holds a silenced segment at 0 on every update; entering it is
+            // recorded here so that leaving it restores the volume.
             _vlcPlayer.SetVolume(0.0f);
             _previewAudioSilenced = true;
         }

@@ -26,11 +26,12 @@ namespace AudioVideoEditor.Services
         /// from 0 to 1.
         /// </summary>
         private static bool RunAdvancedExport(string inputPath, string outputPath, TimeSpan? startTime, TimeSpan? duration,
-            ExportSettings settings, List<ExportSegment> exportSegments, IProgress<double>? progress)
+            ExportSettings settings, List<ExportSegment> exportSegments, IProgress<double>? progress, CancellationToken cancellationToken)
         {
             try
             {
-                bool ok = Render(inputPath, outputPath, startTime, duration, settings, exportSegments, progress, CancellationToken.None, false);
+                // A cancelled export returns false, so its partial file is removed below.
+                bool ok = Render(inputPath, outputPath, startTime, duration, settings, exportSegments, progress, cancellationToken, false);
                 if (!ok)
                 {
                     try { if (File.Exists(outputPath)) File.Delete(outputPath); } catch { }
@@ -114,6 +115,10 @@ namespace AudioVideoEditor.Services
 
                 // The real duration clamps the open last segment of a full export.
                 var realDuration = inCtx->duration > 0 ? TimeSpan.FromSeconds(inCtx->duration / (double)ffmpeg.AV_TIME_BASE) : TimeSpan.MaxValue;
+                // Segment times count from the start of the media, frame times from the input's
+                // start time (not 0 in MPEG-TS and others), so that is taken off every frame time.
+                long startTs = inCtx->start_time != ffmpeg.AV_NOPTS_VALUE ? inCtx->start_time : 0;
+                double t0 = startTs / (double)ffmpeg.AV_TIME_BASE;
                 var segments = CorrectExportSegements(exportSegments, realDuration);
 
                 var rangeStart = startTime ?? TimeSpan.Zero;
@@ -193,8 +198,9 @@ namespace AudioVideoEditor.Services
                     if (encoder == null) encoder = ffmpeg.avcodec_find_encoder(AVCodecID.AV_CODEC_ID_H264);
                     if (encoder == null) throw new Exception("Cannot find an H.264 encoder");
                     vEnc = ffmpeg.avcodec_alloc_context3(encoder);
-                    vEnc->width = vDec->width;
-                    vEnc->height = vDec->height;
+                    // yuv420p needs even dimensions; the graph's scale step makes the picture fit.
+                    vEnc->width = vDec->width & ~1;
+                    vEnc->height = vDec->height & ~1;
                     vEnc->sample_aspect_ratio = vDec->sample_aspect_ratio;
                     vEnc->pix_fmt = AVPixelFormat.AV_PIX_FMT_YUV420P;
                     vEnc->framerate = rate;
@@ -226,7 +232,7 @@ namespace AudioVideoEditor.Services
                     }
                     int counterClockwise = (360 - clockwise) % 360;
 
-                    // buffer -> format -> one overlay per sticker segment -> buffersink
+                    // buffer -> scale -> format -> one overlay per sticker segment -> buffersink
                     vGraph = ffmpeg.avfilter_graph_alloc();
                     var sar = vDec->sample_aspect_ratio.num > 0 ? vDec->sample_aspect_ratio : new AVRational { num = 1, den = 1 };
                     string bufferArgs = string.Format(CultureInfo.InvariantCulture, "video_size={0}x{1}:pix_fmt={2}:time_base={3}/{4}:pixel_aspect={5}/{6}",
@@ -236,9 +242,15 @@ namespace AudioVideoEditor.Services
                     ret = ffmpeg.avfilter_graph_create_filter(&newSrc, ffmpeg.avfilter_get_by_name("buffer"), "in", bufferArgs, null, vGraph);
                     if (ret < 0) throw new Exception("Video buffer source failed: " + ErrStr(ret));
                     vSrc = newSrc;
+                    AVFilterContext* scaleCtx = null;
+                    ret = ffmpeg.avfilter_graph_create_filter(&scaleCtx, ffmpeg.avfilter_get_by_name("scale"), "to_even",
+                        string.Format(CultureInfo.InvariantCulture, "w={0}:h={1}", vEnc->width, vEnc->height), null, vGraph);
+                    if (ret < 0) throw new Exception("Video scale filter failed: " + ErrStr(ret));
+                    ret = ffmpeg.avfilter_link(vSrc, 0, scaleCtx, 0);
+                    if (ret < 0) throw new Exception("Video link failed: " + ErrStr(ret));
                     ret = ffmpeg.avfilter_graph_create_filter(&fmtCtx, ffmpeg.avfilter_get_by_name("format"), "to_yuv420p", "pix_fmts=yuv420p", null, vGraph);
                     if (ret < 0) throw new Exception("Video format filter failed: " + ErrStr(ret));
-                    ret = ffmpeg.avfilter_link(vSrc, 0, fmtCtx, 0);
+                    ret = ffmpeg.avfilter_link(scaleCtx, 0, fmtCtx, 0);
                     if (ret < 0) throw new Exception("Video link failed: " + ErrStr(ret));
                     AVFilterContext* last = fmtCtx;
                     for (int i = 0; i < kept.Count; i++)
@@ -248,7 +260,7 @@ namespace AudioVideoEditor.Services
                             continue;
                         AVFilterContext* overlay = null;
                         ret = ffmpeg.avfilter_graph_create_filter(&overlay, ffmpeg.avfilter_get_by_name("overlay"), $"sticker{i}",
-                            OverlayArgs(seg.ExhibitSticker, counterClockwise, segStart[i], segEnd[i]), null, vGraph);
+                            OverlayArgs(seg.ExhibitSticker, counterClockwise, segStart[i] + t0, segEnd[i] + t0), null, vGraph);
                         if (ret < 0) throw new Exception("Sticker overlay failed: " + ErrStr(ret));
                         ret = ffmpeg.avfilter_link(last, 0, overlay, 0);
                         if (ret < 0) throw new Exception("Sticker overlay link failed: " + ErrStr(ret));
@@ -284,7 +296,7 @@ namespace AudioVideoEditor.Services
 
                 if (rangeStart > TimeSpan.Zero)
                 {
-                    long target = (long)(rangeStart.TotalSeconds * ffmpeg.AV_TIME_BASE);
+                    long target = startTs + (long)(rangeStart.TotalSeconds * ffmpeg.AV_TIME_BASE);
                     ffmpeg.av_seek_frame(inCtx, -1, target, ffmpeg.AVSEEK_FLAG_BACKWARD);
                 }
 
@@ -307,7 +319,7 @@ namespace AudioVideoEditor.Services
                 {
                     while (ffmpeg.av_buffersink_get_frame(vSink, filtered) >= 0)
                     {
-                        double t = filtered->pts * ffmpeg.av_q2d(vIn->time_base);
+                        double t = filtered->pts * ffmpeg.av_q2d(vIn->time_base) - t0;
                         int i = SegmentAt(t);
                         if (i >= 0)
                         {
@@ -418,7 +430,7 @@ namespace AudioVideoEditor.Services
 
                 void HandleAudioFrame(AVFrame* f)
                 {
-                    double t = f->best_effort_timestamp * ffmpeg.av_q2d(aIn->time_base);
+                    double t = f->best_effort_timestamp * ffmpeg.av_q2d(aIn->time_base) - t0;
                     if (t >= rangeEnd.TotalSeconds) { audioDone = true; return; }
                     int i = SegmentAt(t);
                     if (i < 0) return;
@@ -459,7 +471,7 @@ namespace AudioVideoEditor.Services
 
                 void HandleVideoFrame(AVFrame* f)
                 {
-                    double t = f->best_effort_timestamp * ffmpeg.av_q2d(vIn->time_base);
+                    double t = f->best_effort_timestamp * ffmpeg.av_q2d(vIn->time_base) - t0;
                     if (t >= rangeEnd.TotalSeconds) { videoDone = true; return; }
                     int i = SegmentAt(t);
                     if (i < 0) return;

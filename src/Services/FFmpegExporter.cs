@@ -57,7 +57,7 @@ namespace AudioVideoEditor.Services
                     PlaybackRate = 1.0,
                     ExhibitSticker = new SegmentExhibitSticker(exportSettings.ExhibitStickerSettings),
                     VolumeBoostPercent = 1.0,
-                    PreventClipping = true
+                    PreventClipping = exportSettings.PreventClipping
                 });
                 return exportSegments;
             }
@@ -99,7 +99,7 @@ namespace AudioVideoEditor.Services
                         PlaybackRate = 1.0,
                         ExhibitSticker = new SegmentExhibitSticker(exportSettings.ExhibitStickerSettings),
                         VolumeBoostPercent = 1.0,
-                        PreventClipping = true
+                        PreventClipping = exportSettings.PreventClipping
                     });
                 }
 
@@ -124,7 +124,7 @@ namespace AudioVideoEditor.Services
                             RedactionMode = segment.RedactionMode,
                             AudioMode = segment.AudioMode,
                             PlaybackRate = segment.PlaybackRate,
-                            ExhibitSticker = segment.ExhibitSticker.Enabled ? segment.ExhibitSticker : new SegmentExhibitSticker(exportSettings.ExhibitStickerSettings),
+                            ExhibitSticker = UsesOwnSticker(segment.ExhibitSticker) ? segment.ExhibitSticker : new SegmentExhibitSticker(exportSettings.ExhibitStickerSettings),
                             VolumeBoostPercent = segment.VolumeBoostPercent,
                             PreventClipping = segment.PreventClipping
                         });
@@ -147,12 +147,18 @@ namespace AudioVideoEditor.Services
                     PlaybackRate = 1.0,
                     ExhibitSticker = new SegmentExhibitSticker(exportSettings.ExhibitStickerSettings),
                     VolumeBoostPercent = 1.0,
-                    PreventClipping = true
+                    PreventClipping = exportSettings.PreventClipping
                 });
             }
 
             return exportSegments;
         }
+
+        /// <summary>
+        /// As the preview draws it: a segment's own sticker only when it is enabled and has a
+        /// style; otherwise the whole video's sticker.
+        /// </summary>
+        private static bool UsesOwnSticker(SegmentExhibitSticker sticker) => sticker.Enabled && sticker.Style != ExhibitStyle.None;
 
         /// <summary>
         /// This clamps segments to [0, duration] and drops empty ones. Unlike ParseSegments it
@@ -184,14 +190,16 @@ namespace AudioVideoEditor.Services
             TimeSpan? duration,
             ExportSettings settings,
             List<ExportSegment> exportSegments,
-            IProgress<double>? progress = null
+            IProgress<double>? progress = null,
+            CancellationToken cancellationToken = default
         )
         {
             return Task.Run(() => RunAdvancedExport(
                 inputPath, outputPath, startTime, duration,
                 settings,
                 exportSegments,
-                progress));
+                progress,
+                cancellationToken));
         }
 
         // Single segment export
@@ -202,7 +210,8 @@ namespace AudioVideoEditor.Services
             TimeSpan? duration,
             ExportSettings settings,
             ExportSegmentRule segmentRule,
-            IProgress<double>? progress = null
+            IProgress<double>? progress = null,
+            CancellationToken cancellationToken = default
         )
         {
             var exportSegment = new ExportSegment
@@ -212,7 +221,7 @@ namespace AudioVideoEditor.Services
                 RedactionMode = segmentRule.RedactionMode == SegmentRedactionMode.Trim ? SegmentRedactionMode.Keep : segmentRule.RedactionMode,
                 AudioMode = segmentRule.AudioMode,
                 PlaybackRate = segmentRule.PlaybackRate,
-                ExhibitSticker = segmentRule.ExhibitSticker.Enabled ? segmentRule.ExhibitSticker : new SegmentExhibitSticker(settings.ExhibitStickerSettings),
+                ExhibitSticker = UsesOwnSticker(segmentRule.ExhibitSticker) ? segmentRule.ExhibitSticker : new SegmentExhibitSticker(settings.ExhibitStickerSettings),
                 VolumeBoostPercent = segmentRule.VolumeBoostPercent,
                 PreventClipping = segmentRule.PreventClipping
             };
@@ -241,12 +250,13 @@ namespace AudioVideoEditor.Services
                 inputPath, outputPath, startTime, duration,
                 settings,
                 [exportSegment],
-                progress
+                progress,
+                cancellationToken
             );
         }
 
         // Full Export
-        public static Task<bool> ExportFullVideoAsync(string inputPath, string outputPath, ExportSettings settings, IProgress<double>? progress = null, List<ExportSegmentRule>? segmentRules = null)
+        public static Task<bool> ExportFullVideoAsync(string inputPath, string outputPath, ExportSettings settings, IProgress<double>? progress = null, List<ExportSegmentRule>? segmentRules = null, CancellationToken cancellationToken = default)
         {
             // The rules are parsed against TimeSpan.MaxValue, so they are not clamped to the real
             // length.
@@ -282,7 +292,8 @@ namespace AudioVideoEditor.Services
                 inputPath, outputPath, null, null,
                 settings,
                 exportSegments,
-                progress
+                progress,
+                cancellationToken
             );
         }
 

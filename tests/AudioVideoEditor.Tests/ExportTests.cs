@@ -23,9 +23,12 @@ public class ExportSegmentTests
             Rule(10, 20, SegmentRedactionMode.Trim),
             Rule(45, 55, SegmentRedactionMode.Keep, rate: 2),
         };
+        // "Custom" left at style None: the whole video's sticker, as the preview shows it.
+        rules[2].ExhibitSticker = new SegmentExhibitSticker { Enabled = true };
+        var settings = new ExportSettings { PreventClipping = false, ExhibitStickerSettings = new ExhibitSticker { Style = ExhibitStyle.Exhibit } };
 
         // As ExportFullVideoAsync parses them: against an open end.
-        var segments = ParseSegments(rules, new ExportSettings(), TimeSpan.MaxValue);
+        var segments = ParseSegments(rules, settings, TimeSpan.MaxValue);
 
         Assert.Equal(new[] { (S(0), S(10)), (S(20), S(40)), (S(40), S(50)), (S(50), S(55)), (S(55), TimeSpan.MaxValue) },
             segments.Select(s => (s.Start, s.End)));
@@ -34,6 +37,9 @@ public class ExportSegmentTests
         Assert.Equal(2.0, segments[3].PlaybackRate);
         Assert.DoesNotContain(segments, s => s.RedactionMode == SegmentRedactionMode.Trim);
         Assert.Equal(SegmentRedactionMode.Keep, segments[1].RedactionMode);
+        Assert.Equal(ExhibitStyle.Exhibit, segments[3].ExhibitSticker.Style);
+        // Outside any segment the whole video's Prevent clipping holds; a segment keeps its own.
+        Assert.Equal((false, true), (segments[1].PreventClipping, segments[3].PreventClipping));
 
         segments[2] = segments[2] with { PreRenderedStickerPath = "sticker.png" };
         var corrected = CorrectExportSegements(segments.Select(s => s with { }).ToList(), S(52));
