@@ -104,7 +104,7 @@ namespace AudioVideoEditor
             progressDialog.CloseButtonClick += (s, args) => { cancelRequested = true; cancel.Cancel(); };
             // The dialog is shown without awaiting so the export loop runs while it is open;
             // awaiting here would block until the user closed it.
-            _ = progressDialog.ShowAsync();
+            var progressTask = progressDialog.ShowAsync();
 
             // The loop also stops on cancel, leaving later segments unexported; the summary
             // reports them as remaining.
@@ -177,8 +177,9 @@ namespace AudioVideoEditor
             }
 
             _isEncoding = false;
-            // Close the progress dialog before showing results
+            // Close the progress dialog, and wait until it has closed, before showing results
             progressDialog.Hide();
+            await progressTask;
 
             // --- Build result message ---
             string resultTitle;

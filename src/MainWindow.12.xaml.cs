@@ -118,7 +118,7 @@ namespace AudioVideoEditor
                 dialog.CloseButtonClick += (sender, args) => cancel.Cancel();
                 // Not awaited on purpose: awaiting would block until the dialog closed and the
                 // export would never start. The dialog is shut by Hide once the export returns.
-                dialog.ShowAsync();
+                var dialogTask = dialog.ShowAsync();
 
                 // System.Progress captures the context it was created on, and the UI update is
                 // still marshalled through DispatcherQueue. This way the bar and text stay on the
@@ -145,7 +145,9 @@ namespace AudioVideoEditor
                 _isEncoding = true;
                 bool exportSuccess = await FFmpegExporter.ExportFullVideoAsync(_currentVideo.FilePath, file.Path, BuildExportSettings(), progressReporter, batchSnapshot, cancel.Token);
                 _isEncoding = false;
+                // The result dialog below can open only once this one has closed.
                 dialog.Hide();
+                await dialogTask;
                 
                 if (exportSuccess)
                 {

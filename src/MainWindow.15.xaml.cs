@@ -200,8 +200,10 @@ namespace AudioVideoEditor
                 finally
                 {
                     // Runs even if a frame throws, so the progress dialog never stays open over
-                    // the error message shown by the outer catch.
+                    // the error message shown by the outer catch. Its ShowAsync is awaited, so the
+                    // dialog has closed before the next one opens.
                     progressDialog.Hide();
+                    await progressTask;
 
                     // Resume playback if it was playing
                     if (wasPlaying && !cancelRequested)

@@ -648,10 +648,11 @@ namespace AudioVideoEditor
             try
             {
                 var file = await openPicker.PickSingleFileAsync();
-                if (file != null)
+                // Choosing the file that is already loaded keeps its project. Other media resets
+                // the project before loading, so it never inherits segments or trim points from
+                // the previous file.
+                if (file != null && file.Path != _currentVideo?.FilePath)
                 {
-                    // The project is reset before loading, so the new media never inherits
-                    // segments or trim points from the previous file.
                     CreateNewProjectForMedia(file.Name);
                     await LoadVideoFile(file);
                 }
@@ -919,20 +920,21 @@ namespace AudioVideoEditor
 
             try
             {
-                // Rendering also runs when the canvas is loaded, in case it has no width yet at
-                // this point.
-                TimelineCanvas.Loaded += (s, e) => 
-                {
-                    RenderTimelineLabels();
-                    RenderTimelineTicks();
-                };
                 TimelineCanvas.OpacityTransition = new Microsoft.UI.Xaml.ScalarTransition
                 {
                     Duration = TimeSpan.FromMilliseconds(120)
                 };
-                // The debounce timer is created once and reused across loads.
+                // The debounce timer and the canvas handlers are created once and reused across
+                // loads.
                 if (_timelineResizeDebounceTimer == null)
                 {
+                    // Rendering also runs when the canvas is loaded, in case it has no width yet
+                    // at this point.
+                    TimelineCanvas.Loaded += (s, e) => 
+                    {
+                        RenderTimelineLabels();
+                        RenderTimelineTicks();
+                    };
                     _timelineResizeDebounceTimer = new DispatcherTimer
                     {
                         Interval = TimeSpan.FromMilliseconds(150)
@@ -951,16 +953,16 @@ namespace AudioVideoEditor
                         }
                         TimelineCanvas.Opacity = 1.0;
                     };
+                    TimelineCanvas.SizeChanged += (s, e) => 
+                    {
+                        // While resizing, the canvas fades to 0.1 opacity. Each size change
+                        // restarts the 150 ms timer, so rendering happens once after resizing
+                        // stops, and its tick restores full opacity.
+                        TimelineCanvas.Opacity = 0.1;
+                        _timelineResizeDebounceTimer.Stop();
+                        _timelineResizeDebounceTimer.Start();
+                    };
                 }
-                TimelineCanvas.SizeChanged += (s, e) => 
-                {
-                    // While resizing, the canvas fades to 0.1 opacity. Each size change restarts
-                    // the 150 ms timer, so rendering happens once after resizing stops, and its
-                    // tick restores full opacity.
-                    TimelineCanvas.Opacity = 0.1;
-                    _timelineResizeDebounceTimer.Stop();
-                    _timelineResizeDebounceTimer.Start();
-                };
                 // If the canvas is already laid out, labels and ticks are drawn immediately.
                 if (TimelineCanvas.ActualWidth > 0)
                 {

@@ -91,6 +91,8 @@ namespace AudioVideoEditor
             };
 
             _batchSegments.Add(newSegment);
+            UpdateBatchSegmentsUI();
+            MarkProjectAsModified();
         }
 
 

@@ -126,7 +126,7 @@ namespace AudioVideoEditor
             try { if (JpegQualityValueText!= null) JpegQualityValueText.Text = $"{(int)e.NewValue}%"; } catch { }
         }
 
-        private async void CopyFormatButton_Click(object sender, RoutedEventArgs e)
+        private void CopyFormatButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -136,15 +136,12 @@ namespace AudioVideoEditor
                 // input.
                 dataPackage.SetText(PasteFormatBox?.Text?? string.Empty);
                 Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dataPackage);
-                // Visual feedback: show a simple content dialog.
+                // Visual feedback: a flyout at the button, since only one ContentDialog may be
+                // open at a time and this dialog is open.
                 if (this.XamlRoot!= null)
                 {
-                    // Opening this while the settings dialog is open can throw, since only one
-                    // ContentDialog may be open per thread; the catch below swallows that.
-                    var msg = new ContentDialog { Title = "Copied", Content = "Paste format copied to clipboard. You can paste it into the 'Paste List' dialog to add segments quickly." };
-                    msg.CloseButtonText = "OK";
-                    msg.XamlRoot = this.XamlRoot;
-                    await msg.ShowAsync();
+                    var msg = new Flyout { Content = new TextBlock { Text = "Paste format copied to clipboard. You can paste it into the 'Paste List' dialog to add segments quickly.", TextWrapping = TextWrapping.Wrap, MaxWidth = 320 } };
+                    msg.ShowAt((FrameworkElement)sender);
                 }
             }
             catch (Exception) { }

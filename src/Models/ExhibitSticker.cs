@@ -304,8 +304,9 @@ namespace AudioVideoEditor.Models
             CanvasDevice device = CanvasDevice.GetSharedDevice();
             System.Drawing.Size stickerSize = GetStickerSize();
             // The render target covers the whole video frame, so the result is a transparent
-            // frame-sized overlay with the sticker at its placement.
-            CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)videoInfo.Width, (float)videoInfo.Height, 72f);
+            // frame-sized overlay with the sticker at its placement. At 96 DPI one DIP is one
+            // pixel, so the overlay has the frame's pixel size. It is freed on every return.
+            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)videoInfo.Width, (float)videoInfo.Height, 96f);
 
             using (CanvasDrawingSession session = renderTarget.CreateDrawingSession())
             {
@@ -393,7 +394,8 @@ namespace AudioVideoEditor.Models
         {
             CanvasDevice device = CanvasDevice.GetSharedDevice();
             System.Drawing.Size stickerSize = GetStickerSize();
-            CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)stickerSize.Width, (float)stickerSize.Height, 72f);
+            // At 96 DPI one DIP is one pixel, so the PNG has the sticker's size in pixels.
+            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)stickerSize.Width, (float)stickerSize.Height, 96f);
 
             using (CanvasDrawingSession session = renderTarget.CreateDrawingSession())
             {
@@ -442,10 +444,12 @@ namespace AudioVideoEditor.Models
                             using (CanvasDrawingSession offscreenSession = offscreen.CreateDrawingSession())
                             {
                                 // The nested call passes ratio 1, so it takes the direct path and
-                                // cannot recurse again; its failure is ignored and a blank
-                                // offscreen image is still drawn. It applies Opacity, so the
-                                // result is drawn here at full opacity.
-                                DrawStickerOnCanvas(device, offscreenSession, new Rect(0d, 0d, unscaledWidth, unscaledHeight), 1f);
+                                // cannot recurse again; its failure is this call's failure. It
+                                // applies Opacity, so the result is drawn here at full opacity.
+                                if (!DrawStickerOnCanvas(device, offscreenSession, new Rect(0d, 0d, unscaledWidth, unscaledHeight), 1f))
+                                {
+                                    return false;
+                                }
                             }
                             Rect sourceRect = new Rect(0f, 0f, (float)offscreen.SizeInPixels.Width, (float)offscreen.SizeInPixels.Height);
                             ds.DrawImage(offscreen, destRect, sourceRect, 1f, CanvasImageInterpolation.HighQualityCubic);

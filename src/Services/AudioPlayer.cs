@@ -18,6 +18,7 @@ namespace AudioVideoEditor.Services
         private SourceVoice? _sourceVoice;
         private WaveFormat? _waveFormat;
         private bool _isPlaying;
+        private bool _isPaused;
         private bool _isDisposed;
         private ConcurrentQueue<AudioBufferData> _audioQueue = new ConcurrentQueue<AudioBufferData>();
         private const int MAX_QUEUED_BUFFERS = 8; // Maximum number of buffers to queue
@@ -104,8 +105,8 @@ namespace AudioVideoEditor.Services
                     Handle = dataHandle
                 });
 
-                // Start playback when we have enough buffers queued
-                if (!_isPlaying && _sourceVoice.State.BuffersQueued >= MIN_QUEUED_BUFFERS)
+                // Start playback when we have enough buffers queued, unless paused by Pause
+                if (!_isPlaying && !_isPaused && _sourceVoice.State.BuffersQueued >= MIN_QUEUED_BUFFERS)
                 {
                     _sourceVoice.Start();
                     _isPlaying = true;
@@ -165,6 +166,7 @@ namespace AudioVideoEditor.Services
         /// </summary>
         public void Play()
         {
+            _isPaused = false;
             if (_sourceVoice != null && !_isPlaying)
             {
                 _sourceVoice.Start();
@@ -177,6 +179,8 @@ namespace AudioVideoEditor.Services
         /// </summary>
         public void Pause()
         {
+            // Held until Play: submitted chunks do not start playback again.
+            _isPaused = true;
             if (_sourceVoice != null && _isPlaying)
             {
                 _sourceVoice.Stop();

@@ -54,6 +54,11 @@ public partial class FFmpegVideoPlayer : IDisposable
     private CancellationTokenSource? _playbackCancellation;
     private Timer? _playbackTimer;
     private Task? _audioDecodingTask;
+    private Task? _playbackTask;
+    // Both loops read the one demuxer: a packet of the other loop's stream is queued for it, not
+    // dropped.
+    private readonly ConcurrentQueue<IntPtr> _pendingVideoPackets = new ConcurrentQueue<IntPtr>();
+    private readonly ConcurrentQueue<IntPtr> _pendingAudioPackets = new ConcurrentQueue<IntPtr>();
     private readonly object _audioLock = new object();
     private readonly object _seekLock = new object();
     private readonly object _decodeLock = new object();
@@ -235,7 +240,7 @@ public partial class FFmpegVideoPlayer : IDisposable
         }
 
         // Start video playback loop
-        _ = Task.Run(() => PlaybackLoop(_playbackCancellation.Token));
+        _playbackTask = Task.Run(() => PlaybackLoop(_playbackCancellation.Token));
 
         // Start audio decoding in parallel if audio stream exists
         if (HasAudio && _audioPlayer != null)
@@ -309,6 +314,18 @@ public partial class FFmpegVideoPlayer : IDisposable
             {
                 // Ignore audio stop errors
             }
+
+            // The video loop is waited for the same way, so nothing it decodes with is freed
+            // under it.
+            try
+            {
+                _playbackTask?.Wait(1000);
+            }
+            catch (Exception)
+            {
+                // Ignore cancellation and loop exceptions
+            }
+            _playbackTask = null;
 
             // Wait for audio decoding task with timeout
             if (_audioDecodingTask != null)
@@ -384,6 +401,7 @@ public partial class FFmpegVideoPlayer : IDisposable
                 // lock-order deadlocks.
                 lock (_decodeLock)
                 {
+                    ClearPendingPackets();
                     // Flush codec buffers without locking _audioLock to avoid deadlock
                     // Wrap in try-catch as flush can fail if native buffers are in use
                     if (_videoCodecContext != null)
@@ -466,6 +484,7 @@ public partial class FFmpegVideoPlayer : IDisposable
                 {
                     lock (_decodeLock)
                     {
+                        ClearPendingPackets();
                         if (_videoCodecContext != null)
                         {
                             try
@@ -541,12 +560,21 @@ public partial class FFmpegVideoPlayer : IDisposable
     {
         // Seek back by a small amount and decode forward
         var frameTime = TimeSpan.FromSeconds(1.0 / _frameRate);
+        var target = _currentPosition - frameTime;
         var newPosition = _currentPosition - frameTime * 2; // Go back a bit more to be safe
         if (newPosition < TimeSpan.Zero)
             newPosition = TimeSpan.Zero;
 
-        // Seek already decodes one frame, so this second decode moves one frame further on.
-        return Seek(newPosition) && DecodeNextFrame();
+        // Seek lands on a keyframe at or before newPosition, which can be far back, and decodes
+        // it; decoding goes on until the frame before the one shown.
+        if (!Seek(newPosition))
+            return false;
+        while (_currentPosition < target - frameTime / 2)
+        {
+            if (!DecodeNextFrame())
+                return false;
+        }
+        return true;
     }
 
     /// <summary>
@@ -683,7 +711,8 @@ public partial class FFmpegVideoPlayer : IDisposable
                     int ret;
                     // av_read_frame is called on the shared format context from both the video
                     // path and the audio loop, so every read on either side takes _audioLock. Only
-                    // the read itself is locked, not the decode that follows.
+                    // the read itself is locked, not the decode that follows. A video packet the
+                    // audio loop has read comes first.
                     lock (_audioLock)
                     {
                         if (_formatContext == null)
@@ -691,17 +720,21 @@ public partial class FFmpegVideoPlayer : IDisposable
                             return false;
                         }
                         // Read packet
-                        ret = ffmpeg.av_read_frame(_formatContext, _packet);
+                        ret = TakePendingPacket(_pendingVideoPackets, _packet) ? 0 : ffmpeg.av_read_frame(_formatContext, _packet);
                     }
                     if (ret < 0)
                     {
                         if (ret == ffmpeg.AVERROR_EOF)
                         {
-                            // End of file reached
+                            // End of file reached: the blank packet goes to the decoder as the
+                            // flush packet, so the frames it still holds are drained and shown.
+                            _packet->stream_index = _videoStreamIndex;
+                        }
+                        else
+                        {
+                            // Error reading frame (but not EOF) - just return false
                             return false;
                         }
-                        // Error reading frame (but not EOF) - just return false
-                        return false;
                     }
 
                     // Check if this is a video packet
@@ -731,9 +764,10 @@ public partial class FFmpegVideoPlayer : IDisposable
                             return false;
                         }
                         
-                        // EAGAIN means the decoder is still holding output. Reading that output
-                        // below is still valid, so only other errors skip the packet.
-                        if (ret < 0 && ret != ffmpeg.AVERROR(ffmpeg.EAGAIN))
+                        // EAGAIN means the decoder is still holding output, and EOF that it is
+                        // being drained. Reading that output below is still valid, so only other
+                        // errors skip the packet.
+                        if (ret < 0 && ret != ffmpeg.AVERROR(ffmpeg.EAGAIN) && ret != ffmpeg.AVERROR_EOF)
                         {
                             ffmpeg.av_packet_unref(_packet);
                             // Continue to next packet instead of failing
@@ -796,7 +830,12 @@ public partial class FFmpegVideoPlayer : IDisposable
                     }
                     else
                     {
-                        // Not a video packet - audio is read by the dedicated audio decoder
+                        // Not a video packet - audio goes to the dedicated audio decoder while it
+                        // runs
+                        if (_packet->stream_index == _audioStreamIndex && _audioDecodingTask != null)
+                        {
+                            _pendingAudioPackets.Enqueue((IntPtr)ffmpeg.av_packet_clone(_packet));
+                        }
                         ffmpeg.av_packet_unref(_packet);
                     }
                 }
@@ -857,8 +896,8 @@ public partial class FFmpegVideoPlayer : IDisposable
                         if (_formatContext == null)
                             break;
                         
-                        // Read packet
-                        ret = ffmpeg.av_read_frame(_formatContext, audioPacket);
+                        // Read packet, an audio packet the video path has read first
+                        ret = TakePendingPacket(_pendingAudioPackets, audioPacket) ? 0 : ffmpeg.av_read_frame(_formatContext, audioPacket);
                     }
                     
                     if (ret < 0)
@@ -879,6 +918,10 @@ public partial class FFmpegVideoPlayer : IDisposable
                     if (audioPacket->stream_index == _audioStreamIndex)
                     {
                         DecodeAudioPacket(audioPacket);
+                    }
+                    else if (audioPacket->stream_index == _videoStreamIndex)
+                    {
+                        _pendingVideoPackets.Enqueue((IntPtr)ffmpeg.av_packet_clone(audioPacket));
                     }
 
                     ffmpeg.av_packet_unref(audioPacket);
@@ -961,6 +1004,35 @@ public partial class FFmpegVideoPlayer : IDisposable
             _audioCodecContext = null;
         }
         return false;
+    }
+
+    /// <summary>
+    /// Moves the oldest packet of <paramref name="queue"/> into <paramref name="packet"/>; false
+    /// when none waits.
+    /// </summary>
+    private static unsafe bool TakePendingPacket(ConcurrentQueue<IntPtr> queue, AVPacket* packet)
+    {
+        if (!queue.TryDequeue(out var pending))
+            return false;
+        var pendingPacket = (AVPacket*)pending;
+        ffmpeg.av_packet_move_ref(packet, pendingPacket);
+        ffmpeg.av_packet_free(&pendingPacket);
+        return true;
+    }
+
+    /// <summary>
+    /// Frees the packets that wait for either loop, as after a seek they belong to the old place.
+    /// </summary>
+    private unsafe void ClearPendingPackets()
+    {
+        foreach (var queue in new[] { _pendingVideoPackets, _pendingAudioPackets })
+        {
+            while (queue.TryDequeue(out var pending))
+            {
+                var pendingPacket = (AVPacket*)pending;
+                ffmpeg.av_packet_free(&pendingPacket);
+            }
+        }
     }
 
     /// <summary>
@@ -1225,6 +1297,7 @@ public partial class FFmpegVideoPlayer : IDisposable
         {
             // Ignore stop errors during close
         }
+        ClearPendingPackets();
 
         // Close audio player first with safety checks
         if (_audioPlayer != null)
@@ -1369,6 +1442,9 @@ public partial class FFmpegVideoPlayer : IDisposable
 
         _frameBuffer = null;
         _audioBuffer = null;
+        // The next file's streams are looked up afresh.
+        _videoStreamIndex = -1;
+        _audioStreamIndex = -1;
     }
 
     private unsafe string GetErrorMessage(int error)

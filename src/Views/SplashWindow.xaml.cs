@@ -50,9 +50,9 @@ internal sealed partial class SplashWindow : Window
             appWindow.Resize(new SizeInt32(SplashWidth, SplashHeight));
 
             var displayArea = DisplayArea.GetFromWindowId(windowId, DisplayAreaFallback.Nearest);
-            // Centres in the work area, e.g. 1920 wide gives (1920 - 880) / 2 = 520.
-            var x = (displayArea.WorkArea.Width - SplashWidth) / 2;
-            var y = (displayArea.WorkArea.Height - SplashHeight) / 2;
+            // Centres in the work area, e.g. 1920 wide at X 0 gives (1920 - 880) / 2 = 520.
+            var x = displayArea.WorkArea.X + (displayArea.WorkArea.Width - SplashWidth) / 2;
+            var y = displayArea.WorkArea.Y + (displayArea.WorkArea.Height - SplashHeight) / 2;
             appWindow.Move(new PointInt32(x, y));
         }
         catch { }

@@ -172,12 +172,21 @@ namespace AudioVideoEditor.Views
                 UpdateCoordinator.Instance.SetFailed("No download URL provided.");
                 return;
             }
+            // Without a SHA256 the download cannot be verified, so nothing is installed.
+            if (string.IsNullOrWhiteSpace(_result.Sha256))
+            {
+                UpdateCoordinator.Instance.SetFailed("No SHA256 provided; the update cannot be verified.");
+                return;
+            }
 
             var coordinator = UpdateCoordinator.Instance;
 
             try
             {
-                string fileName = Path.GetFileName(_result.DownloadUrl);
+                // The name comes from the address's path, without its query string; an address
+                // that ends in no name gets a default one.
+                string fileName = Path.GetFileName(new Uri(_result.DownloadUrl).LocalPath);
+                if (string.IsNullOrEmpty(fileName)) fileName = "AudioVideoEditorUpdate.exe";
                 string tempFile = Path.Combine(Path.GetTempPath(), fileName);
 
                 // ── Download with per-chunk progress (driven via coordinator) ──
