@@ -35,13 +35,13 @@ internal sealed partial class LicenseWindow : Window
     {
         try
         {
-            // Centring uses work-area size only, so on a monitor whose work area has a non-zero
-            // origin the window sits offset from centre.
+            // Centred in the work area, from its origin, as on a monitor whose work area does not
+            // start at 0.
             ExtendsContentIntoTitleBar = true;
             AppWindow.Resize(new SizeInt32(640, 420));
             var displayArea = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Nearest);
-            var x = (displayArea.WorkArea.Width - 640) / 2;
-            var y = (displayArea.WorkArea.Height - 420) / 2;
+            var x = displayArea.WorkArea.X + (displayArea.WorkArea.Width - 640) / 2;
+            var y = displayArea.WorkArea.Y + (displayArea.WorkArea.Height - 420) / 2;
             AppWindow.Move(new PointInt32(x, y));
         }
         catch
