@@ -147,7 +147,7 @@ namespace AudioVideoEditor
             double frameRate = _currentVideo?.FrameRate ?? 30.0;
             await ShowMessageDialog("Ultra slow",
                 "Ultra slow shows two source frames per second of output: the rate is 2 ÷ the frame rate.\n\n" +
-                $"At {frameRate:0.##} fps that is {MinFrameRate():0.####}×.");
+                $"At {frameRate:0.##} fps that is {MinPlaybackRate():0.####}×.");
         }
     }
 }

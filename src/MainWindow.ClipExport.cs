@@ -157,7 +157,7 @@ namespace AudioVideoEditor
                     End = segment.StopTime,
                     RedactionMode = segment.SegmentRedactionMode,
                     AudioMode = segment.SegmentAudioMode,
-                    PlaybackRate = Math.Max(segment.PlaybackRate, MinFrameRate()),
+                    PlaybackRate = Math.Max(segment.PlaybackRate, MinPlaybackRate()),
                     ExhibitSticker = segment.ExhibitSticker != null && IsExhibitStickerLicensed()
                         ? new SegmentExhibitSticker(segment.ExhibitSticker)
                         : new SegmentExhibitSticker(),

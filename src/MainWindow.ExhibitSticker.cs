@@ -83,7 +83,7 @@ namespace AudioVideoEditor
                 if (segSticker != null && segSticker.Enabled
                     && segSticker.Style != ExhibitStyle.None)
                 {
-                    _DrawStickerOnPreviewCanvas(sender, args, segSticker);
+                    DrawStickerOnPreviewCanvas(sender, args, segSticker);
                 }
                 else
                 {
@@ -93,7 +93,7 @@ namespace AudioVideoEditor
                     if (globalSticker != null
                         && globalSticker.Style != ExhibitStyle.None)
                     {
-                        _DrawStickerOnPreviewCanvas(sender, args, globalSticker);
+                        DrawStickerOnPreviewCanvas(sender, args, globalSticker);
                     }
                 }
             }
@@ -103,7 +103,7 @@ namespace AudioVideoEditor
                 if (globalSticker != null
                     && globalSticker.Style != ExhibitStyle.None)
                 {
-                    _DrawStickerOnPreviewCanvas(sender, args, globalSticker);
+                    DrawStickerOnPreviewCanvas(sender, args, globalSticker);
                 }
             }
         }
@@ -111,7 +111,7 @@ namespace AudioVideoEditor
         /// <summary>
         /// Draws exhibit sticker on preview canvas layer
         /// </summary>
-        private void _DrawStickerOnPreviewCanvas(CanvasControl sender, CanvasDrawEventArgs args, ExhibitSticker sticker)
+        private void DrawStickerOnPreviewCanvas(CanvasControl sender, CanvasDrawEventArgs args, ExhibitSticker sticker)
         {
             // Without known video dimensions the letterbox and scale cannot be computed, so
             // nothing is drawn rather than drawing at a guessed position.

@@ -146,7 +146,7 @@ namespace AudioVideoEditor
         /// falling back to 30 fps when no video is loaded. For 30 fps this gives 2 / 30 ≈ 0.0667,
         /// and for 60 fps it gives about 0.0333.
         /// </summary>
-        private double MinFrameRate()
+        private double MinPlaybackRate()
         {
             double frameRate = _currentVideo?.FrameRate ?? 30.0;
             return 2.0 / frameRate;
@@ -164,7 +164,7 @@ namespace AudioVideoEditor
             else if (PlaybackFast?.IsChecked == true) rate = 2.0;
             else if (PlaybackSlow?.IsChecked == true) rate = 0.5;
             else if (PlaybackVerySlow?.IsChecked == true) rate = 0.25;
-            else if (PlaybackUltraSlow?.IsChecked == true) rate = MinFrameRate();
+            else if (PlaybackUltraSlow?.IsChecked == true) rate = MinPlaybackRate();
 
             if (_exportSettings.PlaybackRate != rate) MarkProjectAsModified();
             _exportSettings.PlaybackRate = rate;
@@ -179,7 +179,7 @@ namespace AudioVideoEditor
             else if (SegmentPlaybackFast?.IsChecked == true) rate = 2.0;
             else if (SegmentPlaybackSlow?.IsChecked == true) rate = 0.5;
             else if (SegmentPlaybackVerySlow?.IsChecked == true) rate = 0.25;
-            else if (SegmentPlaybackUltraSlow?.IsChecked == true) rate = MinFrameRate();
+            else if (SegmentPlaybackUltraSlow?.IsChecked == true) rate = MinPlaybackRate();
 
             // The rate is computed first but only stored on the selected segment. With no segment
             // selected the click changes nothing.

@@ -42,7 +42,7 @@ namespace AudioVideoEditor
                     End = s.StopTime,
                     RedactionMode = s.SegmentRedactionMode,
                     AudioMode = s.SegmentAudioMode,
-                    PlaybackRate = Math.Max(s.PlaybackRate, MinFrameRate()),
+                    PlaybackRate = Math.Max(s.PlaybackRate, MinPlaybackRate()),
                     ExhibitSticker = s.ExhibitSticker != null && IsExhibitStickerLicensed() ? new SegmentExhibitSticker(s.ExhibitSticker) : new SegmentExhibitSticker(),
                     VolumeBoostPercent = s.VolumeBoostPercent,
                     PreventClipping = s.PreventClipping

@@ -194,13 +194,13 @@ public sealed partial class MainWindow : Window
                         // files. Subscribing again on each load would attach duplicate handlers.
                         _vlcPlayer = new VLCVideoPlayer(DispatcherQueue);
                         // Wire up events
-                        _vlcPlayer.FrameReady += FFmpegPlayer_FrameReady;
-                        _vlcPlayer.PositionChanged += FFmpegPlayer_PositionChanged;
-                        _vlcPlayer.PlaybackEnded += FFmpegPlayer_PlaybackEnded;
-                        _vlcPlayer.ErrorOccurred += FFmpegPlayer_ErrorOccurred;
-                        _vlcPlayer.MediaPlaying += FFmpegPlayer_MediaPlaying;
-                        _vlcPlayer.MediaPaused += FFmpegPlayer_MediaPaused;
-                        _vlcPlayer.MediaStopped += FFmpegPlayer_MediaStopped;
+                        _vlcPlayer.FrameReady += VlcPlayer_FrameReady;
+                        _vlcPlayer.PositionChanged += VlcPlayer_PositionChanged;
+                        _vlcPlayer.PlaybackEnded += VlcPlayer_PlaybackEnded;
+                        _vlcPlayer.ErrorOccurred += VlcPlayer_ErrorOccurred;
+                        _vlcPlayer.MediaPlaying += VlcPlayer_MediaPlaying;
+                        _vlcPlayer.MediaPaused += VlcPlayer_MediaPaused;
+                        _vlcPlayer.MediaStopped += VlcPlayer_MediaStopped;
                     }
 
                     // Each axis falls back on its own. A result of width 0 and height 720 becomes

@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void ShowModelGenerationDialog()
+    private async void ShowPreviewUnavailableDialog()
     {
         // Only one ContentDialog may be open per XamlRoot at a time; the flag makes repeated calls
         // return instead of throwing.

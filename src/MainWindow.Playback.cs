@@ -127,7 +127,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        // Phase 1: Validate frame range and enable/disable save button
+        // Validate frame range and enable/disable save button
         private bool ValidateFrameRange()
         {
             // Enable button if license allows it, but disable if validation fails
@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        // Phase 1: Window procedure subclassing for minimum size constraints
+        // Window procedure subclassing for minimum size constraints
         private void SubclassWindow(nint hWnd)
         {
             _newWndProc = new WinProc(NewWindowProc);
@@ -298,8 +298,8 @@ public sealed partial class MainWindow : Window
             return CallWindowProc(_oldWndProc, hWnd, msg, wParam, lParam);
         }
 
-        // Phase 8B: Event handlers for FFmpeg player
-        private void FFmpegPlayer_FrameReady(object? sender, VideoFrameEventArgs e)
+        // Event handlers for the VLC player
+        private void VlcPlayer_FrameReady(object? sender, VideoFrameEventArgs e)
         {
             if (_isClosing)
                 return;
@@ -396,7 +396,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        private void FFmpegPlayer_PositionChanged(object? sender, TimeSpan position)
+        private void VlcPlayer_PositionChanged(object? sender, TimeSpan position)
         {
             if (_isClosing)
                 return;
@@ -516,7 +516,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        private void FFmpegPlayer_PlaybackEnded(object? sender, EventArgs e)
+        private void VlcPlayer_PlaybackEnded(object? sender, EventArgs e)
         {
             if (_isClosing)
                 return;
@@ -531,7 +531,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        private void FFmpegPlayer_MediaPlaying(object? sender, EventArgs e)
+        private void VlcPlayer_MediaPlaying(object? sender, EventArgs e)
         {
             if (_isClosing)
                 return;
@@ -549,7 +549,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        private void FFmpegPlayer_MediaPaused(object? sender, EventArgs e)
+        private void VlcPlayer_MediaPaused(object? sender, EventArgs e)
         {
             if (_isClosing)
                 return;
@@ -567,7 +567,7 @@ public sealed partial class MainWindow : Window
             });
         }
 
-        private void FFmpegPlayer_MediaStopped(object? sender, EventArgs e)
+        private void VlcPlayer_MediaStopped(object? sender, EventArgs e)
         {
             if (_isClosing)
                 return;
@@ -588,7 +588,7 @@ public sealed partial class MainWindow : Window
         /// The dialog guard only keeps dialogs from stacking. Stop still runs for every reported
         /// error.
         /// </summary>
-        private async void FFmpegPlayer_ErrorOccurred(object? sender, string errorMessage)
+        private async void VlcPlayer_ErrorOccurred(object? sender, string errorMessage)
         {
             // Stop playback on error
             if (_vlcPlayer != null)

@@ -100,7 +100,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
         // The export rule always gets a non-null ExhibitSticker. A segment with none gets a fresh
         // default one, so export code never has to check for null. Start and End are copied
         // unchanged, with no check that Start comes before End. The playback rate is floored at
-        // MinFrameRate(): with a floor of 0.25, a rate of 0.1 or 0 becomes 0.25, while 2.0 stays
+        // MinPlaybackRate(), the ultra-slow rate, so a rate of 0 becomes that rate while 2.0 stays
         // 2.0. Volume boost and clipping prevention are copied per segment, so each rule keeps its
         // own values rather than a global setting.
         return new ExportSegmentRule
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
             RedactionMode = s.SegmentRedactionMode,
             AudioMode = s.SegmentAudioMode,
             // Clamp playback rate to the minimum supported rate.
-            PlaybackRate = Math.Max(s.PlaybackRate, MinFrameRate()),
+            PlaybackRate = Math.Max(s.PlaybackRate, MinPlaybackRate()),
             // Clone the sticker so the export rule has its own mutable ExhibitSticker
             // descriptor, without mutating the segment's own ExhibitSticker.
             ExhibitSticker = s.ExhibitSticker != null

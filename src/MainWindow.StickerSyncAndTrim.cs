@@ -347,7 +347,7 @@ namespace AudioVideoEditor {
                 VolumeBoostPercent = _exportSettings.VolumeBoostPercent,
                 PreventClipping = _exportSettings.PreventClipping,
                 Format = _exportSettings.Format,
-                PlaybackRate = Math.Max(_exportSettings.PlaybackRate, MinFrameRate()),
+                PlaybackRate = Math.Max(_exportSettings.PlaybackRate, MinPlaybackRate()),
                 // Pass through exhibit sticker settings; without the feature the export has none
                 ExhibitStickerSettings = IsExhibitStickerLicensed() ? _exportSettings.ExhibitStickerSettings ?? new ExhibitSticker() : new ExhibitSticker { Style = ExhibitStyle.None }
             };

@@ -955,7 +955,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Apply playback rate to match export settings.
-        var playbackBoost = Math.Max(segment?.PlaybackRate ?? 1.0, MinFrameRate());
+        var playbackBoost = Math.Max(segment?.PlaybackRate ?? 1.0, MinPlaybackRate());
         if (segment != null)
         {
             // The sticker canvas is redrawn only when the current segment changes. Between
@@ -973,7 +973,7 @@ public sealed partial class MainWindow : Window
         }
         // The rates multiply. For example, a segment rate of 2.0 with an export rate of 1.5 plays
         // at 3.0.
-        var previewRate = playbackBoost * Math.Max(_exportSettings.PlaybackRate, MinFrameRate());
+        var previewRate = playbackBoost * Math.Max(_exportSettings.PlaybackRate, MinPlaybackRate());
 
         if (Math.Abs(_vlcPlayer.GetPlaybackRate() - previewRate) > 0.001)
         {

@@ -218,8 +218,8 @@ namespace AudioVideoEditor
             _isPointerPressed = false;
             _longPressDetectionTimer?.Stop();
             StopContinuousFrameStepping();
-            if (sender is Microsoft.UI.Xaml.Controls.Button b2)
-                b2.ReleasePointerCaptures();
+            if (sender is Microsoft.UI.Xaml.Controls.Button b)
+                b.ReleasePointerCaptures();
             UpdatePlayPauseButton();
         }
 
@@ -233,8 +233,8 @@ namespace AudioVideoEditor
             _wasLongPress = false;
             _longPressDetectionTimer?.Stop();
             StopContinuousFrameStepping();
-            if (sender is Microsoft.UI.Xaml.Controls.Button b3)
-                b3.ReleasePointerCaptures();
+            if (sender is Microsoft.UI.Xaml.Controls.Button b)
+                b.ReleasePointerCaptures();
         }
 
         private void NextFrame_Click(object sender, RoutedEventArgs e)
@@ -262,8 +262,8 @@ namespace AudioVideoEditor
             _isPointerPressed = true;
             _wasLongPress = false;
             _frameStepDirection = 1;
-            if (sender is Microsoft.UI.Xaml.Controls.Button b4)
-                b4.CapturePointer(e.Pointer);
+            if (sender is Microsoft.UI.Xaml.Controls.Button b)
+                b.CapturePointer(e.Pointer);
             if (_vlcPlayer != null && _vlcPlayer.IsPlaying && !_vlcPlayer.IsPaused)
             {
                 _vlcPlayer.Pause();
@@ -276,8 +276,8 @@ namespace AudioVideoEditor
             _isPointerPressed = false;
             _longPressDetectionTimer?.Stop();
             StopContinuousFrameStepping();
-            if (sender is Microsoft.UI.Xaml.Controls.Button b5)
-                b5.ReleasePointerCaptures();
+            if (sender is Microsoft.UI.Xaml.Controls.Button b)
+                b.ReleasePointerCaptures();
             UpdatePlayPauseButton();
         }
 
@@ -287,8 +287,8 @@ namespace AudioVideoEditor
             _wasLongPress = false;
             _longPressDetectionTimer?.Stop();
             StopContinuousFrameStepping();
-            if (sender is Microsoft.UI.Xaml.Controls.Button b6)
-                b6.ReleasePointerCaptures();
+            if (sender is Microsoft.UI.Xaml.Controls.Button b)
+                b.ReleasePointerCaptures();
         }
 
         /// <summary>
@@ -552,13 +552,13 @@ namespace AudioVideoEditor
                 {
                     try
                     {
-                        _vlcPlayer.FrameReady -= FFmpegPlayer_FrameReady;
-                        _vlcPlayer.PositionChanged -= FFmpegPlayer_PositionChanged;
-                        _vlcPlayer.PlaybackEnded -= FFmpegPlayer_PlaybackEnded;
-                        _vlcPlayer.ErrorOccurred -= FFmpegPlayer_ErrorOccurred;
-                        _vlcPlayer.MediaPaused -= FFmpegPlayer_MediaPaused;
-                        _vlcPlayer.MediaStopped -= FFmpegPlayer_MediaStopped;
-                        _vlcPlayer.MediaPlaying -= FFmpegPlayer_MediaPlaying;
+                        _vlcPlayer.FrameReady -= VlcPlayer_FrameReady;
+                        _vlcPlayer.PositionChanged -= VlcPlayer_PositionChanged;
+                        _vlcPlayer.PlaybackEnded -= VlcPlayer_PlaybackEnded;
+                        _vlcPlayer.ErrorOccurred -= VlcPlayer_ErrorOccurred;
+                        _vlcPlayer.MediaPaused -= VlcPlayer_MediaPaused;
+                        _vlcPlayer.MediaStopped -= VlcPlayer_MediaStopped;
+                        _vlcPlayer.MediaPlaying -= VlcPlayer_MediaPlaying;
 
                         if (_vlcPlayer.IsPlaying)
                         {

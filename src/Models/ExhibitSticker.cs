@@ -80,9 +80,8 @@ namespace AudioVideoEditor.Models
             // Normalizes any angle, including negative ones, to 0..359 before dividing, so -90
             // becomes 270 and gives 6 steps; angles between multiples of 45 round down.
             int steps = (rotationDegrees % 360 + 360) % 360 / 45;
-            // If Location is not in the list, IndexOf returns -1 and the result starts one step
-            // before TopRight, so steps of 0 yield TopLeft... actually (-1+0)%8 is -1, which would
-            // throw; callers should keep Location among the eight listed values.
+            // If Location is not in the list, IndexOf returns -1, and with no steps the index is
+            // -1, which throws; callers should keep Location among the eight listed values.
             int index = (clockwiseLocations.IndexOf(Location) + steps) % clockwiseLocations.Count;
             return clockwiseLocations[index];
         }
@@ -590,7 +589,7 @@ namespace AudioVideoEditor.Models
 
     public class SegmentExhibitSticker : ExhibitSticker
     {
-        public bool _enabled;
+        private bool _enabled;
 
         [JsonPropertyName("enabled")]
         public bool Enabled

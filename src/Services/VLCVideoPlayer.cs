@@ -91,7 +91,7 @@ namespace AudioVideoEditor.Services
                 _mediaPlayer.Playing += MediaPlayer_Playing;
                 // Two handlers share the Playing event: one forwards it to the UI, the other
                 // performs the auto-pause that follows a seek from the stopped state.
-                _mediaPlayer.Playing += _mediaPlayer_Playing;
+                _mediaPlayer.Playing += MediaPlayer_PlayingForSeek;
                 _mediaPlayer.Paused += MediaPlayer_Paused;
                 _mediaPlayer.Stopped += MediaPlayer_Stopped;
                 _mediaPlayer.EndReached += MediaPlayer_EndReached;
@@ -103,17 +103,16 @@ namespace AudioVideoEditor.Services
                 _media = new Media(_libVLC, fileSource);
                 // Parsing runs on a worker thread so the wait below can give up after five seconds
                 // instead of blocking indefinitely.
-                var _parseTask = Task.Run(() => _media.Parse(MediaParseOptions.ParseNetwork));
+                var parseTask = Task.Run(() => _media.Parse(MediaParseOptions.ParseNetwork));
 
                 // Wait for parsing with timeout
-                if (_parseTask.Wait(5000))
+                if (parseTask.Wait(5000))
                 {
                     var tracks = _media.Tracks;
                     if (tracks is not null && tracks.Length > 0)
                     {
-                        foreach (var trackValue in tracks)
+                        foreach (var track in tracks)
                         {
-                            var track = trackValue;
                             if (track.TrackType == TrackType.Video)
                             {
                                 // A zero numerator or denominator would give zero or infinity; 30
@@ -153,7 +152,7 @@ namespace AudioVideoEditor.Services
             }
         }
 
-        private void _mediaPlayer_Playing(object? sender, EventArgs e)
+        private void MediaPlayer_PlayingForSeek(object? sender, EventArgs e)
         {
             // Pause after playback starts when we don't do this, text input won't work!.
             // A time asked for while the player was stopped is set now that it plays.
@@ -445,7 +444,7 @@ namespace AudioVideoEditor.Services
                     // Handlers are detached before Stop so the stop does not queue MediaStopped or
                     // other callbacks to the UI.
                     _mediaPlayer.Playing -= MediaPlayer_Playing;
-                    _mediaPlayer.Playing -= _mediaPlayer_Playing;
+                    _mediaPlayer.Playing -= MediaPlayer_PlayingForSeek;
                     _mediaPlayer.Paused -= MediaPlayer_Paused;
                     _mediaPlayer.Stopped -= MediaPlayer_Stopped;
                     _mediaPlayer.EndReached -= MediaPlayer_EndReached;
