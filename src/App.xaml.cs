@@ -25,21 +25,14 @@ namespace AudioVideoEditor
 
         public App()
         {
-            try
-            {
-                this.RequestedTheme = ApplicationTheme.Dark;
-                this.InitializeComponent();
-                // Runs before OnLaunched, so the media libraries are set up before any window
-                // exists.
-                ConfigureFFMpeg();
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            this.RequestedTheme = ApplicationTheme.Dark;
+            this.InitializeComponent();
+            // Runs before OnLaunched, so the media libraries are set up before any window
+            // exists.
+            ConfigureFFmpeg();
         }
 
-        private void ConfigureFFMpeg()
+        private void ConfigureFFmpeg()
         {
             try
             {

@@ -52,9 +52,9 @@ namespace AudioVideoEditor
 		{
 			// Initialize Windows App Runtime Bootstrap FIRST
 			// This is required for self-contained, unpackaged WinUI 3 apps
-			uint majorMinorVersion = 0x00010006; // Windows App SDK 1.6
+			uint majorMinorVersion = Microsoft.WindowsAppSDK.Release.MajorMinor; // Windows App SDK 1.6
 			string versionTag = ""; // Empty string for stable release
-			var minVersion = new Microsoft.Windows.ApplicationModel.DynamicDependency.PackageVersion(0x1770013E09000000);
+			var minVersion = new Microsoft.Windows.ApplicationModel.DynamicDependency.PackageVersion(Microsoft.WindowsAppSDK.Runtime.Version.UInt64);
 
 			int hr;
 			// The bootstrap must succeed before any WinUI type is touched; on no match the runtime

@@ -361,7 +361,7 @@ namespace AudioVideoEditor
                 {
                     // The stored value is a fraction and the slider shows percent. Example: 1.25
                     // becomes 125, so the label reads "125 %".
-                    this.VolumeBoostSlider.Value = (double)(int)Math.Round(project.ExportSettings.VolumeBoostPercent * 100, 0);
+                    this.VolumeBoostSlider.Value = Math.Round(project.ExportSettings.VolumeBoostPercent * 100, 0);
                     this.VolumeBoostValue.Text = $"{this.VolumeBoostSlider.Value:F0} %";
                 }
 

@@ -534,10 +534,10 @@ namespace AudioVideoEditor
                 _scrubbingThrottleTimer.Interval = TimeSpan.FromMilliseconds(50);
                 _scrubbingThrottleTimer.Tick += ScrubbingThrottleTimer_Tick;
                 _continuousFrameStepTimer = new DispatcherTimer();
-                _continuousFrameStepTimer.Interval = TimeSpan.FromMilliseconds(100);
+                _continuousFrameStepTimer.Interval = TimeSpan.FromMilliseconds(FRAME_STEP_INTERVAL_MS);
                 _continuousFrameStepTimer.Tick += ContinuousFrameStepTimer_Tick;
                 _longPressDetectionTimer = new DispatcherTimer();
-                _longPressDetectionTimer.Interval = TimeSpan.FromMilliseconds(300);
+                _longPressDetectionTimer.Interval = TimeSpan.FromMilliseconds(LONG_PRESS_DELAY_MS);
                 _longPressDetectionTimer.Tick += LongPressDetectionTimer_Tick;
                 if (TimelineSlider != null)
                 {

@@ -271,10 +271,10 @@ public sealed partial class MainWindow : Window
         private void SubclassWindow(nint hWnd)
         {
             _newWndProc = new WinProc(NewWindowProc);
-            // Index -4 is GWLP_WNDPROC, so this swaps the window procedure. The delegate is kept
+            // GWLP_WNDPROC swaps the window procedure. The delegate is kept
             // in a field because native code holds only a function pointer to it; if the delegate
             // were collected, the next message would call freed memory.
-            _oldWndProc = SetWindowLongPtr(hWnd, -4, Marshal.GetFunctionPointerForDelegate(_newWndProc)); // GWLP_WNDPROC
+            _oldWndProc = SetWindowLongPtr(hWnd, GWLP_WNDPROC, Marshal.GetFunctionPointerForDelegate(_newWndProc));
         }
 
         private nint NewWindowProc(nint hWnd, uint msg, nint wParam, nint lParam)

@@ -121,7 +121,7 @@ namespace AudioVideoEditor
                 // The handler is detached so this programmatic change does not fire the slider's
                 // own seek logic. The explicit seek below replaces it.
                 TimelineSlider.ValueChanged -= TimelineSlider_ValueChanged;
-                TimelineSlider.Value = (double)newTime.TotalMilliseconds;
+                TimelineSlider.Value = newTime.TotalMilliseconds;
                 TimelineSlider.ValueChanged += TimelineSlider_ValueChanged;
             }
             SeekToPosition(newTime);
@@ -146,7 +146,7 @@ namespace AudioVideoEditor
             if (TimelineSlider != null)
             {
                 TimelineSlider.ValueChanged -= TimelineSlider_ValueChanged;
-                TimelineSlider.Value = (double)newTime.TotalMilliseconds;
+                TimelineSlider.Value = newTime.TotalMilliseconds;
                 TimelineSlider.ValueChanged += TimelineSlider_ValueChanged;
             }
             SeekToPosition(newTime);

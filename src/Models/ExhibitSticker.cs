@@ -305,7 +305,7 @@ namespace AudioVideoEditor.Models
             // The render target covers the whole video frame, so the result is a transparent
             // frame-sized overlay with the sticker at its placement. At 96 DPI one DIP is one
             // pixel, so the overlay has the frame's pixel size. It is freed on every return.
-            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)videoInfo.Width, (float)videoInfo.Height, 96f);
+            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, videoInfo.Width, videoInfo.Height, 96f);
 
             using (CanvasDrawingSession session = renderTarget.CreateDrawingSession())
             {
@@ -394,12 +394,12 @@ namespace AudioVideoEditor.Models
             CanvasDevice device = CanvasDevice.GetSharedDevice();
             System.Drawing.Size stickerSize = GetStickerSize();
             // At 96 DPI one DIP is one pixel, so the PNG has the sticker's size in pixels.
-            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, (float)stickerSize.Width, (float)stickerSize.Height, 96f);
+            using CanvasRenderTarget renderTarget = new CanvasRenderTarget(device, stickerSize.Width, stickerSize.Height, 96f);
 
             using (CanvasDrawingSession session = renderTarget.CreateDrawingSession())
             {
                 session.Clear(Color.FromArgb(0, 0, 0, 0));
-                Rect destRect = new Rect(0f, 0f, (float)stickerSize.Width, (float)stickerSize.Height);
+                Rect destRect = new Rect(0f, 0f, stickerSize.Width, stickerSize.Height);
                 if (!DrawStickerOnCanvas(device, session, destRect, 1f))
                 {
                     return null;
@@ -450,7 +450,7 @@ namespace AudioVideoEditor.Models
                                     return false;
                                 }
                             }
-                            Rect sourceRect = new Rect(0f, 0f, (float)offscreen.SizeInPixels.Width, (float)offscreen.SizeInPixels.Height);
+                            Rect sourceRect = new Rect(0f, 0f, offscreen.SizeInPixels.Width, offscreen.SizeInPixels.Height);
                             ds.DrawImage(offscreen, destRect, sourceRect, 1f, CanvasImageInterpolation.HighQualityCubic);
                         }
                         finally
@@ -483,7 +483,7 @@ namespace AudioVideoEditor.Models
 
                 try
                 {
-                    Rect sourceRect = new Rect(0f, 0f, (float)bitmap.SizeInPixels.Width, (float)bitmap.SizeInPixels.Height);
+                    Rect sourceRect = new Rect(0f, 0f, bitmap.SizeInPixels.Width, bitmap.SizeInPixels.Height);
                     ds.DrawImage(bitmap, destRect, sourceRect, (float)Opacity, CanvasImageInterpolation.HighQualityCubic);
                 }
                 finally

@@ -863,7 +863,7 @@ namespace AudioVideoEditor.Services
                     // gives 30 pt.
                     var fontSize = sticker.TextFontSize > 0
                         ? (float)Math.Max(6.0, stickerSize.Height * (sticker.TextFontSize / 100.0))
-                        : (float)Math.Max(6f, stickerSize.Height * 0.1f);
+                        : Math.Max(6f, stickerSize.Height * 0.1f);
 
                     using var font = new System.Drawing.Font("Arial", fontSize, System.Drawing.FontStyle.Bold);
                     using var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((int)Math.Round(255 * sticker.Opacity), 33, 30, 28));

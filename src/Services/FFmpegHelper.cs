@@ -25,46 +25,39 @@ namespace AudioVideoEditor.Services
             if (_isInitialized)
                 return;
 
+            // Verify path exists
+            if (!Directory.Exists(ffmpegPath))
+            {
+                throw new DirectoryNotFoundException($"FFmpeg directory not found: {ffmpegPath}");
+            }
+
+            // Verify DLL files are present
+            var files = Directory.GetFiles(ffmpegPath, "*.dll");
+            if (files.Length == 0)
+            {
+                throw new FileNotFoundException($"No FFmpeg DLL files found in: {ffmpegPath}");
+            }
+
+            // Set FFmpeg root path
+            ffmpeg.RootPath = ffmpegPath;
+
+            // Initialize FFmpeg
+            ffmpeg.avformat_network_init();
+
+            // Touch each library so it gets loaded; failures are ignored
             try
             {
-                // Verify path exists
-                if (!Directory.Exists(ffmpegPath))
-                {
-                    throw new DirectoryNotFoundException($"FFmpeg directory not found: {ffmpegPath}");
-                }
-
-                // Verify DLL files are present
-                var files = Directory.GetFiles(ffmpegPath, "*.dll");
-                if (files.Length == 0)
-                {
-                    throw new FileNotFoundException($"No FFmpeg DLL files found in: {ffmpegPath}");
-                }
-
-                // Set FFmpeg root path
-                ffmpeg.RootPath = ffmpegPath;
-
-                // Initialize FFmpeg
-                ffmpeg.avformat_network_init();
-
-                // Touch each library so it gets loaded; failures are ignored
-                try
-                {
-                    _ = ffmpeg.avcodec_version();
-                    _ = ffmpeg.avformat_version();
-                    _ = ffmpeg.avutil_version();
-                    _ = ffmpeg.swscale_version();
-                    _ = ffmpeg.swresample_version();
-                }
-                catch (Exception)
-                {
-                }
-
-                _isInitialized = true;
+                _ = ffmpeg.avcodec_version();
+                _ = ffmpeg.avformat_version();
+                _ = ffmpeg.avutil_version();
+                _ = ffmpeg.swscale_version();
+                _ = ffmpeg.swresample_version();
             }
             catch (Exception)
             {
-                throw;
             }
+
+            _isInitialized = true;
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace AudioVideoEditor.Services
                     var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream,
                         new BitmapPropertySet
                         {
-                            { "ImageQuality", new BitmapTypedValue((float)quality / 100f, PropertyType.Single) }
+                            { "ImageQuality", new BitmapTypedValue(quality / 100f, PropertyType.Single) }
                         });
                     
                     // Set pixel data

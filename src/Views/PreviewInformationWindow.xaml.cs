@@ -25,16 +25,15 @@ namespace AudioVideoEditor.Views
         /// </summary>
         public void Refresh()
         {
-            var video = _video;
             InfoText.Text =
-                $"File: {video.FilePath}\n" +
-                $"Duration: {video.Duration:hh\\:mm\\:ss\\.fff}\n" +
-                $"Size: {video.Width} × {video.Height}\n" +
-                $"Frame rate: {video.FrameRate:0.###} fps ({(video.IsVariableFrameRate ? "VFR" : "CFR")})\n" +
-                $"Frames: {video.TotalFrames}\n" +
-                $"Video codec: {video.VideoCodec}\n" +
-                $"Audio codec: {(video.HasAudio ? video.AudioCodec : "no audio")}\n" +
-                $"Rotation: {video.Rotation}°";
+                $"File: {_video.FilePath}\n" +
+                $"Duration: {_video.Duration:hh\\:mm\\:ss\\.fff}\n" +
+                $"Size: {_video.Width} × {_video.Height}\n" +
+                $"Frame rate: {_video.FrameRate:0.###} fps ({(_video.IsVariableFrameRate ? "VFR" : "CFR")})\n" +
+                $"Frames: {_video.TotalFrames}\n" +
+                $"Video codec: {_video.VideoCodec}\n" +
+                $"Audio codec: {(_video.HasAudio ? _video.AudioCodec : "no audio")}\n" +
+                $"Rotation: {_video.Rotation}°";
         }
 
         public async Task ShowAsync(XamlRoot xamlRoot)

@@ -37,15 +37,15 @@ namespace Microsoft.WindowsAppSDK.Runtime
     using INT32 = Int32;
     internal class Version
     {
-        internal const UInt16 Major = (UInt16)6000;
-        internal const UInt16 Minor = (UInt16)318;
-        internal const UInt16 Build = (UInt16)2304;
-        internal const UInt16 Revision = (UInt16)0;
+        internal const UInt16 Major = 6000;
+        internal const UInt16 Minor = 318;
+        internal const UInt16 Build = 2304;
+        internal const UInt16 Revision = 0;
         /// <summary>
         /// Packs the four 16-bit parts of DotQuadString: (6000 &lt;&lt; 48) + (318 &lt;&lt; 32) +
         /// (2304 &lt;&lt; 16) + 0.
         /// </summary>
-        internal const UInt64 UInt64 = (UInt64)1688851226214531072ul;
+        internal const UInt64 UInt64 = 1688851226214531072ul;
         internal const String DotQuadString = "6000.318.2304.0";
     }
 
@@ -120,14 +120,14 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS
         [global::System.Runtime.CompilerServices.ModuleInitializerAttribute]
         internal static void AccessWindowsAppSDK()
         {
-            int majorMinorVersion = 0x00010006;
+            uint majorMinorVersion = global::Microsoft.WindowsAppSDK.Release.MajorMinor;
             string versionTag = @"";
-            PackageVersion minVersion = new PackageVersion(1688851226214531072ul);
+            PackageVersion minVersion = new PackageVersion(global::Microsoft.WindowsAppSDK.Runtime.Version.UInt64);
             Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.InitializeOptions options = Options;
             int hr;
             // Asks for a runtime with major/minor 1.6, no version tag, and at least the packed
             // minimum version.
-            if (!Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.TryInitialize((uint)majorMinorVersion, versionTag, minVersion, options, out hr))
+            if (!Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.TryInitialize(majorMinorVersion, versionTag, minVersion, options, out hr))
             {
                 // On failure the process ends with the HRESULT as its exit code; nothing after
                 // this can run without the runtime.
