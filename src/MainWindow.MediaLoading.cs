@@ -303,10 +303,10 @@ namespace AudioVideoEditor
                     // 0.5.
                     double ratioX = VideoPreviewImage.ActualWidth / _currentVideo.Width;
                     double ratioY = VideoPreviewImage.ActualHeight / _currentVideo.Height;
-                    _ratio = (float)Math.Min(ratioX, ratioY);
+                    _previewScale = (float)Math.Min(ratioX, ratioY);
                 }
-                // Stickers are drawn in video coordinates scaled by _ratio, so they are redrawn
-                // whenever the preview size changes.
+                // Stickers are drawn in video coordinates scaled by _previewScale, so they are
+                // redrawn whenever the preview size changes.
                 InvalidateStickerCanvas();
             }
             catch (Exception)
@@ -320,8 +320,8 @@ namespace AudioVideoEditor
         }
 
         /// <summary>
-        /// Recomputes _ratio from the laid-out image size. It does nothing while the image has no
-        /// size yet, which happens before the first layout pass.
+        /// Recomputes _previewScale from the laid-out image size. It does nothing while the image
+        /// has no size yet, which happens before the first layout pass.
         /// </summary>
         private void EnsureStickerCanvasSize()
         {
@@ -343,7 +343,7 @@ namespace AudioVideoEditor
                 {
                     double ratioX = imageWidth / _currentVideo.Width;
                     double ratioY = imageHeight / _currentVideo.Height;
-                    _ratio = (float)Math.Min(ratioX, ratioY);
+                    _previewScale = (float)Math.Min(ratioX, ratioY);
                 }
             }
             catch (Exception)
@@ -422,13 +422,13 @@ namespace AudioVideoEditor
                     }
                 }
                 catch { }
-                
+
                 try
                 {
-                        if (_mediaPlayer != null)
-                        {
+                    if (_mediaPlayer != null)
+                    {
                         _mediaPlayer.Pause();
-                            try { _mediaPlayer.Source = null; } catch { }
+                        try { _mediaPlayer.Source = null; } catch { }
                     }
                 }
                 catch { }
@@ -441,14 +441,14 @@ namespace AudioVideoEditor
                 {
                     try
                     {
-                    VideoPreviewImage.Source = null;
-                }
+                        VideoPreviewImage.Source = null;
+                    }
                     catch { }
-                VideoPreviewImage.Visibility = Visibility.Collapsed;
+                    VideoPreviewImage.Visibility = Visibility.Collapsed;
                     try
-                {
-                    VideoPreviewImage.UpdateLayout();
-                }
+                    {
+                        VideoPreviewImage.UpdateLayout();
+                    }
                     catch { }
                 }
                 if (PlaceholderText != null)
@@ -485,7 +485,7 @@ namespace AudioVideoEditor
         private double _previewVolume = 1.0;
         private int _currentPreviewSegmentStickerId = -1;
         private int _shownPreviewStickerSegmentId = -1;
-        private float _ratio = 1.0f;
+        private float _previewScale = 1.0f;
         private IntPtr _oldWndProc = IntPtr.Zero;
 
         public MainWindow()
@@ -619,12 +619,11 @@ namespace AudioVideoEditor
             {
                 var resources = Microsoft.UI.Xaml.Application.Current.Resources;
                 // Reading a missing resource key throws. That failure is ignored here.
-                var _ = resources["FontSizeHeader"];
+                _ = resources["FontSizeHeader"];
             }
             catch (Exception)
             {
             }
-            var ffmpegInitialized = FFmpegHelper.IsInitialized;
             UpdateBatchSegmentsUI();  // Initialize batch segments UI
         }
 
@@ -739,7 +738,7 @@ namespace AudioVideoEditor
                     }
                 }
                 _waveformData = null;
-                // Analysis, player, _currentVideo, info texts, and then VideoLoadedCallbacks
+                // Analysis, player, _currentVideo, info texts, and then OnVideoLoaded
                 // (timeline and waveform), once per load.
                 await LoadVideoFileAsync(file);
                 // Only untitled projects take the media name; a named project keeps its name.
@@ -819,7 +818,7 @@ namespace AudioVideoEditor
             }
         }
 
-        private void VideoLoadedCallbacks()
+        private void OnVideoLoaded()
         {
             if (WelcomeOverlay != null)
                 WelcomeOverlay.Visibility = Visibility.Collapsed;
@@ -851,17 +850,17 @@ namespace AudioVideoEditor
                 // ValueChanged is detached while the range and value are set, so setting them does
                 // not trigger seeks. The finally block always reattaches it.
                 TimelineSlider.ValueChanged -= TimelineSlider_ValueChanged;
-                
-            TimelineSlider.Minimum = 0;
-            TimelineSlider.Maximum = _currentVideo.Duration.TotalMilliseconds;
-            // Each slider step is one frame in milliseconds. For example, 30 fps gives 33.3 ms.
-            TimelineSlider.StepFrequency = 1000.0 / _currentVideo.FrameRate;
-            TimelineSlider.Value = 0;
-            int tickInterval = CalculateOptimalTickInterval(_currentVideo.Duration);
-                double tickFrequencyMs = tickInterval * 1000.0; 
+
+                TimelineSlider.Minimum = 0;
+                TimelineSlider.Maximum = _currentVideo.Duration.TotalMilliseconds;
+                // Each slider step is one frame in milliseconds. For example, 30 fps gives 33.3 ms.
+                TimelineSlider.StepFrequency = 1000.0 / _currentVideo.FrameRate;
+                TimelineSlider.Value = 0;
+                int tickInterval = CalculateOptimalTickInterval(_currentVideo.Duration);
+                double tickFrequencyMs = tickInterval * 1000.0;
                 TimelineSlider.TickFrequency = tickFrequencyMs;
-            UpdateTimeDisplay(TimeSpan.Zero);
-            GenerateTimelineTickLabels();
+                UpdateTimeDisplay(TimeSpan.Zero);
+                GenerateTimelineTickLabels();
             }
             finally
             {

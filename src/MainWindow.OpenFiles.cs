@@ -101,45 +101,45 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
-        private async void OpenProject_Click(object sender, RoutedEventArgs e)
+    private async void OpenProject_Click(object sender, RoutedEventArgs e)
+    {
+        if (_hasUnsavedChanges)
         {
-            if (_hasUnsavedChanges)
+            var dialog = new ContentDialog
             {
-                var dialog = new ContentDialog
-                {
-                    Title = "Unsaved Changes",
-                    Content = "You have unsaved changes. Do you want to continue?",
-                    PrimaryButtonText = "Continue",
-                    CloseButtonText = "Cancel",
-                    XamlRoot = this.Content.XamlRoot
-                };
+                Title = "Unsaved Changes",
+                Content = "You have unsaved changes. Do you want to continue?",
+                PrimaryButtonText = "Continue",
+                CloseButtonText = "Cancel",
+                XamlRoot = this.Content.XamlRoot
+            };
 
-                var result = await dialog.ShowAsync();
+            var result = await dialog.ShowAsync();
 
-                // Unlike OpenVideo_Click, there is no "Save First" choice here. Anything other
-                // than Continue cancels the open.
-                if (result != ContentDialogResult.Primary)
-                {
-                    // User cancelled
-                    return;
-                }
-            }
-
-            var picker = new Windows.Storage.Pickers.FileOpenPicker();
-            var hwnd = WindowNative.GetWindowHandle(this);
-            InitializeWithWindow.Initialize(picker, hwnd);
-
-            picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-            picker.FileTypeFilter.Add(".vedproj");
-            picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-
-            Windows.Storage.StorageFile file = await picker.PickSingleFileAsync();
-            if (file != null)
+            // Unlike OpenVideo_Click, there is no "Save First" choice here. Anything other
+            // than Continue cancels the open.
+            if (result != ContentDialogResult.Primary)
             {
-                await ShowLoadingModal("Loading Project", $"Opening {file.Name}...", async () =>
-                    await LoadProject(file));
+                // User cancelled
+                return;
             }
         }
+
+        var picker = new Windows.Storage.Pickers.FileOpenPicker();
+        var hwnd = WindowNative.GetWindowHandle(this);
+        InitializeWithWindow.Initialize(picker, hwnd);
+
+        picker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
+        picker.FileTypeFilter.Add(".vedproj");
+        picker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
+
+        Windows.Storage.StorageFile file = await picker.PickSingleFileAsync();
+        if (file != null)
+        {
+            await ShowLoadingModal("Loading Project", $"Opening {file.Name}...", async () =>
+                await LoadProject(file));
+        }
+    }
 
 
     // ============================================
@@ -362,7 +362,7 @@ public sealed partial class MainWindow : Window
 
             // This runs only once _currentVideo has been filled in and the UI updated, for both
             // the VLC path and the fallback path.
-            VideoLoadedCallbacks();
+            OnVideoLoaded();
         }
         catch (Exception ex)
         {

@@ -405,7 +405,7 @@ namespace AudioVideoEditor
                     if (int.TryParse(textBox.Text, out int frameNum) && frameNum >= 1)
                     {
                         var time = FrameNumberToTime(frameNum);
-                                _trimStartTime = time;
+                        _trimStartTime = time;
                         UpdateTrimUI();
                         MarkProjectAsModified();
                     }
@@ -433,7 +433,7 @@ namespace AudioVideoEditor
                     if (int.TryParse(textBox.Text, out int frameNum) && frameNum >= 1)
                     {
                         var time = FrameNumberToTime(frameNum);
-                                _trimStopTime = time;
+                        _trimStopTime = time;
                         UpdateTrimUI();
                         MarkProjectAsModified();
                     }
