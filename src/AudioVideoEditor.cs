@@ -11,7 +11,7 @@ using AudioVideoEditor.Services;
 
 namespace AudioVideoEditor
 {
-    public static class DispatcherQueueExtensions
+	public static class DispatcherQueueExtensions
 	{
 		/// <summary>
 		/// Runs an async function on the dispatcher thread and returns a task that completes when

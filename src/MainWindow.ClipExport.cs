@@ -237,9 +237,9 @@ namespace AudioVideoEditor
             }
             catch { }
 
-            var resultResult = await resultDialog.ShowAsync();
+            var dialogResult = await resultDialog.ShowAsync();
 
-            if (resultResult == ContentDialogResult.Primary && exportedCount > 0)
+            if (dialogResult == ContentDialogResult.Primary && exportedCount > 0)
                 await Windows.System.Launcher.LaunchFolderPathAsync(outputFolder.Path);
         }
     }

@@ -404,15 +404,15 @@ public sealed partial class MainWindow : Window
         // Update position tracking
         _currentPosition = position;
 
-        // Check if we're in a markers range
-        TrimSegment? currentmarkers = null;
-        foreach (var marker in _batchSegments)
+        // Check if we're in a segment
+        TrimSegment? currentSegment = null;
+        foreach (var segment in _batchSegments)
         {
-            // The range is half-open: a position equal to StopTime belongs to no marker. The
-            // first matching marker wins when markers overlap.
-            if (position >= marker.StartTime && position < marker.StopTime)
+            // The range is half-open: a position equal to StopTime belongs to no segment. The
+            // first matching segment wins when segments overlap.
+            if (position >= segment.StartTime && position < segment.StopTime)
             {
-                currentmarkers = marker;
+                currentSegment = segment;
                 break;
             }
         }
@@ -420,7 +420,7 @@ public sealed partial class MainWindow : Window
         // Handle preview mode switching and looping
         if (_isPreviewMode)
         {
-            HandlePreviewPosition(currentmarkers, position);
+            HandlePreviewPosition(currentSegment, position);
         }
 
         // Handle preview mode stopping - precisely match VLC completion behavior

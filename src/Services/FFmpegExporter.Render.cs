@@ -119,7 +119,7 @@ namespace AudioVideoEditor.Services
                 // start time (not 0 in MPEG-TS and others), so that is taken off every frame time.
                 long startTs = inCtx->start_time != ffmpeg.AV_NOPTS_VALUE ? inCtx->start_time : 0;
                 double t0 = startTs / (double)ffmpeg.AV_TIME_BASE;
-                var segments = CorrectExportSegements(exportSegments, realDuration);
+                var segments = CorrectExportSegments(exportSegments, realDuration);
 
                 var rangeStart = startTime ?? TimeSpan.Zero;
                 var rangeEnd = duration.HasValue ? rangeStart + duration.Value : realDuration;

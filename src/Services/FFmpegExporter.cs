@@ -164,7 +164,7 @@ namespace AudioVideoEditor.Services
         /// This clamps segments to [0, duration] and drops empty ones. Unlike ParseSegments it
         /// neither sorts nor removes overlaps, and it keeps PreRenderedStickerPath.
         /// </summary>
-        public static List<ExportSegment> CorrectExportSegements(List<ExportSegment> exportSegments, TimeSpan duration)
+        public static List<ExportSegment> CorrectExportSegments(List<ExportSegment> exportSegments, TimeSpan duration)
         {
             return exportSegments
                 .Select(s => new ExportSegment

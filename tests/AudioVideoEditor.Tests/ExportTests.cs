@@ -42,7 +42,7 @@ public class ExportSegmentTests
         Assert.Equal((false, true), (segments[1].PreventClipping, segments[3].PreventClipping));
 
         segments[2] = segments[2] with { PreRenderedStickerPath = "sticker.png" };
-        var corrected = CorrectExportSegements(segments.Select(s => s with { }).ToList(), S(52));
+        var corrected = CorrectExportSegments(segments.Select(s => s with { }).ToList(), S(52));
         Assert.Equal(new[] { (S(0), S(10)), (S(20), S(40)), (S(40), S(50)), (S(50), S(52)) }, corrected.Select(s => (s.Start, s.End)));
         Assert.Equal("sticker.png", corrected[2].PreRenderedStickerPath);
     }
